@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+using System.ServiceProcess;
+using Microsoft.Win32;
+using Shared.Logging;
+
+namespace RemoteClient.Service
+{
+    /// <summary>
+    /// Result of a single service action.
+    /// </summary>
+    /// <param name="NotCopied">
+    /// <see cref="IReadOnlyList{T}"/> of paths that were not copied.
+    /// </param>
+    internal sealed record ServiceActionResult(
+        bool Success,
+        string Message,
+        IReadOnlyList<string>? NotCopied = null);
+}

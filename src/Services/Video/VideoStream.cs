@@ -1,0 +1,74 @@
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using Shared;
+
+namespace RemoteClient.Services.Video;
+
+/// <summary>Enkoder sesji. Po zmianie rozmiaru, liczby klatek, jakości lub przy żądaniu klatki kluczowej zaczyna od nowego enkodera.</summary>
+public sealed class VideoStream : IDisposable
+{
+    readonly long _start = Stopwatch.GetTimestamp();
+    readonly StillRefiner _refiner = new();
+    H264Encoder? _encoder;
+    (int Width, int Height, int Fps, int Quality) _settings;
+    byte[] _previous = [];
+    byte[] _current = [];
+
+    /// <summary>Heurystyka H.264: wyższa jakość podnosi bitrate, ale pozostaje w bezpiecznym paśmie.</summary>
+    public static int Bitrate(int width, int height, int fps, int quality)
+    {
+        // Quality is clamped to 20..95 and maps linearly to a factor of 0.03..0.15. For example,
+        // 1920×1080 at 30 fps and quality 95 gives 1920·1080·30·0.15 = 9,331,200, inside the
+        // 300,000..40,000,000 clamp.
+        var factor = 0.03 + (Math.Clamp(quality, 20, 95) - 20) / 75d * 0.12;
+        return (int)Math.Clamp(width * (double)height * fps * factor, 300_000, 40_000_000);
+    }
+
+    public EncodedScreen? Encode(Bitmap frame, int fps, int quality, bool keyframe)
+    {
+        var width = frame.Width;
+        var height = frame.Height;
+        var length = width * height * 4;
+        if (_current.Length != length) _current = new byte[length];
+        ScreenCapture.CopyPixels(frame, _current);
+        var settings = (width, height, fps, quality);
+        // A change in size, rate or quality, or a requested keyframe, restarts both the diffing
+        // and the encoder.
+        var reset = _encoder is null || keyframe || settings != _settings || _previous.Length != length;
+        bool[] tiles;
+        if (reset)
+        {
+            tiles = TileEncoder.AllTiles(width, height);
+            _refiner.Reset(tiles.Length);
+        }
+        else tiles = TileDiff.FindDirty(_previous, _current, width, height, 64);
+        // With no changed tile the encoder is skipped, and only refined still tiles are sent if
+        // the refiner has any due; otherwise nothing is sent.
+        if (System.Array.IndexOf(tiles, true) < 0)
+        {
+            var stillTiles = _refiner.TakeDue();
+            return stillTiles is null ? null : new EncodedScreen(FrameType.Sharpen,
+                TileCodec.Encode(new TileFrame(width, height, DateTime.UtcNow.Ticks,
+                    TileEncoder.EncodeRefined(frame, stillTiles))));
+        }
+        if (reset)
+        {
+            _encoder?.Dispose(); _encoder = null;
+            _encoder = new H264Encoder(width, height, fps, Bitrate(width, height, fps, quality));
+            _settings = settings;
+        }
+        (_previous, _current) = (_current, _previous);
+        _refiner.Changed(tiles);
+        var timestamp = Stopwatch.GetElapsedTime(_start).Ticks;
+        // Duration is in 100 ns ticks, so 30 fps gives 333,333; Max keeps an fps of zero from
+        // dividing by zero.
+        var nal = _encoder!.Encode(_previous, timestamp, 10_000_000 / Math.Max(1, fps), out var isKey);
+        if (nal.Length == 0) return null;
+        IReadOnlyList<TileRect> regions = reset ? new List<TileRect>() : TileDiff.Merge(tiles, width, height, 64);
+        return new EncodedScreen(FrameType.VideoDelta, VideoFrameCodec.Encode(
+            new VideoFrame(width, height, DateTime.UtcNow.Ticks, isKey, nal, regions)));
+    }
+
+    public void Dispose() { _encoder?.Dispose(); _encoder = null; }
+}
