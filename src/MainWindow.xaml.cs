@@ -425,7 +425,7 @@ public partial class MainWindow : Window
         }
 
         // The timer calls this every 5 seconds; an unchanged state needs no update.
-        if (!force && _lastServiceState is (bool i, ServiceControllerStatus? st) && i == installed && st == status)
+        if (!force && _lastServiceState is (bool i, var st) && i == installed && st == status)
         {
             return;
         }
@@ -648,6 +648,7 @@ public partial class MainWindow : Window
                 AllowTerminal = AllowTerminalCheck.IsChecked == true,
                 AllowTunnels = AllowTunnelsCheck.IsChecked == true,
                 AllowDirect = DirectCheck.IsChecked == true,
+                Language = _settings.Language,
             };
             var result = await ClientServiceManager.EnableAsync(_set!, _settings.Certificates, service, AppendLog);
             AppendLog(result.Message);
@@ -911,6 +912,7 @@ public partial class MainWindow : Window
         LogPanel.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         LastLogText.Visibility = show ? Visibility.Collapsed : Visibility.Visible;
         LogToggleButton.Content = L.T(show ? "client.main.logToggleOpen" : "client.main.logToggle");
+        HelpToggleButton.Content ??= L.T("client.main.helpToggle");
         if (show && LogList.Items.Count > 0)
         {
             LogList.ScrollIntoView(LogList.Items[^1]);

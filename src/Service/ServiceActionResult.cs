@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.ServiceProcess;
 using Microsoft.Win32;
-using Shared.Logging;
 
 namespace RemoteClient.Service
 {

@@ -27,7 +27,7 @@ public sealed record GroupMember(CertificateEntry Entry, ClientIdentity Identity
       private readonly Func<int> _relayPort;
       private readonly Action<string> _log;
       private readonly SemaphoreSlim _gate = new(1, 1);
-      private readonly List<(CertificateEntry Entry, string Error)> _failures = [];
+      private readonly List<(CertificateEntry Entry, string Reason)> _failures = [];
       private readonly List<string> _disabledGroups = [];
       /// <summary>
       /// Writers build a new list under _gate and publish it here, and a published list is never
@@ -50,13 +50,13 @@ public sealed record GroupMember(CertificateEntry Entry, ClientIdentity Identity
 
       /// <summary>The id of the first device identity, or of the first identity if there is none.</summary>
       public string DeviceId =>
-          (Members.FirstOrDefault(m => m.Identity.Info.Kind == CertKind.Device) ?? Members.FirstOrDefault())?.Identity.Info.Id;
+          (Members.FirstOrDefault(m => m.Identity.Info.Kind == CertKind.DeviceClient) ?? Members.FirstOrDefault())?.Identity.Info.Id;
 
       /// <summary>Groups this device has its own host certificate for.</summary>
       public IEnumerable<GroupMember> HostingMembers =>
           Members.Where(m => !m.Entry.OutgoingOnly).DistinctBy(m => m.GroupId, StringComparer.Ordinal);
 
-      public IReadOnlyList<(CertificateEntry Entry, string Error)> Failures
+      public IReadOnlyList<(CertificateEntry Entry, string Reason)> Failures
       {
           get { lock (_failures) return _failures.ToArray(); }
       }
@@ -127,7 +127,7 @@ public sealed record GroupMember(CertificateEntry Entry, ClientIdentity Identity
           await _gate.WaitAsync(ct).ConfigureAwait(false);
           try
           {
-              if (member.Identity.Info.Kind != CertKind.Device) return null;
+              if (member.Identity.Info.Kind != CertKind.DeviceClient) return null;
               var current = _members ?? new List<GroupMember>();
               // The match is by group id, so the first member of that group is replaced, whichever
               // entry it came from.
@@ -194,9 +194,9 @@ public sealed record GroupMember(CertificateEntry Entry, ClientIdentity Identity
           if (members.Count == 0)
           {
               var failure = Failures.FirstOrDefault();
-              // An empty failure list yields a default tuple, whose null Error selects the generic
+              // An empty failure list yields a default tuple, whose null Reason selects the generic
               // message.
-              throw new RemoteException(failure.Error ?? L.T("client.certs.noUsable"), null);
+              throw new RemoteException(failure.Reason ?? L.T("client.certs.noUsable"), null);
           }
           // A reply with no key is matched on its text, for both the raw target id and the
           // normalized one.

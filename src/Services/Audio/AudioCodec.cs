@@ -11,6 +11,9 @@ public static class AudioCodec
     /// </summary>
     public const int HeaderSize = 4 + 8;
 
+    /// <summary>Opus runs at 48 kHz stereo in 20 ms frames.</summary>
+    public const int SampleRate = 48000, OutputChannels = 2, FrameSamples = 960;
+
     public static byte[] Encode(AudioPacket packet)
     {
         var output = new byte[HeaderSize + packet.Opus.Length];

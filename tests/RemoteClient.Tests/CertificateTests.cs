@@ -1,0 +1,112 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Relay;
+using Shared;
+
+namespace RemoteClient.Tests;
+
+/// <summary>Certificate bundles as the client loads them, and the identity a certificate states.</summary>
+public sealed class CertificateTests : IDisposable
+{
+    const X509KeyStorageFlags Flags = X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet;
+    /// <summary>RSA key generation is slow: every leaf of these tests shares one key.</summary>
+    static readonly RSA Key = RSA.Create(2048);
+    static readonly X509Certificate2 Ca = CertificateProfile.CreateCa("Test relay CA", TimeSpan.FromDays(30));
+    static readonly X509Certificate2 OtherCa = CertificateProfile.CreateCa("Other relay CA", TimeSpan.FromDays(30));
+    readonly string _folder = Directory.CreateTempSubdirectory("certs-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    static X509Certificate2 Leaf(X509Certificate2 ca, string name, CertificateUsage usage, IEnumerable<X509Extension>? extensions = null)
+    {
+        var now = DateTimeOffset.UtcNow;
+        using var leaf = CertificateProfile.Issue(ca, name, new PublicKey(Key), usage, now.AddMinutes(-5), now.AddDays(10), extensions);
+        return leaf.CopyWithPrivateKey(Key);
+    }
+
+    /// <summary>A password-protected bundle (certificate, key, CA) as the relay hands it out.</summary>
+    CertificateEntry Bundle(string name, X509Certificate2 ca, IEnumerable<X509Extension> extensions, string password)
+    {
+        using var leaf = Leaf(ca, name, CertificateUsage.Client, extensions);
+        var path = Path.Combine(_folder, name + ".pfx");
+        File.WriteAllBytes(path, Certificates.ExportPfx(leaf, ca, password));
+        return new CertificateEntry { Path = path };
+    }
+
+    [Fact]
+    public void Bundles_of_the_relay_CA_load_and_bad_ones_are_refused_with_their_reason()
+    {
+        var group = Bundle("group", Ca, CertificateProfile.Extensions(CertKind.GroupClient, "g-1", "Office", relayAddress: "relay.example:7443"), "pw1");
+        var legacy = Bundle("legacy", Ca, CertificateProfile.Extensions(CertKind.Legacy, deviceId: "ab12cd34"), "pw2");
+        var wrongPassword = Bundle("wrong", Ca, CertificateProfile.Extensions(CertKind.GroupClient, "g-2", "Lab"), "right");
+        var foreign = Bundle("foreign", OtherCa, CertificateProfile.Extensions(CertKind.GroupClient, "g-3", "Elsewhere"), "pw3");
+        var missing = new CertificateEntry { Path = Path.Combine(_folder, "gone.pfx") };
+        var passwords = new Dictionary<CertificateEntry, string>(ReferenceEqualityComparer.Instance)
+        {
+            [group] = "pw1", [legacy] = "pw2", [wrongPassword] = "wrong", [foreign] = "pw3", [missing] = "x",
+        };
+
+        using var set = CertificateSet.LoadAvailable([group, legacy, wrongPassword, foreign, missing], Flags, out var failed, passwords);
+
+        Assert.NotNull(set);
+        Assert.Equal([group, legacy], set.Items.Select(i => i.Entry));
+        Assert.Equal(Ca.Thumbprint, set.Ca.Thumbprint);
+        var info = set.Items[0].Identity.Info;
+        Assert.Equal((CertKind.GroupClient, "g-1", "Office"), (info.Kind, info.GroupId, info.Name));
+        Assert.True(set.Items[0].Identity.Certificate.HasPrivateKey);
+        Assert.Equal("relay.example:7443", Certificates.GetExtension(set.Items[0].Identity.Certificate, CertificateProfile.RelayAddressOid));
+        Assert.Same(set.Items[1].Identity, set.FirstLegacy);
+        Assert.Equal(("AB12CD34", "AB12 CD34", (string?)null), (set.FirstLegacy!.Info.Id, set.FirstLegacy.Info.DisplayId, set.FirstLegacy.Info.GroupId));
+
+        Assert.Equal(
+            [
+                (wrongPassword, L.T("certs.badPassword", ("file", "wrong.pfx"))),
+                (foreign, L.T("client.cert.otherRelay", ("name", "Elsewhere"))),
+                (missing, L.T("certs.fileMissing", ("file", "gone.pfx"))),
+            ],
+            failed.Select(f => (f.Entry, f.Reason)));
+    }
+
+    [Fact]
+    public void A_set_of_nothing_loadable_is_null_and_Load_throws_the_reason()
+    {
+        var entry = Bundle("only", Ca, CertificateProfile.Extensions(CertKind.GroupClient, "g", "G"), "pw");
+        var set = CertificateSet.LoadAvailable([entry], Flags, out var failed,
+            new Dictionary<CertificateEntry, string>(ReferenceEqualityComparer.Instance) { [entry] = "nope" });
+        Assert.Null(set);
+        Assert.Single(failed);
+        // Without a kept password (nor DPAPI off Windows) the bundle cannot be opened.
+        var error = Assert.Throws<InvalidDataException>(() => CertificateSet.Load([entry], Flags));
+        Assert.Equal(L.T("certs.noPassword"), error.Message);
+    }
+
+    [Theory]
+    [InlineData(CertificateUsage.Client, "client", true)]
+    [InlineData(CertificateUsage.Server, "server", true)]
+    [InlineData(CertificateUsage.Server, "client", false)]
+    public void Validate_checks_usage_and_CA(CertificateUsage usage, string purpose, bool valid)
+    {
+        using var leaf = Leaf(Ca, "127.0.0.1", usage);
+        Assert.Equal(valid, Certificates.Validate(leaf, Ca, purpose, out var error));
+        Assert.Equal(valid, error is null);
+        Assert.False(Certificates.Validate(leaf, OtherCa, purpose, out _));
+    }
+
+    [Fact]
+    public void Describe_reads_what_the_relay_stand_in_issues()
+    {
+        var store = RelayStore.Create(Path.Combine(_folder, "relay"), "Relay CA", "127.0.0.1");
+        var (groupId, group) = store.MakeGroup(new GroupRecord { Name = "Office" }, "relay.example:7443", TimeSpan.FromDays(30));
+        using var groupCertificate = group;
+        using var legacy = store.MakeLegacy("Old PC", TimeSpan.FromDays(30));
+        using var device = store.IssueDevice(groupId, "k7m2p9q4", "PC-1", new PublicKey(Key));
+
+        var (g, l, d) = (Certificates.Describe(group), Certificates.Describe(legacy), Certificates.Describe(device));
+        Assert.Equal((CertKind.GroupClient, groupId, "Office"), (g.Kind, g.GroupId, g.Name));
+        Assert.Equal("relay.example:7443", Certificates.GetExtension(group, CertificateProfile.RelayAddressOid));
+        Assert.Equal((CertKind.Legacy, (string?)null, "Old PC", CertificateProfile.IdFromKey(legacy.PublicKey)), (l.Kind, l.GroupId, l.Name, l.Id));
+        Assert.Equal((CertKind.DeviceClient, groupId, "Office", "K7M2P9Q4", "K7M2 P9Q4"), (d.Kind, d.GroupId, d.Name, d.Id, d.DisplayId));
+        Assert.Equal(Certificates.KeyFingerprint(new PublicKey(Key)), Certificates.KeyFingerprint(device));
+        Assert.All([group, legacy, device], c => Assert.True(Certificates.Validate(c, store.Ca, "client", out _)));
+    }
+}

@@ -1,0 +1,112 @@
+using System.ComponentModel;
+using System.Security.Cryptography.X509Certificates;
+using RemoteClient.Service;
+using RemoteClient.Services;
+using Shared;
+
+namespace RemoteClient.Tests;
+
+public class AppServiceTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("ara-app-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    [Theory]
+    [InlineData("", StartRole.Window, null, null, null)]
+    [InlineData("--tray", StartRole.Tray, null, null, null)]
+    [InlineData("--service", StartRole.Service, null, null, null)]
+    [InlineData("--agent", StartRole.Agent, null, null, null)]
+    [InlineData("--service-install|--request|C:\\r.json|--result|C:\\out.txt", StartRole.ServiceCommand, "--service-install", "C:\\r.json", "C:\\out.txt")]
+    [InlineData("--service-uninstall|--result|C:\\out.txt", StartRole.ServiceCommand, "--service-uninstall", null, "C:\\out.txt")]
+    public void CommandLineRolesAreToldApart(string line, StartRole role, string? command, string? request, string? result)
+    {
+        var parsed = StartArguments.Parse(line.Length == 0 ? [] : line.Split('|'));
+
+        Assert.Equal(new StartArguments(role, command, request, result), parsed);
+    }
+
+    [Fact]
+    public void CertRowWritesOutgoingOnlyToItsEntryAndCallsBack()
+    {
+        var entry = new CertificateEntry { Path = "a.pfx" };
+        CertRow? changed = null;
+        var row = new CertRow(entry) { OutgoingOnlyChanged = r => changed = r };
+
+        row.OutgoingOnly = true;
+
+        Assert.True(entry.OutgoingOnly);
+        Assert.Same(row, changed);
+    }
+
+    private sealed class Row : Bindable
+    {
+        public void Touch(params string[] names) => RaiseAll(names);
+    }
+
+    [Fact]
+    public void BindableRaisesEachNameRaiseAllGets()
+    {
+        var row = new Row();
+        var raised = new List<string?>();
+        ((INotifyPropertyChanged)row).PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+
+        row.Touch("Status", "StatusBrush");
+
+        Assert.Equal(["Status", "StatusBrush"], raised);
+    }
+
+    [Fact]
+    public void ReadPlainFileRefusesAFileOverItsBoundAndALink()
+    {
+        string file = Path.Combine(_folder, "device-key.bin");
+        File.WriteAllBytes(file, new byte[100]);
+        string link = Path.Combine(_folder, "link.bin");
+        File.CreateSymbolicLink(link, file);
+
+        Assert.Equal(100, ServiceFolderSecurity.ReadPlainFile(file, 100)?.Length);
+        Assert.Null(ServiceFolderSecurity.ReadPlainFile(file, 99));
+        Assert.Null(ServiceFolderSecurity.ReadPlainFile(link, 1000));
+        Assert.Null(ServiceFolderSecurity.ReadPlainFile(Path.Combine(_folder, "missing"), 1000));
+    }
+
+    [Fact]
+    public void VersionOneServiceSettingsMigrateTheLegacyCertificateIntoOneEntry()
+    {
+        string path = Path.Combine(_folder, "service.json");
+        File.WriteAllText(path, """{"version":1,"relayHost":"relay.example","certPath":"C:\\old\\device.pfx","protectedPassword":"c2VjcmV0"}""");
+
+        var settings = ClientServiceSettings.Load(path)!;
+        var reloaded = ClientServiceSettings.Load(path)!;
+
+        var entry = Assert.Single(reloaded.Certificates);
+        Assert.Equal("C:\\old\\device.pfx", entry.Path);
+        Assert.Equal("c2VjcmV0", entry.ProtectedPassword);
+        Assert.Equal(2, reloaded.Version);
+        Assert.Equal("relay.example", settings.RelayHost);
+    }
+
+    [Fact]
+    public async Task TheAgentWiresAHostFromTheServiceSettings()
+    {
+        string path = Path.Combine(_folder, "service.json");
+        new ClientServiceSettings { RelayHost = "relay.test", RelayPort = 9000, MaxFps = 7, AllowInput = false, AllowFiles = true, AllowTunnels = false }.Save(path);
+        var settings = ClientServiceSettings.Load(path)!;
+        using var ca = CertificateProfile.CreateCa("Test CA", TimeSpan.FromDays(30));
+        var cert = CertificateProfile.Issue(ca, "group", CertificateUsage.Client, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30),
+            CertificateProfile.Extensions(CertKind.GroupClient, "g1", "Group one"));
+        var identity = ClientIdentity.FromCertificate(cert, X509CertificateLoader.LoadCertificate(ca.RawData), "group.pfx");
+        var member = new GroupMember(new CertificateEntry { Path = "group.pfx" }, identity, "g1", "Group one");
+
+        var host = SessionAgent.CreateHost(settings, member, _ => { }, null);
+
+        Assert.Equal(("relay.test", 9000, 7), (host.RelayHost, host.RelayPort, host.MaxFps));
+        Assert.False(host.AllowInput);
+        Assert.False(host.AllowTunnels);
+        Assert.True(host.FollowInputDesktop);
+        Assert.NotNull(host.SecureAttention);
+        var approval = await host.Approval!(new IncomingMessage("s1", "12345678", "viewer", "Group one", true));
+        Assert.True(approval.Accepted);
+        Assert.True(approval.AllowFiles);
+    }
+}
