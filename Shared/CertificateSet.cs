@@ -116,11 +116,7 @@ public sealed class CertificateSet : IDisposable
         try
         {
             if (leaf is null) throw new InvalidDataException(L.T("certs.noPrivateKey"));
-            ca = entry.CaPath is { } caPath
-                ? X509CertificateLoader.LoadCertificateFromFile(caPath)
-                : bundle.FirstOrDefault(c => !ReferenceEquals(c, leaf) && c.SubjectName.RawData.AsSpan().SequenceEqual(leaf.IssuerName.RawData)) is { } inBundle
-                    ? X509CertificateLoader.LoadCertificate(inBundle.RawData)
-                    : throw new InvalidDataException(L.T("certs.noCa", ("file", file)));
+            ca = LoadCa(entry, bundle, leaf);
             if (!Certificates.Validate(leaf, ca, "client", out var error)) throw new InvalidDataException(error);
             var identity = ClientIdentity.FromCertificate(leaf, ca, entry.Path);
             kept = true;
@@ -133,6 +129,19 @@ public sealed class CertificateSet : IDisposable
             foreach (var certificate in bundle)
                 if (!kept || !ReferenceEquals(certificate, leaf)) certificate.Dispose();
         }
+    }
+
+    /// <summary>The CA of a bundle: the separate file of a migrated legacy entry, else the issuer inside the bundle.</summary>
+    static X509Certificate2 LoadCa(CertificateEntry entry, X509Certificate2Collection bundle, X509Certificate2 leaf)
+    {
+        if (entry.CaPath is { } caPath)
+        {
+            if (!File.Exists(caPath)) throw new InvalidDataException(L.T("certs.fileMissing", ("file", System.IO.Path.GetFileName(caPath))));
+            return X509CertificateLoader.LoadCertificateFromFile(caPath);
+        }
+        var issuer = bundle.FirstOrDefault(c => !ReferenceEquals(c, leaf) && c.SubjectName.RawData.AsSpan().SequenceEqual(leaf.IssuerName.RawData))
+            ?? throw new InvalidDataException(L.T("certs.noCa", ("file", System.IO.Path.GetFileName(entry.Path))));
+        return X509CertificateLoader.LoadCertificate(issuer.RawData);
     }
 
     public void Dispose()

@@ -70,9 +70,16 @@ public static class EndToEnd
             byte[] shared;
             using (var peerKey = ECDiffieHellman.Create())
             {
-                try { peerKey.ImportSubjectPublicKeyInfo(peer.EphemeralKey, out _); }
-                catch (CryptographicException ex) { throw new EndToEndException(L.T("client.e2e.badKey", ("error", ex.Message))); }
-                shared = ephemeral.DeriveRawSecretAgreement(peerKey.PublicKey);
+                // SHA-256 of the ECDH secret: the form every platform's provider can derive.
+                try
+                {
+                    peerKey.ImportSubjectPublicKeyInfo(peer.EphemeralKey, out _);
+                    shared = ephemeral.DeriveKeyFromHash(peerKey.PublicKey, HashAlgorithmName.SHA256);
+                }
+                catch (Exception ex) when (ex is CryptographicException or ArgumentException)
+                {
+                    throw new EndToEndException(L.T("client.e2e.badKey", ("error", ex.Message)));
+                }
             }
             var prk = HKDF.Extract(HashAlgorithmName.SHA256, shared, transcript);
             CryptographicOperations.ZeroMemory(shared);

@@ -7,8 +7,6 @@ using RemoteClient.Services.Audio;
 using RemoteClient.Services.Video;
 using Shared;
 
-[assembly: InternalsVisibleTo("RemoteClient.Tests")]
-
 namespace RemoteClient.Services;
 
 /// <summary>

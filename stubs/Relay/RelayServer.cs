@@ -367,23 +367,24 @@ public sealed class RelayServer : IAsyncDisposable
         {
             await Frame.WriteJsonAsync(client.Ssl, new ConnectedMessage(sessionId, target, link.Name), ct).ConfigureAwait(false);
             _log(L.T("relay.log.session", ("viewer", client.Info.DisplayId), ("id", Format.PeerId(target))));
-            await PipeAsync(client, link, ct).ConfigureAwait(false);
+            // An "auto" device never lets the same password in twice; the host reads the new one on reconnect,
+            // so it is drawn before either side sees the end.
+            await PipeAsync(client, link, () => Store.RotateAfterSession(target), ct).ConfigureAwait(false);
         }
         finally
         {
             link.SessionEnded.TrySetResult();
             link.Close();
-            // An "auto" device never lets the same password in twice; the host reads the new one on reconnect.
-            Store.RotateAfterSession(target);
             _log(L.T("relay.log.sessionEnded", ("id", Format.PeerId(target))));
         }
     }
 
-    static async Task PipeAsync(Client viewer, HostLink host, CancellationToken ct)
+    static async Task PipeAsync(Client viewer, HostLink host, Action ended, CancellationToken ct)
     {
         var up = CopyAsync(viewer.Ssl, host.Ssl, ct);
         var down = CopyAsync(host.Ssl, viewer.Ssl, ct);
         await Task.WhenAny(up, down).ConfigureAwait(false);
+        ended();
         // One side closed: closing both sockets ends the other copy.
         try { viewer.Tcp.Close(); } catch { }
         host.Close();

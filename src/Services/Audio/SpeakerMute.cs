@@ -101,6 +101,7 @@ public sealed class SpeakerMute : IDisposable
             if (mutedByUs)
             {
                 // The marker comes first: a crash right after SetMute must still find it.
+                if (Path.GetDirectoryName(_markerPath) is { Length: > 0 } folder) Directory.CreateDirectory(folder);
                 File.WriteAllText(_markerPath, id);
                 markerWritten = true;
                 _endpoints.SetMute(id, true);

@@ -13,17 +13,17 @@ public class AppServiceTests : IDisposable
     public void Dispose() => Directory.Delete(_folder, true);
 
     [Theory]
-    [InlineData("", StartRole.Window, null, null, null)]
-    [InlineData("--tray", StartRole.Tray, null, null, null)]
-    [InlineData("--service", StartRole.Service, null, null, null)]
-    [InlineData("--agent", StartRole.Agent, null, null, null)]
-    [InlineData("--service-install|--request|C:\\r.json|--result|C:\\out.txt", StartRole.ServiceCommand, "--service-install", "C:\\r.json", "C:\\out.txt")]
-    [InlineData("--service-uninstall|--result|C:\\out.txt", StartRole.ServiceCommand, "--service-uninstall", null, "C:\\out.txt")]
-    public void CommandLineRolesAreToldApart(string line, StartRole role, string? command, string? request, string? result)
+    [InlineData("", nameof(StartRole.Window), null, null, null)]
+    [InlineData("--tray", nameof(StartRole.Tray), null, null, null)]
+    [InlineData("--service", nameof(StartRole.Service), null, null, null)]
+    [InlineData("--agent", nameof(StartRole.Agent), null, null, null)]
+    [InlineData("--service-install|--request|C:\\r.json|--result|C:\\out.txt", nameof(StartRole.ServiceCommand), "--service-install", "C:\\r.json", "C:\\out.txt")]
+    [InlineData("--service-uninstall|--result|C:\\out.txt", nameof(StartRole.ServiceCommand), "--service-uninstall", null, "C:\\out.txt")]
+    public void CommandLineRolesAreToldApart(string line, string role, string? command, string? request, string? result)
     {
         var parsed = StartArguments.Parse(line.Length == 0 ? [] : line.Split('|'));
 
-        Assert.Equal(new StartArguments(role, command, request, result), parsed);
+        Assert.Equal(new StartArguments(Enum.Parse<StartRole>(role), command, request, result), parsed);
     }
 
     [Fact]

@@ -183,6 +183,38 @@ public sealed class EndToEndTests : IDisposable
     }
 
     [Fact]
+    public async Task WhenTheViewerDoesNotGoDirectTheSessionStaysOnTheRelay()
+    {
+        var (a, b) = await PairAsync();
+        var (host, viewer) = await EstablishAsync(a, b);
+        using var hostLink = new SessionLink(host.Stream);
+        using var viewerLink = new SessionLink(viewer.Stream);
+        var changed = false;
+        hostLink.PathChanged += _ => changed = true;
+        var hostLog = new List<string>();
+        var hostMessages = Channel.CreateUnbounded<byte[]>();
+        var viewerMessages = Channel.CreateUnbounded<byte[]>();
+        var hostSide = DirectConnection.HostAsync(hostLink, host, new DirectOptions(true, null!, null, DirectTransports.Tcp),
+            hostMessages.Reader, hostLog.Add, CancellationToken.None);
+        var viewerSide = DirectConnection.ViewerAsync(viewerLink, viewer, new DirectOptions(false, null!, null, DirectTransports.All),
+            viewerMessages.Reader, _ => { }, CancellationToken.None);
+
+        var offer = await viewerLink.ReadAsync(CancellationToken.None).WaitAsync(Limit);
+        Assert.Equal("direct-punch", Frame.PeekKind(offer.Payload));
+        viewerMessages.Writer.TryWrite(offer.Payload);
+        var result = await hostLink.ReadAsync(CancellationToken.None).WaitAsync(Limit);
+        Assert.Equal("direct-result", Frame.PeekKind(result.Payload));
+        hostMessages.Writer.TryWrite(result.Payload);
+        await Task.WhenAll(hostSide, viewerSide).WaitAsync(Limit);
+
+        Assert.False(changed || hostLink.IsDirect || viewerLink.IsDirect);
+        Assert.Equal(L.T("client.link.relay"), hostLink.Description);
+        Assert.Single(hostLog);
+        await hostLink.WriteAsync(FrameType.Cursor, [9], CancellationToken.None);
+        Assert.Equal([9], (await viewerLink.ReadAsync(CancellationToken.None).WaitAsync(Limit)).Payload);
+    }
+
+    [Fact]
     public async Task TheRelaysStunAnswerGivesTheOutsideAddress()
     {
         var folder = Directory.CreateTempSubdirectory("e2e-stun");

@@ -251,8 +251,13 @@ public sealed class TunnelTerminalTests
         {
             using var host = await HostSide.StartAsync();
             Assert.Throws<SocketException>(() => host.Viewer.StartForward(((IPEndPoint)busy.LocalEndpoint).Port, "localhost", 80));
+            // The session ends shortly after Dispose; from then on forwards are refused.
             host.Viewer.Dispose();
-            Assert.Throws<RemoteException>(() => host.Viewer.StartForward(0, "localhost", 80));
+            await HostSide.Until(() =>
+            {
+                try { host.Viewer.StopForward(host.Viewer.StartForward(0, "localhost", 80)); return false; }
+                catch (RemoteException) { return true; }
+            });
         }
         finally { busy.Stop(); }
     }
