@@ -134,7 +134,8 @@ public sealed class DeviceCertificateRenewal : IDisposable
         try
         {
             // A refused certificate is forgotten, so the group certificate registers this device again.
-            renewed = await _renew(member, refused, _cts.Token).ConfigureAwait(false);
+            // No ConfigureAwait(false): restart runs on the caller's (UI) thread, where hosts are managed.
+            renewed = await _renew(member, refused, _cts.Token);
         }
         catch (Exception ex) when (!_cts.IsCancellationRequested)
         {
@@ -156,7 +157,7 @@ public sealed class DeviceCertificateRenewal : IDisposable
         }
         _log(L.T("client.renew.log.renewed", ("group", renewed.GroupName), ("date", renewed.Identity.Info.NotAfter.ToString("yyyy-MM-dd"))));
         if (restart is null) return RenewalOutcome.Renewed;
-        var restarted = await restart(renewed).ConfigureAwait(false);
+        var restarted = await restart(renewed);
         lock (_tracked) tracked.Host = restarted;
         return RenewalOutcome.Restarted;
     }

@@ -96,7 +96,7 @@ public sealed record GroupMember(CertificateEntry Entry, ClientIdentity Identity
                       // replaces the old one, so each entry has at most one failure.
                       lock (_failures) _failures.RemoveAll(f => ReferenceEquals(f.Entry, entry));
                   }
-                  catch (Exception ex) when (ex is not OperationCanceledException)
+                  catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
                   {
                       var name = entry.GroupName ?? (identity.Info.Name);
                       _log(L.T("client.certs.log.registerFailed", ("group", name), ("error", ex.Message)));
@@ -243,7 +243,7 @@ public sealed record GroupMember(CertificateEntry Entry, ClientIdentity Identity
                   if (list.ListDisabled) { disabled.Add(member.GroupName); continue; }
                   result.AddRange(list.Peers.Select(p => (member, p)));
               }
-              catch (Exception ex) when (ex is not OperationCanceledException)
+              catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
               {
                   _log(L.T("client.certs.log.peersFailed", ("group", member.GroupName), ("error", ex.Message)));
               }

@@ -49,7 +49,9 @@ public sealed class SessionLink : IDisposable
         try
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
-            await Frame.WriteAsync(_writer, type, payload, ct).ConfigureAwait(false);
+            // Not cancelled once begun: half a frame would put the whole link out of step. A stuck
+            // write ends when the session closes the stream.
+            await Frame.WriteAsync(_writer, type, payload, CancellationToken.None).ConfigureAwait(false);
         }
         finally { _writeGate.Release(); }
     }

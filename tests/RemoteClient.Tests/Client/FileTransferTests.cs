@@ -136,14 +136,15 @@ public sealed class FileTransferTests : IDisposable
         Assert.False(File.Exists(local));
         Assert.False(File.Exists(local + ".part"));
 
-        // The host has stopped sending: its one download slot takes the next request, not "busy".
+        // The host has stopped sending: its one download slot takes the next request, not "busy",
+        // and the link still carries whole frames after a cancel cut the host's writes short.
         var small = Path.Combine(_root, "small.bin");
         File.WriteAllBytes(small, [9]);
         await HostSide.Until(() =>
         {
             try
             {
-                host.Viewer.DownloadFileAsync(small, local, null, CancellationToken.None).GetAwaiter().GetResult();
+                host.Viewer.DownloadFileAsync(small, local, null, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(15)).GetAwaiter().GetResult();
                 return true;
             }
             catch (RemoteException e) when (e.Key == "client.filesvc.busy") { return false; }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using RemoteClient.Services;
 using Shared;
 
@@ -132,7 +133,7 @@ internal sealed class HostSide : IDisposable
 
 public sealed class TunnelTerminalTests
 {
-    static async Task<TcpListener> EchoServerAsync()
+    static TcpListener EchoServer()
     {
         var server = new TcpListener(IPAddress.Loopback, 0);
         server.Start();
@@ -148,13 +149,13 @@ public sealed class TunnelTerminalTests
                 });
             }
         });
-        return await Task.FromResult(server);
+        return server;
     }
 
     [Fact]
     public async Task Forward_CarriesBytesBothWaysThroughTheHostsMux_AndCounts()
     {
-        using var echo = await EchoServerAsync();
+        using var echo = EchoServer();
         using var host = await HostSide.StartAsync();
         var changes = 0;
         host.Viewer.ForwardsChanged += () => Interlocked.Increment(ref changes);
@@ -302,12 +303,11 @@ public sealed class TunnelTerminalTests
             Assert.Equal((id, Path.GetFileName(script), (string?)null), events.Opened[0]);
 
             await host.Viewer.SendTerminalInputAsync(id, "trap 'echo got-int' INT; echo $((6*7)) $$\n");
-            await HostSide.Until(() => events.Text.Contains("42 "));
+            await HostSide.Until(() => Regex.IsMatch(events.Text, @"^42 \d+\n"));
             var pid = int.Parse(events.Text.Split(' ', '\n')[1]);
 
             // sh runs its trap before the next command it reads.
             host.Viewer.InterruptTerminal(id);
-            await Task.Delay(300);
             await host.Viewer.SendTerminalInputAsync(id, "echo after\n");
             await HostSide.Until(() => events.Text.Contains("after"));
             Assert.Contains("got-int\nafter", events.Text);
