@@ -921,13 +921,13 @@ public partial class ViewerWindow : Window
         }
 
         // The 0.5 tolerance stops repeated assignments of an equal size from triggering another
-        // layout pass.
-        if (Math.Abs(ImageHost.Width - width) > 0.5)
+        // layout pass. An unset (NaN) size is always assigned.
+        if (double.IsNaN(ImageHost.Width) || Math.Abs(ImageHost.Width - width) > 0.5)
         {
             ImageHost.Width = width;
         }
 
-        if (Math.Abs(ImageHost.Height - height) > 0.5)
+        if (double.IsNaN(ImageHost.Height) || Math.Abs(ImageHost.Height - height) > 0.5)
         {
             ImageHost.Height = height;
         }

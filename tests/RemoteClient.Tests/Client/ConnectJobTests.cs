@@ -78,4 +78,41 @@ public sealed class ConnectJobTests : IAsyncLifetime
             Assert.Equal("session-end", Frame.PeekKind((await hostLink.ReadAsync(Ct)).Payload));
         }
     }
+
+    [Fact]
+    public async Task SharingGoesOnlineGetsThePolicyAndARefusedViewerGetsTheHostsReason()
+    {
+        var (group, cert) = _server.Store.MakeGroup(new GroupRecord { Name = "Office", PasswordMode = "none" }, null, TimeSpan.FromDays(30));
+        cert.Dispose();
+        using var hostIdentity = Device(group, "host-pc");
+        using var viewer = Device(group, "viewer-pc");
+        var online = new TaskCompletionSource<HostStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var policy = new TaskCompletionSource<HostPolicyMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var asked = new TaskCompletionSource<IncomingMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var host = new HostService(hostIdentity, _ => { }) { RelayHost = "127.0.0.1", RelayPort = _server.Port, AllowDirect = false };
+        host.StatusChanged += status => { if (status.Phase == "online") online.TrySetResult(status); };
+        host.PolicyReceived += message => policy.TrySetResult(message);
+        host.Approval = request =>
+        {
+            asked.TrySetResult(request);
+            return Task.FromResult(new SessionApproval(false, false, null));
+        };
+        host.Start();
+        try
+        {
+            Assert.Contains(Format.PeerId(hostIdentity.Info.Id), (await online.Task.WaitAsync(Ct)).Text);
+            Assert.Equal("none", (await policy.Task.WaitAsync(Ct)).PasswordMode);
+
+            var refused = await Assert.ThrowsAsync<RemoteException>(() => ViewerSession.ConnectAsync(viewer, "127.0.0.1", _server.Port,
+                hostIdentity.Info.Id, false, null, _ => { }, Ct, false, DirectTransports.None));
+
+            Assert.Equal("client.hostsvc.rejected", refused.Key);
+            Assert.Equal(viewer.Info.Id, (await asked.Task).ViewerId);
+            Assert.False(host.InSession);
+        }
+        finally
+        {
+            await host.StopAsync();
+        }
+    }
 }
