@@ -154,7 +154,7 @@ public static class EndToEnd
 
     sealed record Hello(bool Initiator, string SessionId, byte[] EphemeralKey, byte[] Nonce, byte[] Certificate);
 
-    // hello: magic, role (1 host, 2 viewer), then four u16-length fields: session id, key, nonce, certificate (u32 length).
+    // hello: magic, role (1 host, 2 viewer), then four fields with a u32 length each: session id, key, nonce, certificate.
     static byte[] EncodeHello(bool initiator, string sessionId, byte[] key, byte[] nonce, byte[] certificate)
     {
         using var ms = new MemoryStream();

@@ -185,8 +185,10 @@ public sealed partial class HostService
                     Interlocked.Exchange(ref state.Refresh, 1);
                 }
 
-                await link.WriteAsync(frame.Type, frame.Payload, ct);
+                // Counted before the write: the viewer's ack can arrive before WriteAsync returns,
+                // and Acknowledge ignores numbers past the count.
                 state.Frames.Sent();
+                await link.WriteAsync(frame.Type, frame.Payload, ct);
 
                 total += frame.Payload.Length;
                 windowBytes += frame.Payload.Length;

@@ -20,6 +20,8 @@ public sealed partial class ViewerSession
     long _tunnelBytesReceived;
     /// <summary>Set once the host has refused tunnels for this session; later forwards fail at once.</summary>
     RemoteException? _tunnelRefusal;
+    /// <summary>What the host's screen-info says; true until it has said.</summary>
+    volatile bool _hostAllowsTunnels = true;
     /// <summary>Set by <see cref="CloseExtras"/>: tunnels, terminals and file transfers are over.</summary>
     volatile bool _extrasClosed;
 
@@ -78,6 +80,7 @@ public sealed partial class ViewerSession
     {
         if (_extrasClosed) throw new RemoteException(L.T("client.tunnel.sessionEnded"), null);
         if (Volatile.Read(ref _tunnelRefusal) is { } refused) throw new RemoteException(refused.Message, refused.Key);
+        if (!_hostAllowsTunnels) throw new RemoteException(L.T("client.hostsvc.tunnelNotAllowed"), "client.hostsvc.tunnelNotAllowed");
     }
 
     async Task AcceptTunnelsAsync(TunnelForward forward)

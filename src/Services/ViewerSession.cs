@@ -162,12 +162,14 @@ public sealed partial class ViewerSession : IDisposable
 
     /// <summary>
     /// Reads the host's frames until the session ends; then raises <see cref="Ended"/> once and
-    /// returns. Cancelling <paramref name="ct"/> ends the session without the event.
+    /// returns. Cancelling <paramref name="ct"/> ends the session as <see cref="Dispose"/> does
+    /// (session-end first), without the event.
     /// </summary>
     public async Task RunAsync(CancellationToken ct)
     {
         Interlocked.Exchange(ref _runStarted, 1);
-        using var registration = ct.Register(() => Finish(null, lost: false));
+        // The window cancels before it disposes; ending here at once would drop session-end.
+        using var registration = ct.Register(Dispose);
         using var statsTimer = new Timer(_ => RaiseStats(), null, 1000, 1000);
         var direct = _secure is null ? Task.CompletedTask : RunDirectAsync(_secure);
         string? reason = null;
@@ -268,7 +270,9 @@ public sealed partial class ViewerSession : IDisposable
             case "session-end":
                 return false;
             case "screen-info":
-                ScreenInfoReceived?.Invoke(Json.Deserialize<ScreenInfoMessage>(payload));
+                var info = Json.Deserialize<ScreenInfoMessage>(payload);
+                _hostAllowsTunnels = info.Tunnels;
+                ScreenInfoReceived?.Invoke(info);
                 break;
             case "clipboard":
                 ClipboardReceived?.Invoke(Json.Deserialize<ClipboardMessage>(payload).Text);
