@@ -50,7 +50,10 @@ internal static class SessionAgentLauncher
 
 			try
 			{
-				return Process.GetProcessById(info.ProcessId);
+				var agent = Process.GetProcessById(info.ProcessId);
+				// The Process keeps its own handle, so the exit code stays readable and the id cannot be reused.
+				_ = agent.Handle;
+				return agent;
 			}
 			finally
 			{

@@ -72,6 +72,8 @@ public sealed partial class HostService
                 OutgoingFrame? frame = null;
                 try
                 {
+                    // The await above may have moved this loop to a thread still on the old desktop.
+                    if (FollowInputDesktop) DesktopAccess.EnsureInputDesktop();
                     frame = mode switch
                     {
                         FrameType.VideoDelta => EncodeVideo(ref video, ref videoFailed, target.Region, maxWidth, includeCursor, fps, quality, keyframe)

@@ -54,7 +54,8 @@ public sealed class TerminalHost : IDisposable
                 process.Dispose();
                 return;
             }
-            try { process.Start(); }
+            // Under the gate: a shell started while an interrupt ignores Ctrl+C would inherit that for good.
+            try { lock (ConsoleGate) process.Start(); }
             catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or IOException)
             {
                 _shells.TryRemove(new KeyValuePair<int, Process>(id, process));
