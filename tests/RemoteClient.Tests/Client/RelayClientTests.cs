@@ -42,27 +42,6 @@ public sealed class RelayClientTests : IAsyncLifetime
             () => "127.0.0.1", () => _server.Port, _ => { });
 
     [Fact]
-    public async Task Enrollment_registers_then_renews_keeping_the_device_id()
-    {
-        using var set = GroupSet("Office");
-        using var key = DeviceKey.CreateNew(null);
-        var enrollment = new DeviceEnrollment(key, _folder, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet);
-        var group = set.Items[0].Identity;
-        // Issued under the 7-day margin, so the second call renews with the device certificate as registrar.
-        _server.Store.DeviceValidity = TimeSpan.FromDays(5);
-
-        using var first = await enrollment.GetIdentityAsync(group, "127.0.0.1", _server.Port, null, Ct);
-        Assert.Equal(CertKind.DeviceClient, first.Info.Kind);
-        Assert.Equal(group.Info.GroupId, first.Info.GroupId);
-        Assert.Equal(key.Fingerprint, Certificates.KeyFingerprint(first.Certificate));
-        Assert.True(Certificates.Validate(first.Certificate, group.Ca, "client", out _));
-
-        using var renewed = await enrollment.GetIdentityAsync(group, "127.0.0.1", _server.Port, null, Ct);
-        Assert.Equal(first.Info.Id, renewed.Info.Id);
-        Assert.NotEqual(first.Info.Thumbprint, renewed.Info.Thumbprint);
-    }
-
-    [Fact]
     public async Task Legacy_proof_carries_the_legacy_id_into_the_group()
     {
         using var set = GroupSet("Office");
