@@ -277,14 +277,14 @@ public sealed class AudioRenderer : IDisposable
             // The buffer is filled before the stream starts, so playback does not begin on an
             // empty buffer.
             Pump(fill);
-            ThrowIfFailed(_client!.Start());
+            Wasapi.ThrowIfFailed(_client!.Start());
             Started = true;
         }
 
         public void Pump(Func<Span<float>, int> fill)
         {
             CheckDefaultDevice();
-            ThrowIfFailed(_client!.GetCurrentPadding(out int padding));
+            Wasapi.ThrowIfFailed(_client!.GetCurrentPadding(out int padding));
             // Free space is the buffer size minus what is queued. For example, 1920 frames with
             // 1440 padding leaves 480 frames, which is 960 floats in stereo.
             int frames = _bufferFrames - padding;
@@ -298,7 +298,7 @@ public sealed class AudioRenderer : IDisposable
             try { produced = Math.Clamp(fill(span), 0, needed); }
             catch (Exception) { produced = 0; }
             span[produced..].Clear();
-            ThrowIfFailed(_render!.GetBuffer(frames, out IntPtr data));
+            Wasapi.ThrowIfFailed(_render!.GetBuffer(frames, out IntPtr data));
             if (_sampleType == WaveSampleType.Float32)
                 Marshal.Copy(_samples, 0, data, needed);
             else
@@ -309,7 +309,7 @@ public sealed class AudioRenderer : IDisposable
                 Marshal.Copy(_shorts, 0, data, needed);
             }
             // A pass with no produced samples is flagged silent as a whole.
-            ThrowIfFailed(_render.ReleaseBuffer(frames, produced == 0 ? Wasapi.BufferFlagsSilent : 0));
+            Wasapi.ThrowIfFailed(_render.ReleaseBuffer(frames, produced == 0 ? Wasapi.BufferFlagsSilent : 0));
         }
 
         void CheckDefaultDevice()
@@ -317,27 +317,9 @@ public sealed class AudioRenderer : IDisposable
             long now = Stopwatch.GetTimestamp();
             if (now < _nextDeviceCheck) return;
             _nextDeviceCheck = now + DeviceCheckInterval;
-            IMMDevice? current = null;
-            try
-            {
-                int hr = _enumerator!.GetDefaultAudioEndpoint(Wasapi.EDataFlow.Render, Wasapi.ERole.Console, out current);
-                // A vanished or different default endpoint (id compared case-insensitively) ends
-                // this output, and Run reopens on the current default.
-                if (hr < 0 || current is null)
-                    throw new AudioDeviceLostException(L.T("client.audio.deviceLost"), Marshal.GetExceptionForHR(hr));
-                if (current.GetId(out string id) < 0 || !string.Equals(id, _deviceId, StringComparison.OrdinalIgnoreCase))
-                    throw new AudioDeviceLostException(L.T("client.audio.deviceChanged"));
-            }
-            finally { Wasapi.Release(current); }
-        }
-
-        static void ThrowIfFailed(int hr)
-        {
-            if (hr >= 0) return;
-            // Device-loss HRESULTs become AudioDeviceLostException. Others are thrown as usual.
-            if (Wasapi.IsDeviceLost(hr))
-                throw new AudioDeviceLostException(L.T("client.audio.deviceLost"), Marshal.GetExceptionForHR(hr));
-            Marshal.ThrowExceptionForHR(hr);
+            // A vanished or different default endpoint ends this output, and Run reopens on the
+            // current default.
+            Wasapi.EnsureDefaultRender(_enumerator!, _deviceId);
         }
 
         public void Dispose()

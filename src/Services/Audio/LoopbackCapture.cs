@@ -130,9 +130,9 @@ public sealed class LoopbackCapture : IAudioSource
     /// <summary>Copies the next device packet into _pending; false when none is ready.</summary>
     bool FetchPacket()
     {
-        ThrowIfFailed(_capture!.GetNextPacketSize(out int next));
+        Wasapi.ThrowIfFailed(_capture!.GetNextPacketSize(out int next));
         if (next == 0) return false;
-        ThrowIfFailed(_capture.GetBuffer(out IntPtr data, out int frames, out int flags, out _, out _));
+        Wasapi.ThrowIfFailed(_capture.GetBuffer(out IntPtr data, out int frames, out int flags, out _, out _));
         try
         {
             int values = frames * Channels;
@@ -152,7 +152,7 @@ public sealed class LoopbackCapture : IAudioSource
         }
         finally
         {
-            ThrowIfFailed(_capture.ReleaseBuffer(frames));
+            Wasapi.ThrowIfFailed(_capture.ReleaseBuffer(frames));
         }
         return true;
     }
@@ -163,24 +163,7 @@ public sealed class LoopbackCapture : IAudioSource
         long now = Stopwatch.GetTimestamp();
         if (now < _nextDeviceCheck) return;
         _nextDeviceCheck = now + DeviceCheckInterval;
-        IMMDevice? current = null;
-        try
-        {
-            int hr = _enumerator!.GetDefaultAudioEndpoint(Wasapi.EDataFlow.Render, Wasapi.ERole.Console, out current);
-            if (hr < 0 || current is null)
-                throw new AudioDeviceLostException(L.T("client.audio.deviceLost"), Marshal.GetExceptionForHR(hr));
-            if (current.GetId(out string id) < 0 || !string.Equals(id, _deviceId, StringComparison.OrdinalIgnoreCase))
-                throw new AudioDeviceLostException(L.T("client.audio.deviceChanged"));
-        }
-        finally { Wasapi.Release(current); }
-    }
-
-    static void ThrowIfFailed(int hr)
-    {
-        if (hr >= 0) return;
-        if (Wasapi.IsDeviceLost(hr))
-            throw new AudioDeviceLostException(L.T("client.audio.deviceLost"), Marshal.GetExceptionForHR(hr));
-        Marshal.ThrowExceptionForHR(hr);
+        Wasapi.EnsureDefaultRender(_enumerator!, _deviceId);
     }
 
     public void Dispose()
