@@ -162,7 +162,7 @@ public partial class FileTransferWindow : Window
     }
 
     /// <summary>The folder above <paramref name="path"/> with its separator kept ("C:\Users\x" → "C:\Users\"), or null at a root.</summary>
-    static string? Parent(string path)
+    static string? ParentPath(string path)
     {
         var trimmed = path.TrimEnd('\\', '/');
         var cut = trimmed.LastIndexOfAny(['\\', '/']);
@@ -185,7 +185,7 @@ public partial class FileTransferWindow : Window
 
     async void Up_Click(object sender, RoutedEventArgs e)
     {
-        if (Parent(_path) is { } parent) await NavigateAsync(parent);
+        if (ParentPath(_path) is { } parent) await NavigateAsync(parent);
     }
 
     async void Refresh_Click(object sender, RoutedEventArgs e) => await NavigateAsync(_path);
