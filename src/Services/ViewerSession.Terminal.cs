@@ -48,7 +48,8 @@ public sealed partial class ViewerSession
                 error = L.T("client.terminal.sessionEnded");
             }
         }
-        if (_terminals.TryRemove(id, out _)) TerminalOpened?.Invoke(id, null, error);
+        // CloseExtras may have cleared the id already; only CloseTerminal's removal goes unreported.
+        if (_terminals.TryRemove(id, out _) || _extrasClosed) TerminalOpened?.Invoke(id, null, error);
     }
 
     /// <summary>Sends <paramref name="text"/> to the shell's input as typed (line ends included).</summary>

@@ -30,6 +30,18 @@ sealed class HostLink(string id, string groupId, string name, TcpClient tcp, Ssl
     public TaskCompletionSource Closed { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     public bool InSession { get { lock (_gate) return _phase == Phase.Session; } }
 
+    /// <summary>Lists the link and writes its greeting under the write lock, so no offer goes out before the greeting.</summary>
+    public async Task OpenAsync(Action list, Func<Task> greet, CancellationToken ct)
+    {
+        await _write.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            list();
+            await greet().ConfigureAwait(false);
+        }
+        finally { _write.Release(); }
+    }
+
     /// <summary>Writes a message unless the link is past idle. Returns whether it went out.</summary>
     public async Task<bool> SendIdleAsync<T>(T message, CancellationToken ct)
     {

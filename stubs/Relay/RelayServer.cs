@@ -241,26 +241,33 @@ public sealed class RelayServer : IAsyncDisposable
     async Task HostAsync(Client client, CancellationToken ct)
     {
         if (!await RequireDeviceAsync(client, ct).ConfigureAwait(false)) return;
-        await HelloAsync(client, ct).ConfigureAwait(false);
         var id = client.Info.Id;
         var name = Store.Device(id)?.Name ?? client.Info.Name;
         var link = new HostLink(id, client.GroupId, name, client.Tcp, client.Ssl);
-        await link.SendIdleAsync(Store.Policy(id), ct).ConfigureAwait(false);
-        HostLink? previous;
-        lock (_hosts)
-        {
-            _hosts.TryGetValue((client.GroupId, id), out previous);
-            _hosts[(client.GroupId, id)] = link;
-        }
-        // A reconnecting host replaces its stale connection.
-        previous?.Close();
-        _log(L.T("relay.log.hostOnline", ("id", Format.PeerId(id)), ("name", name)));
-
-        var lastHeard = DateTime.UtcNow;
+        HostLink? previous = null;
+        var lastHeard = default(DateTime);
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        var pings = PingLoopAsync(link, () => lastHeard, stop.Token);
+        var pings = Task.CompletedTask;
         try
         {
+            // Listed before the hello goes out, so a host that has its hello is online for viewers.
+            await link.OpenAsync(() =>
+            {
+                lock (_hosts)
+                {
+                    _hosts.TryGetValue((client.GroupId, id), out previous);
+                    _hosts[(client.GroupId, id)] = link;
+                }
+            }, async () =>
+            {
+                await HelloAsync(client, ct).ConfigureAwait(false);
+                await Frame.WriteJsonAsync(client.Ssl, Store.Policy(id), ct).ConfigureAwait(false);
+            }, ct).ConfigureAwait(false);
+            // A reconnecting host replaces its stale connection.
+            previous?.Close();
+            _log(L.T("relay.log.hostOnline", ("id", Format.PeerId(id)), ("name", name)));
+            lastHeard = DateTime.UtcNow;
+            pings = PingLoopAsync(link, () => lastHeard, stop.Token);
             while (true)
             {
                 var (type, body) = await Frame.ReadAsync(client.Ssl, ct).ConfigureAwait(false);

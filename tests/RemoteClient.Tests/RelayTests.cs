@@ -21,7 +21,7 @@ public sealed class RelayTests : IAsyncLifetime
     {
         _server = new RelayServer(RelayStore.Create(_folder, "Test CA", "localhost"), "127.0.0.1", 0)
         {
-            PingInterval = TimeSpan.FromMilliseconds(200),
+            PingInterval = TimeSpan.FromMilliseconds(500),
             ApprovalTimeout = TimeSpan.FromSeconds(5),
         };
         _server.Start();
