@@ -61,6 +61,18 @@ public sealed class RelayTests : IAsyncLifetime
         return body;
     }
 
+    /// <summary>The host's wait as HostService.ServeAsync plays it: answer pings until an "incoming" arrives.</summary>
+    static async Task<IncomingMessage> NextIncoming(RelayConnection connection)
+    {
+        while (true)
+        {
+            var (_, body) = await Frame.ReadAsync(connection.Ssl, Ct);
+            var kind = Frame.PeekKind(body);
+            if (kind == "ping") await Frame.WriteJsonAsync(connection.Ssl, new PingMessage(DateTime.UtcNow.Ticks), Ct);
+            if (kind == "incoming") return Json.Deserialize<IncomingMessage>(body);
+        }
+    }
+
     [Fact]
     public async Task Host_gets_hello_then_policy_and_pings_that_it_answers()
     {
@@ -108,27 +120,20 @@ public sealed class RelayTests : IAsyncLifetime
         await ReadKind(hostConnection, "host-policy");
         var password = _server.Store.PasswordState(host.Info.Id).Password!;
 
-        // The host side as HostService.ServeAsync plays it: answer pings, decide on "incoming", then stream.
+        // The host side: decide on "incoming", then stream.
         var hostSide = Task.Run(async () =>
         {
-            while (true)
-            {
-                var (_, body) = await Frame.ReadAsync(hostConnection.Ssl, Ct);
-                var kind = Frame.PeekKind(body);
-                if (kind == "ping") await Frame.WriteJsonAsync(hostConnection.Ssl, new PingMessage(DateTime.UtcNow.Ticks), Ct);
-                if (kind != "incoming") continue;
-                var request = Json.Deserialize<IncomingMessage>(body);
-                Assert.Equal(viewer.Info.Id, request.ViewerId);
-                var accept = outcome == Outcome.Accepted;
-                await Frame.WriteJsonAsync(hostConnection.Ssl, new IncomingResponseMessage(request.SessionId, accept,
-                    accept ? null : "busy", accept ? null : "client.hostsvc.busyTest", null), Ct);
-                if (!accept) return request.SessionId;
-                await hostConnection.Ssl.WriteAsync("from host"u8.ToArray(), Ct);
-                var echo = new byte[11];
-                await hostConnection.Ssl.ReadExactlyAsync(echo, Ct);
-                Assert.Equal("from viewer"u8.ToArray(), echo);
-                return request.SessionId;
-            }
+            var request = await NextIncoming(hostConnection);
+            Assert.Equal(viewer.Info.Id, request.ViewerId);
+            var accept = outcome == Outcome.Accepted;
+            await Frame.WriteJsonAsync(hostConnection.Ssl, new IncomingResponseMessage(request.SessionId, accept,
+                accept ? null : "busy", accept ? null : "client.hostsvc.busyTest", null), Ct);
+            if (!accept) return request.SessionId;
+            await hostConnection.Ssl.WriteAsync("from host"u8.ToArray(), Ct);
+            var echo = new byte[11];
+            await hostConnection.Ssl.ReadExactlyAsync(echo, Ct);
+            Assert.Equal("from viewer"u8.ToArray(), echo);
+            return request.SessionId;
         });
 
         using var viewerConnection = await Connect(viewer, "connect");
@@ -186,19 +191,12 @@ public sealed class RelayTests : IAsyncLifetime
         using var hostConnection = await RelayClient.ConnectAsync(host, "127.0.0.1", _server.Port, "host", null, Ct);
         var hostSide = Task.Run(async () =>
         {
-            while (true)
-            {
-                var (_, body) = await Frame.ReadAsync(hostConnection.Ssl, Ct);
-                var kind = Frame.PeekKind(body);
-                if (kind == "ping") await Frame.WriteJsonAsync(hostConnection.Ssl, new PingMessage(DateTime.UtcNow.Ticks), Ct);
-                if (kind != "incoming") continue;
-                var request = Json.Deserialize<IncomingMessage>(body);
-                await Frame.WriteJsonAsync(hostConnection.Ssl, new IncomingResponseMessage(request.SessionId, true, null, null, null), Ct);
-                var secure = await EndToEnd.EstablishAsync(hostConnection.Ssl, host, true, request.SessionId, request.ViewerId, Ct);
-                var link = new SessionLink(secure.Stream);
-                var (_, features) = await link.ReadAsync(Ct);
-                return (secure.VerificationCode, Frame.PeekKind(features), link);
-            }
+            var request = await NextIncoming(hostConnection);
+            await Frame.WriteJsonAsync(hostConnection.Ssl, new IncomingResponseMessage(request.SessionId, true, null, null, null), Ct);
+            var secure = await EndToEnd.EstablishAsync(hostConnection.Ssl, host, true, request.SessionId, request.ViewerId, Ct);
+            var link = new SessionLink(secure.Stream);
+            var (_, features) = await link.ReadAsync(Ct);
+            return (secure.VerificationCode, Frame.PeekKind(features), link);
         });
         string password = _server.Store.PasswordState(host.Info.Id).Password!;
 

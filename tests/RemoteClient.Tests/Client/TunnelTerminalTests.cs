@@ -14,7 +14,7 @@ namespace RemoteClient.Tests.Client;
 /// </summary>
 internal sealed class HostSide : IDisposable
 {
-    readonly TcpClient _hostSocket, _viewerSocket;
+    readonly IDisposable _sockets;
     readonly SessionLink _link;
     readonly CancellationTokenSource _cts = new();
     readonly bool _allowTunnels, _allowTerminal;
@@ -23,30 +23,24 @@ internal sealed class HostSide : IDisposable
     public HostFileTransfer Files { get; }
     public ViewerSession Viewer { get; }
 
-    HostSide(TcpClient host, TcpClient viewer, bool allowFiles, bool allowTunnels, bool allowTerminal)
+    HostSide(SessionLink host, SessionLink viewer, IDisposable sockets, bool allowFiles, bool allowTunnels, bool allowTerminal)
     {
-        _hostSocket = host;
-        _viewerSocket = viewer;
+        _sockets = sockets;
         _allowTunnels = allowTunnels;
         _allowTerminal = allowTerminal;
-        _link = new SessionLink(host.GetStream());
+        _link = host;
         Tunnels = new TunnelMux(_link, _cts.Token);
         Terminals = new TerminalHost(_link, _ => { }, _cts.Token);
         Files = new HostFileTransfer((type, payload, ct) => _link.WriteAsync(type, payload, ct), allowFiles, _cts.Token);
-        Viewer = new ViewerSession(new SessionLink(viewer.GetStream()));
+        Viewer = new ViewerSession(viewer);
         _ = Viewer.RunAsync(CancellationToken.None);
         _ = LoopAsync(_cts.Token);
     }
 
     public static async Task<HostSide> StartAsync(bool allowFiles = true, bool allowTunnels = true, bool allowTerminal = true)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var viewer = new TcpClient();
-        await viewer.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-        var host = await listener.AcceptTcpClientAsync();
-        listener.Stop();
-        return new HostSide(host, viewer, allowFiles, allowTunnels, allowTerminal);
+        var (host, viewer, sockets) = await ViewerSessionTests.LinkPairAsync();
+        return new HostSide(host, viewer, sockets, allowFiles, allowTunnels, allowTerminal);
     }
 
     async Task LoopAsync(CancellationToken ct)
@@ -126,8 +120,7 @@ internal sealed class HostSide : IDisposable
         Terminals.Dispose();
         Files.Dispose();
         _link.Dispose();
-        _hostSocket.Dispose();
-        _viewerSocket.Dispose();
+        _sockets.Dispose();
     }
 }
 

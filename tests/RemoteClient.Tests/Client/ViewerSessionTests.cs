@@ -24,7 +24,7 @@ public sealed class ViewerSessionTests
         return bgra[(y * width + x) * 4];
     }
 
-    private static async Task<(SessionLink Host, SessionLink Viewer, IDisposable Sockets)> LinkPairAsync()
+    internal static async Task<(SessionLink Host, SessionLink Viewer, IDisposable Sockets)> LinkPairAsync()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
