@@ -81,15 +81,15 @@ public static class CursorCodec
     /// </summary>
     public static long Fingerprint(CursorShape shape)
     {
-        const ulong prime = 1099511628211;
+        const ulong Prime = 1099511628211;
         var hash = 14695981039346656037;
         Span<byte> header = stackalloc byte[16];
         BinaryPrimitives.WriteInt32LittleEndian(header, shape.Width);
         BinaryPrimitives.WriteInt32LittleEndian(header[4..], shape.Height);
         BinaryPrimitives.WriteInt32LittleEndian(header[8..], shape.HotspotX);
         BinaryPrimitives.WriteInt32LittleEndian(header[12..], shape.HotspotY);
-        foreach (var b in header) hash = (hash ^ b) * prime;
-        foreach (var b in shape.Pixels) hash = (hash ^ b) * prime;
+        foreach (var b in header) hash = (hash ^ b) * Prime;
+        foreach (var b in shape.Pixels) hash = (hash ^ b) * Prime;
         return unchecked((long)hash);
     }
 

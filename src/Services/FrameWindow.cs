@@ -1,12 +1,10 @@
-using Shared;
-
 namespace RemoteClient.Services;
 
 /// <summary>
 /// The host's send window for pictures the viewer has to confirm.
 ///
-/// <para>No picture carries a number: both sides count every picture frame of the session
-/// (<see cref="IsPicture"/>), starting at 1, and the viewer acknowledges the count it has
+/// <para>No picture carries a number: both sides count every picture frame of the session,
+/// starting at 1, and the viewer acknowledges the count it has
 /// consumed. An acknowledgement is cumulative, so <c>Acknowledge(n)</c> frees every frame up to
 /// n; a picture the viewer dropped undrawn therefore never holds its place.</para>
 /// </summary>
@@ -23,17 +21,6 @@ public sealed class FrameWindow
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(capacity, 1);
         _capacity = capacity;
-    }
-
-    /// <summary>The frame types both sides count: every picture, never cursor, audio, screenshot
-    /// or control frames.</summary>
-    public static bool IsPicture(FrameType type) =>
-        type is FrameType.Screen or FrameType.Tiles or FrameType.Sharpen or FrameType.VideoDelta;
-
-    /// <summary>Pictures sent and not yet acknowledged.</summary>
-    public int InFlight
-    {
-        get { lock (_gate) return _sent - _acknowledged; }
     }
 
     /// <summary>

@@ -41,7 +41,6 @@ internal static class MediaFoundation
     public const int E_TRANSFORM_NEED_MORE_INPUT = unchecked((int)0xC00D6D72);
     public const int E_TRANSFORM_STREAM_CHANGE = unchecked((int)0xC00D6D61);
     public const int E_NOTACCEPTING = unchecked((int)0xC00D36B5);
-    public const int E_NO_MORE_TYPES = unchecked((int)0xC00D36B9);
 
     private const uint Version = 0x00020070; // MF_VERSION
     private static readonly Lazy<int> Started = new(() => MFStartup(Version, 0));

@@ -153,12 +153,12 @@ public sealed class ScreenCanvas
     private static (byte[] Bgra, int Width, int Height) DecodeImage(byte[] image)
     {
         using var stream = new MemoryStream(image, writable: false);
-        const BitmapCreateOptions options = BitmapCreateOptions.IgnoreColorProfile | BitmapCreateOptions.PreservePixelFormat;
+        const BitmapCreateOptions Options = BitmapCreateOptions.IgnoreColorProfile | BitmapCreateOptions.PreservePixelFormat;
         BitmapDecoder decoder;
         if (image.Length >= 8 && image[0] == 0x89 && image[1] == (byte)'P' && image[2] == (byte)'N' && image[3] == (byte)'G')
-            decoder = new PngBitmapDecoder(stream, options, BitmapCacheOption.OnLoad);
+            decoder = new PngBitmapDecoder(stream, Options, BitmapCacheOption.OnLoad);
         else if (image.Length >= 3 && image[0] == 0xFF && image[1] == 0xD8 && image[2] == 0xFF)
-            decoder = new JpegBitmapDecoder(stream, options, BitmapCacheOption.OnLoad);
+            decoder = new JpegBitmapDecoder(stream, Options, BitmapCacheOption.OnLoad);
         else
             throw new InvalidDataException(L.T("client.frame.imageTile"));
 

@@ -187,12 +187,11 @@ public sealed class ViewerSessionTests
         window.Sent();
         // Acknowledging 4 covers 2 and 3 as well (the viewer skipped them undrawn).
         window.Acknowledge(4);
-        Assert.Equal(0, window.InFlight);
-        // Stale or future numbers change nothing.
+        // Stale or future numbers change nothing: two places are free again, and no more.
         window.Acknowledge(2);
         window.Acknowledge(99);
-        Assert.Equal(0, window.InFlight);
         Assert.Equal(5, window.Sent());
+        Assert.True(await window.WaitAsync(TimeSpan.FromMilliseconds(50), default));
         Assert.Equal(6, window.Sent());
 
         // After a timeout the host resets the window; the count carries on.
