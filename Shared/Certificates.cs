@@ -82,7 +82,7 @@ public static class Certificates
         }
     }
 
-    /// <summary>The string an extension holds (<see cref="CertificateProfile.Text"/>), or null.</summary>
+    /// <summary>The string an extension holds (one DER UTF8String), or null.</summary>
     public static string? GetExtension(X509Certificate2 certificate, string oid) => CertificateProfile.ReadText(certificate, oid);
 
     /// <summary>A PKCS#12 bundle of the certificate with its private key and the CA (public part only).</summary>

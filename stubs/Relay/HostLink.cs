@@ -1,3 +1,4 @@
+// Part of the stand-in for the relay server: one host online at the relay.
 using System.Net.Security;
 using System.Net.Sockets;
 using Shared;
@@ -113,7 +114,7 @@ sealed class HostLink(string id, string groupId, string name, TcpClient tcp, Ssl
             answer = _answer;
             _answer = null;
         }
-        answer?.TrySetException(new IOException(L.T("relay.hostGone")));
+        answer?.TrySetException(new IOException("The device went offline."));
         try { Tcp.Close(); } catch { }
         Closed.TrySetResult();
     }

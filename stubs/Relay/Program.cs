@@ -14,7 +14,7 @@ try
         {
             var store = RelayStore.Create(folder, options.GetValueOrDefault("ca") ?? "Relay stand-in CA",
                 options.GetValueOrDefault("name") ?? "localhost");
-            Console.WriteLine(L.T("relay.cli.initDone", ("folder", Path.GetFullPath(store.Folder))));
+            Console.WriteLine($"Made the CA and the server certificate in {Path.GetFullPath(store.Folder)}");
             return 0;
         }
         case "group" or "legacy" when name is not null && options.TryGetValue("password", out var password):
@@ -36,14 +36,14 @@ try
                     file = Path.Combine(store.Folder, FileName(name) + ".pfx");
                     File.WriteAllBytes(file, Certificates.ExportPfx(certificate, store.Ca, password!));
                 }
-                Console.WriteLine(L.T("relay.cli.groupDone", ("group", groupId), ("file", Path.GetFullPath(file))));
+                Console.WriteLine($"Group {groupId}: certificate {Path.GetFullPath(file)}");
             }
             else
             {
                 using var certificate = store.MakeLegacy(name, validity);
                 file = Path.Combine(store.Folder, FileName(name) + "-legacy.pfx");
                 File.WriteAllBytes(file, Certificates.ExportPfx(certificate, store.Ca, password!));
-                Console.WriteLine(L.T("relay.cli.legacyDone", ("id", Certificates.Describe(certificate).DisplayId), ("file", Path.GetFullPath(file))));
+                Console.WriteLine($"Legacy device {Certificates.Describe(certificate).DisplayId}: certificate {Path.GetFullPath(file)}");
             }
             return 0;
         }
@@ -59,7 +59,7 @@ try
             return 0;
         }
         default:
-            Console.Error.WriteLine(L.T("relay.cli.usage"));
+            Console.Error.WriteLine("Usage: init [--folder F] [--name host] | group NAME --password P [--mode auto|own|none] [--list-disabled] [--relay host:port] [--days N] | legacy NAME --password P | serve [--host 127.0.0.1] [--port 7443]");
             return 2;
     }
 }

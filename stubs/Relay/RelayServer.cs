@@ -1,3 +1,4 @@
+// Part of the stand-in for the relay server: its TLS listener, registration, hosting, viewer routing and directory.
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -55,9 +56,9 @@ public sealed class RelayServer : IAsyncDisposable
             _stun = new StunResponder(new IPEndPoint(address, Port), _log);
             Track(_stun.RunAsync(_stop.Token));
         }
-        catch (SocketException ex) { _log(L.T("relay.log.noStun", ("error", ex.Message))); }
+        catch (SocketException ex) { _log($"No STUN answer: {ex.Message}"); }
         Track(AcceptLoopAsync(_listener, _stop.Token));
-        _log(L.T("relay.log.listening", ("address", $"{address}:{Port}"), ("folder", Folder)));
+        _log($"Relay stand-in listening on {address}:{Port} (TLS, STUN over UDP), folder {Folder}");
     }
 
     void Track(Task task) { lock (_running) { _running.RemoveAll(t => t.IsCompleted); _running.Add(task); } }
@@ -104,7 +105,7 @@ public sealed class RelayServer : IAsyncDisposable
                 using var peer = X509CertificateLoader.LoadCertificate(ssl.RemoteCertificate!.GetRawCertData());
                 if (!Certificates.Validate(peer, Store.Ca, "client", out var error))
                 {
-                    _log(L.T("relay.log.refused", ("remote", remote), ("error", error)));
+                    _log($"{remote}: certificate refused: {error}");
                     await FailAsync(ssl, setup.Token, "reason.certificateRejected", ("error", error ?? "")).ConfigureAwait(false);
                     return;
                 }
@@ -112,7 +113,7 @@ public sealed class RelayServer : IAsyncDisposable
                 hello = await ReadAsync<ClientHelloMessage>(ssl, setup.Token).ConfigureAwait(false);
             }
             var groupId = info.GroupId ?? RelayStore.LegacyGroupId;
-            _log(L.T("relay.log.connection", ("remote", remote), ("purpose", hello.Purpose), ("id", info.DisplayId), ("group", groupId)));
+            _log($"{remote}: {hello.Purpose} from {info.DisplayId} (group {groupId})");
             var client = new Client(ssl, tcp, info, groupId, hello.MachineName);
             switch (hello.Purpose)
             {
@@ -120,13 +121,12 @@ public sealed class RelayServer : IAsyncDisposable
                 case "host": await HostAsync(client, ct).ConfigureAwait(false); break;
                 case "connect": await ConnectAsync(client, ct).ConfigureAwait(false); break;
                 case "password-get" or "password-set" or "peer-list": await DirectoryAsync(client, hello.Purpose, ct).ConfigureAwait(false); break;
-                default: await FailAsync(ssl, ct, "reason.badPurpose", ("purpose", hello.Purpose)).ConfigureAwait(false); break;
             }
         }
         catch (Exception ex) when (ex is IOException or AuthenticationException or InvalidDataException or OperationCanceledException
             or ObjectDisposedException or SocketException or CryptographicException)
         {
-            if (!ct.IsCancellationRequested) _log(L.T("relay.log.dropped", ("remote", remote), ("error", ex.Message)));
+            if (!ct.IsCancellationRequested) _log($"{remote}: closed: {ex.Message}");
         }
     }
 
@@ -141,7 +141,7 @@ public sealed class RelayServer : IAsyncDisposable
         var (type, body) = await Frame.ReadAsync(stream, ct).ConfigureAwait(false);
         var expected = Json.KindOf(typeof(T));
         if (type != FrameType.Control || Frame.PeekKind(body) != expected)
-            throw new InvalidDataException(L.T("relay.unexpected", ("expected", expected), ("kind", Frame.PeekKind(body))));
+            throw new InvalidDataException($"Expected \"{expected}\", got \"{Frame.PeekKind(body)}\".");
         return Json.Deserialize<T>(body);
     }
 
@@ -176,61 +176,31 @@ public sealed class RelayServer : IAsyncDisposable
     /// </summary>
     async Task RegisterAsync(Client client, CancellationToken ct)
     {
-        if (client.Info.Kind == CertKind.Legacy)
-        {
-            await FailAsync(client.Ssl, ct, "reason.registerNeedsGroup").ConfigureAwait(false);
-            return;
-        }
         await HelloAsync(client, ct).ConfigureAwait(false);
         var request = await ReadAsync<RegisterDeviceMessage>(client.Ssl, ct).ConfigureAwait(false);
         var groupId = client.GroupId;
         if (Store.Group(groupId) is null) Store.PutGroup(groupId, new GroupRecord { Name = client.Info.Name });
 
-        PublicKey key;
-        try
-        {
-            key = PublicKey.CreateFromSubjectPublicKeyInfo(Convert.FromBase64String(request.PublicKey), out _);
-            using var rsa = key.GetRSAPublicKey();
-            if (rsa is null || rsa.KeySize < 2048) throw new CryptographicException();
-        }
-        catch (Exception ex) when (ex is FormatException or CryptographicException)
-        {
-            await RejectAsync(client, "relay.register.badKey", ct).ConfigureAwait(false);
-            return;
-        }
+        var key = PublicKey.CreateFromSubjectPublicKeyInfo(Convert.FromBase64String(request.PublicKey), out _);
 
         string? legacyId = null;
         if (request.LegacyCertificate is { } proofText)
         {
-            try
-            {
-                using var proof = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(proofText));
-                var proofInfo = Certificates.Describe(proof);
-                if (proofInfo.Kind == CertKind.Legacy && Certificates.Validate(proof, Store.Ca, "client", out _)
-                    && string.Equals(Certificates.KeyFingerprint(proof), Certificates.KeyFingerprint(key), StringComparison.OrdinalIgnoreCase))
-                    legacyId = proofInfo.Id;
-            }
-            catch (Exception ex) when (ex is FormatException or CryptographicException or InvalidDataException) { }
-            // A proof that does not hold for this key is refused rather than ignored: it claims an id.
-            if (legacyId is null)
-            {
-                await RejectAsync(client, "relay.register.badProof", ct).ConfigureAwait(false);
-                return;
-            }
+            using var proof = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(proofText));
+            var proofInfo = Certificates.Describe(proof);
+            if (proofInfo.Kind == CertKind.Legacy && Certificates.Validate(proof, Store.Ca, "client", out _)
+                && string.Equals(Certificates.KeyFingerprint(proof), Certificates.KeyFingerprint(key), StringComparison.OrdinalIgnoreCase))
+                legacyId = proofInfo.Id;
         }
 
         var machine = string.IsNullOrWhiteSpace(request.MachineName) ? client.MachineName : request.MachineName.Trim();
-        if (machine.Length > 64) machine = machine[..64];
         var renewing = client.Info.Kind == CertKind.DeviceClient ? client.Info.Id : null;
         var id = Store.AssignDevice(groupId, key, machine, renewing, legacyId);
         using var issued = Store.IssueDevice(groupId, id, machine, key);
         await Frame.WriteJsonAsync(client.Ssl, new RegisterDeviceResponseMessage(true, Convert.ToBase64String(issued.RawData), null), ct)
             .ConfigureAwait(false);
-        _log(L.T("relay.log.registered", ("id", Format.PeerId(id)), ("name", machine), ("group", groupId)));
+        _log($"Registered device {Format.PeerId(id)} ({machine}) in group {groupId}");
     }
-
-    static Task RejectAsync(Client client, string key, CancellationToken ct) =>
-        Frame.WriteJsonAsync(client.Ssl, new RegisterDeviceResponseMessage(false, null, L.T(key)), ct);
 
     // ---- host -----------------------------------------------------------------------------------
 
@@ -265,7 +235,7 @@ public sealed class RelayServer : IAsyncDisposable
             }, ct).ConfigureAwait(false);
             // A reconnecting host replaces its stale connection.
             previous?.Close();
-            _log(L.T("relay.log.hostOnline", ("id", Format.PeerId(id)), ("name", name)));
+            _log($"Host {Format.PeerId(id)} ({name}) online");
             lastHeard = DateTime.UtcNow;
             pings = PingLoopAsync(link, () => lastHeard, stop.Token);
             while (true)
@@ -285,7 +255,7 @@ public sealed class RelayServer : IAsyncDisposable
                     _hosts.Remove((client.GroupId, id));
             link.Close();
             try { await pings.ConfigureAwait(false); } catch (OperationCanceledException) { }
-            _log(L.T("relay.log.hostOffline", ("id", Format.PeerId(id))));
+            _log($"Host {Format.PeerId(id)} offline");
         }
     }
 
@@ -339,7 +309,7 @@ public sealed class RelayServer : IAsyncDisposable
         }
         if (!Store.CheckPassword(target, request.Password))
         {
-            _log(L.T("relay.log.wrongPassword", ("id", Format.PeerId(target)), ("viewer", client.Info.DisplayId)));
+            _log($"Wrong password for {Format.PeerId(target)} from {client.Info.DisplayId}");
             await FailAsync(client.Ssl, ct, "reason.wrongPassword").ConfigureAwait(false);
             return;
         }
@@ -373,7 +343,7 @@ public sealed class RelayServer : IAsyncDisposable
         try
         {
             await Frame.WriteJsonAsync(client.Ssl, new ConnectedMessage(sessionId, target, link.Name), ct).ConfigureAwait(false);
-            _log(L.T("relay.log.session", ("viewer", client.Info.DisplayId), ("id", Format.PeerId(target))));
+            _log($"Session {client.Info.DisplayId} -> {Format.PeerId(target)} started");
             // An "auto" device never lets the same password in twice; the host reads the new one on reconnect,
             // so it is drawn before either side sees the end.
             await PipeAsync(client, link, () => Store.RotateAfterSession(target), ct).ConfigureAwait(false);
@@ -382,7 +352,7 @@ public sealed class RelayServer : IAsyncDisposable
         {
             link.SessionEnded.TrySetResult();
             link.Close();
-            _log(L.T("relay.log.sessionEnded", ("id", Format.PeerId(target))));
+            _log($"Session with {Format.PeerId(target)} ended");
         }
     }
 

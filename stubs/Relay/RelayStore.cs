@@ -1,3 +1,4 @@
+// Part of the stand-in for the relay server: its folder with the CA, groups, devices and passwords.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Shared;
@@ -37,7 +38,7 @@ public sealed class RelayStore
     const string CaFile = "ca.pfx";
     const string ServerFile = "server.pfx";
     /// <summary>How long an issued device certificate is valid; the client renews 7 days before.</summary>
-    public TimeSpan DeviceValidity { get; set; } = TimeSpan.FromDays(90);
+    static readonly TimeSpan DeviceValidity = TimeSpan.FromDays(90);
 
     sealed class State
     {
@@ -64,7 +65,7 @@ public sealed class RelayStore
     public static RelayStore Open(string folder)
     {
         var caPath = Path.Combine(folder, CaFile);
-        if (!File.Exists(caPath)) throw new InvalidOperationException(L.T("relay.noFolder", ("folder", folder)));
+        if (!File.Exists(caPath)) throw new InvalidOperationException($"No relay folder at {folder}: run \"init\" first.");
         var ca = X509CertificateLoader.LoadPkcs12FromFile(caPath, null, X509KeyStorageFlags.Exportable);
         var server = X509CertificateLoader.LoadPkcs12FromFile(Path.Combine(folder, ServerFile), null, X509KeyStorageFlags.Exportable);
         var statePath = Path.Combine(folder, StateFile);
@@ -77,10 +78,10 @@ public sealed class RelayStore
     {
         Directory.CreateDirectory(folder);
         if (File.Exists(Path.Combine(folder, CaFile)))
-            throw new InvalidOperationException(L.T("relay.folderExists", ("folder", folder)));
-        using var ca = CertificateProfile.CreateCa(caName, TimeSpan.FromDays(3650));
+            throw new InvalidOperationException($"{folder} already holds a relay CA.");
+        using var ca = CertificateIssuer.CreateCa(caName, TimeSpan.FromDays(3650));
         var now = DateTimeOffset.UtcNow;
-        using var server = CertificateProfile.Issue(ca, serverName, CertificateUsage.Server, now.AddHours(-1), now.AddYears(5));
+        using var server = CertificateIssuer.Issue(ca, serverName, CertificateUsage.Server, now.AddHours(-1), now.AddYears(5));
         File.WriteAllBytes(Path.Combine(folder, CaFile), ca.Export(X509ContentType.Pkcs12));
         File.WriteAllBytes(Path.Combine(folder, ServerFile), server.Export(X509ContentType.Pkcs12));
         File.WriteAllBytes(Path.Combine(folder, "ca.cer"), ca.RawData);
@@ -109,7 +110,7 @@ public sealed class RelayStore
     public void PutGroup(string groupId, GroupRecord group)
     {
         if (group.PasswordMode is not ("none" or "own" or "auto"))
-            throw new ArgumentException(L.T("relay.badMode", ("mode", group.PasswordMode)));
+            throw new ArgumentException($"Unknown password mode \"{group.PasswordMode}\" (none, own, auto).");
         lock (_gate) { _state.Groups[groupId] = group; Save(); }
     }
 
@@ -240,8 +241,7 @@ public sealed class RelayStore
         lock (_gate)
         {
             if (!_state.Devices.TryGetValue(id, out var d) || !RequiresPassword(d)) return true;
-            return supplied != null && CryptographicOperations.FixedTimeEquals(
-                System.Text.Encoding.UTF8.GetBytes(supplied), System.Text.Encoding.UTF8.GetBytes(d.Password!));
+            return supplied == d.Password;
         }
     }
 
@@ -275,8 +275,8 @@ public sealed class RelayStore
         var groupId = "g" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8));
         PutGroup(groupId, group);
         var now = DateTimeOffset.UtcNow;
-        var certificate = CertificateProfile.Issue(Ca, group.Name, CertificateUsage.Client, now.AddHours(-1), now + validity,
-            CertificateProfile.Extensions(CertKind.GroupClient, groupId, group.Name, relayAddress: relayAddress));
+        var certificate = CertificateIssuer.Issue(Ca, group.Name, CertificateUsage.Client, now.AddHours(-1), now + validity,
+            CertificateIssuer.Extensions(CertKind.GroupClient, groupId, group.Name, relayAddress: relayAddress));
         return (groupId, certificate);
     }
 
@@ -292,8 +292,8 @@ public sealed class RelayStore
         using var key = RSA.Create(2048);
         var id = CertificateProfile.IdFromKey(new PublicKey(key));
         var now = DateTimeOffset.UtcNow;
-        using var issued = CertificateProfile.Issue(Ca, name, new PublicKey(key), CertificateUsage.Client, now.AddHours(-1), now + validity,
-            CertificateProfile.Extensions(CertKind.Legacy, deviceId: id));
+        using var issued = CertificateIssuer.Issue(Ca, name, new PublicKey(key), CertificateUsage.Client, now.AddHours(-1), now + validity,
+            CertificateIssuer.Extensions(CertKind.Legacy, deviceId: id));
         return issued.CopyWithPrivateKey(key);
     }
 
@@ -302,7 +302,7 @@ public sealed class RelayStore
     {
         var groupName = Group(groupId)?.Name ?? groupId;
         var now = DateTimeOffset.UtcNow;
-        return CertificateProfile.Issue(Ca, machineName, key, CertificateUsage.Client, now.AddMinutes(-5), now + DeviceValidity,
-            CertificateProfile.Extensions(CertKind.DeviceClient, groupId, groupName, deviceId));
+        return CertificateIssuer.Issue(Ca, machineName, key, CertificateUsage.Client, now.AddMinutes(-5), now + DeviceValidity,
+            CertificateIssuer.Extensions(CertKind.DeviceClient, groupId, groupName, deviceId));
     }
 }

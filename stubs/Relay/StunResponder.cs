@@ -1,18 +1,18 @@
+// Part of the stand-in for the relay server: its STUN answer over UDP.
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
-using Shared;
 
 namespace Relay;
 
 /// <summary>
 /// Answers STUN Binding requests (RFC 5389) over UDP with the sender's address as seen here
-/// (XOR-MAPPED-ADDRESS, plus MAPPED-ADDRESS for older clients), so a host learns its public endpoint.
+/// (XOR-MAPPED-ADDRESS), so a host learns its public endpoint.
 /// </summary>
 sealed class StunResponder : IDisposable
 {
     const ushort BindingRequest = 0x0001, BindingSuccess = 0x0101;
-    const ushort MappedAddress = 0x0001, XorMappedAddress = 0x0020;
+    const ushort XorMappedAddress = 0x0020;
     const uint MagicCookie = 0x2112A442;
     const int HeaderSize = 20;
 
@@ -39,7 +39,7 @@ sealed class StunResponder : IDisposable
             catch (SocketException) { continue; } // e.g. an ICMP "port unreachable" from an earlier answer
             if (Answer(buffer.AsSpan(0, received.ReceivedBytes), (IPEndPoint)received.RemoteEndPoint) is not { } reply) continue;
             try { await _socket.SendToAsync(reply, SocketFlags.None, received.RemoteEndPoint, ct).ConfigureAwait(false); }
-            catch (SocketException ex) { _log(L.T("relay.log.stunFailed", ("error", ex.Message))); }
+            catch (SocketException ex) { _log($"STUN answer failed: {ex.Message}"); }
             catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException) { return; }
         }
     }
@@ -56,29 +56,21 @@ sealed class StunResponder : IDisposable
         var raw = address.GetAddressBytes();
         var family = (byte)(raw.Length == 4 ? 0x01 : 0x02);
         var valueLength = 4 + raw.Length;
-        var reply = new byte[HeaderSize + 2 * (4 + valueLength)];
+        var reply = new byte[HeaderSize + 4 + valueLength];
         BinaryPrimitives.WriteUInt16BigEndian(reply, BindingSuccess);
         BinaryPrimitives.WriteUInt16BigEndian(reply.AsSpan(2), (ushort)(reply.Length - HeaderSize));
         BinaryPrimitives.WriteUInt32BigEndian(reply.AsSpan(4), MagicCookie);
         transaction.CopyTo(reply.AsSpan(8));
 
         // XOR-MAPPED-ADDRESS: port XOR the cookie's top half, address XOR cookie (+ transaction id for IPv6).
-        var at = HeaderSize;
+        var at = reply.AsSpan(HeaderSize);
         var mask = reply.AsSpan(4, 16);
-        WriteAttribute(reply.AsSpan(at), XorMappedAddress, family, (ushort)(sender.Port ^ (MagicCookie >> 16)), raw, mask);
-        at += 4 + valueLength;
-        WriteAttribute(reply.AsSpan(at), MappedAddress, family, (ushort)sender.Port, raw, default);
-        return reply;
-    }
-
-    static void WriteAttribute(Span<byte> at, ushort type, byte family, ushort port, byte[] address, ReadOnlySpan<byte> mask)
-    {
-        BinaryPrimitives.WriteUInt16BigEndian(at, type);
-        BinaryPrimitives.WriteUInt16BigEndian(at[2..], (ushort)(4 + address.Length));
-        at[4] = 0;
+        BinaryPrimitives.WriteUInt16BigEndian(at, XorMappedAddress);
+        BinaryPrimitives.WriteUInt16BigEndian(at[2..], (ushort)valueLength);
         at[5] = family;
-        BinaryPrimitives.WriteUInt16BigEndian(at[6..], port);
-        for (var i = 0; i < address.Length; i++) at[8 + i] = (byte)(address[i] ^ (mask.IsEmpty ? 0 : mask[i]));
+        BinaryPrimitives.WriteUInt16BigEndian(at[6..], (ushort)(sender.Port ^ (MagicCookie >> 16)));
+        for (var i = 0; i < raw.Length; i++) at[8 + i] = (byte)(raw[i] ^ mask[i]);
+        return reply;
     }
 
     public void Dispose() => _socket.Dispose();

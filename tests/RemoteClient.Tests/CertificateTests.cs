@@ -11,8 +11,8 @@ public sealed class CertificateTests : IDisposable
     const X509KeyStorageFlags Flags = X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet;
     /// <summary>RSA key generation is slow: every leaf of these tests shares one key.</summary>
     static readonly RSA Key = RSA.Create(2048);
-    static readonly X509Certificate2 Ca = CertificateProfile.CreateCa("Test relay CA", TimeSpan.FromDays(30));
-    static readonly X509Certificate2 OtherCa = CertificateProfile.CreateCa("Other relay CA", TimeSpan.FromDays(30));
+    static readonly X509Certificate2 Ca = CertificateIssuer.CreateCa("Test relay CA", TimeSpan.FromDays(30));
+    static readonly X509Certificate2 OtherCa = CertificateIssuer.CreateCa("Other relay CA", TimeSpan.FromDays(30));
     readonly string _folder = Directory.CreateTempSubdirectory("certs-").FullName;
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
@@ -20,7 +20,7 @@ public sealed class CertificateTests : IDisposable
     static X509Certificate2 Leaf(X509Certificate2 ca, string name, CertificateUsage usage, IEnumerable<X509Extension>? extensions = null)
     {
         var now = DateTimeOffset.UtcNow;
-        using var leaf = CertificateProfile.Issue(ca, name, new PublicKey(Key), usage, now.AddMinutes(-5), now.AddDays(10), extensions);
+        using var leaf = CertificateIssuer.Issue(ca, name, new PublicKey(Key), usage, now.AddMinutes(-5), now.AddDays(10), extensions);
         return leaf.CopyWithPrivateKey(Key);
     }
 
@@ -36,10 +36,10 @@ public sealed class CertificateTests : IDisposable
     [Fact]
     public void Bundles_of_the_relay_CA_load_and_bad_ones_are_refused_with_their_reason()
     {
-        var group = Bundle("group", Ca, CertificateProfile.Extensions(CertKind.GroupClient, "g-1", "Office", relayAddress: "relay.example:7443"), "pw1");
-        var legacy = Bundle("legacy", Ca, CertificateProfile.Extensions(CertKind.Legacy, deviceId: "ab12cd34"), "pw2");
-        var wrongPassword = Bundle("wrong", Ca, CertificateProfile.Extensions(CertKind.GroupClient, "g-2", "Lab"), "right");
-        var foreign = Bundle("foreign", OtherCa, CertificateProfile.Extensions(CertKind.GroupClient, "g-3", "Elsewhere"), "pw3");
+        var group = Bundle("group", Ca, CertificateIssuer.Extensions(CertKind.GroupClient, "g-1", "Office", relayAddress: "relay.example:7443"), "pw1");
+        var legacy = Bundle("legacy", Ca, CertificateIssuer.Extensions(CertKind.Legacy, deviceId: "ab12cd34"), "pw2");
+        var wrongPassword = Bundle("wrong", Ca, CertificateIssuer.Extensions(CertKind.GroupClient, "g-2", "Lab"), "right");
+        var foreign = Bundle("foreign", OtherCa, CertificateIssuer.Extensions(CertKind.GroupClient, "g-3", "Elsewhere"), "pw3");
         var missing = new CertificateEntry { Path = Path.Combine(_folder, "gone.pfx") };
         var passwords = new Dictionary<CertificateEntry, string>(ReferenceEqualityComparer.Instance)
         {
@@ -70,7 +70,7 @@ public sealed class CertificateTests : IDisposable
     [Fact]
     public void A_set_of_nothing_loadable_is_null_and_Load_throws_the_reason()
     {
-        var entry = Bundle("only", Ca, CertificateProfile.Extensions(CertKind.GroupClient, "g", "G"), "pw");
+        var entry = Bundle("only", Ca, CertificateIssuer.Extensions(CertKind.GroupClient, "g", "G"), "pw");
         var set = CertificateSet.LoadAvailable([entry], Flags, out var failed,
             new Dictionary<CertificateEntry, string>(ReferenceEqualityComparer.Instance) { [entry] = "nope" });
         Assert.Null(set);

@@ -95,10 +95,10 @@ public sealed class RelayTests : IAsyncLifetime
     [Fact]
     public async Task Certificate_of_another_ca_is_refused_as_authentication()
     {
-        using var otherCa = CertificateProfile.CreateCa("Other", TimeSpan.FromDays(1));
+        using var otherCa = CertificateIssuer.CreateCa("Other", TimeSpan.FromDays(1));
         var now = DateTimeOffset.UtcNow;
-        var cert = CertificateProfile.Issue(otherCa, "x", CertificateUsage.Client, now.AddHours(-1), now.AddDays(1),
-            CertificateProfile.Extensions(CertKind.Legacy, deviceId: "12345678"));
+        var cert = CertificateIssuer.Issue(otherCa, "x", CertificateUsage.Client, now.AddHours(-1), now.AddDays(1),
+            CertificateIssuer.Extensions(CertKind.Legacy, deviceId: "12345678"));
         // The identity trusts the real relay's CA, so only the relay's verdict on the client certificate is tested.
         using var stranger = ClientIdentity.FromCertificate(cert, X509CertificateLoader.LoadCertificate(_server.Store.Ca.RawData), "");
         await Assert.ThrowsAnyAsync<AuthenticationException>(() => Connect(stranger, "host"));

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Security.Cryptography.X509Certificates;
+using Relay;
 using RemoteClient.Service;
 using RemoteClient.Services;
 using Shared;
@@ -92,9 +93,9 @@ public class AppServiceTests : IDisposable
         string path = Path.Combine(_folder, "service.json");
         new ClientServiceSettings { RelayHost = "relay.test", RelayPort = 9000, MaxFps = 7, AllowInput = false, AllowFiles = true, AllowTunnels = false }.Save(path);
         var settings = ClientServiceSettings.Load(path)!;
-        using var ca = CertificateProfile.CreateCa("Test CA", TimeSpan.FromDays(30));
-        var cert = CertificateProfile.Issue(ca, "group", CertificateUsage.Client, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30),
-            CertificateProfile.Extensions(CertKind.GroupClient, "g1", "Group one"));
+        using var ca = CertificateIssuer.CreateCa("Test CA", TimeSpan.FromDays(30));
+        var cert = CertificateIssuer.Issue(ca, "group", CertificateUsage.Client, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30),
+            CertificateIssuer.Extensions(CertKind.GroupClient, "g1", "Group one"));
         var identity = ClientIdentity.FromCertificate(cert, X509CertificateLoader.LoadCertificate(ca.RawData), "group.pfx");
         var member = new GroupMember(new CertificateEntry { Path = "group.pfx" }, identity, "g1", "Group one");
 

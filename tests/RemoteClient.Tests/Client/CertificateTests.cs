@@ -76,8 +76,8 @@ public sealed class CertificateTests(CertificateTests.RelayFixture fixture) : IC
 
         // 5 days left: renewed through the device certificate, which keeps the device's id.
         var now = DateTimeOffset.UtcNow;
-        using (var expiring = CertificateProfile.Issue(_store.Ca, "PC", Key.PublicKey, CertificateUsage.Client, now.AddDays(-1), now.AddDays(5),
-            CertificateProfile.Extensions(CertKind.DeviceClient, groupId, "Office", device.Info.Id)))
+        using (var expiring = CertificateIssuer.Issue(_store.Ca, "PC", Key.PublicKey, CertificateUsage.Client, now.AddDays(-1), now.AddDays(5),
+            CertificateIssuer.Extensions(CertKind.DeviceClient, groupId, "Office", device.Info.Id)))
             File.WriteAllBytes(Devices(groupId), expiring.RawData);
         using var renewed = await EnrollAsync(Enrollment(), group);
         Assert.Equal(device.Info.Id, renewed.Info.Id);
@@ -95,8 +95,8 @@ public sealed class CertificateTests(CertificateTests.RelayFixture fixture) : IC
     public async Task Enrollment_refuses_a_group_id_that_is_no_plain_file_name(string groupId)
     {
         var now = DateTimeOffset.UtcNow;
-        using var certificate = CertificateProfile.Issue(_store.Ca, "Bad", Key.PublicKey, CertificateUsage.Client, now.AddHours(-1), now.AddDays(1),
-            CertificateProfile.Extensions(CertKind.GroupClient, groupId, "Bad"));
+        using var certificate = CertificateIssuer.Issue(_store.Ca, "Bad", Key.PublicKey, CertificateUsage.Client, now.AddHours(-1), now.AddDays(1),
+            CertificateIssuer.Extensions(CertKind.GroupClient, groupId, "Bad"));
         using var group = GroupIdentity(groupId, certificate.CopyWithPrivateKey(Key.Rsa));
         var error = await Assert.ThrowsAsync<InvalidDataException>(() => EnrollAsync(Enrollment(), group));
         Assert.Equal(L.T("client.certs.badGroupId"), error.Message);
@@ -145,8 +145,8 @@ public sealed class CertificateTests(CertificateTests.RelayFixture fixture) : IC
         var now = DateTimeOffset.UtcNow;
         GroupMember Member(int days)
         {
-            using var issued = CertificateProfile.Issue(_store.Ca, "PC", Key.PublicKey, CertificateUsage.Client, now.AddDays(-1), now.AddDays(days),
-                CertificateProfile.Extensions(CertKind.DeviceClient, "g1", "Office", "12345678"));
+            using var issued = CertificateIssuer.Issue(_store.Ca, "PC", Key.PublicKey, CertificateUsage.Client, now.AddDays(-1), now.AddDays(days),
+                CertificateIssuer.Extensions(CertKind.DeviceClient, "g1", "Office", "12345678"));
             var identity = ClientIdentity.FromCertificate(issued.CopyWithPrivateKey(Key.Rsa), X509CertificateLoader.LoadCertificate(_store.Ca.RawData), "");
             return new GroupMember(new CertificateEntry(), identity, "g1", "Office");
         }

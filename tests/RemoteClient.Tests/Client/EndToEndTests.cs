@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Channels;
+using Relay;
 using RemoteClient.Services;
 using Shared;
 
@@ -14,7 +15,7 @@ public sealed class EndToEndTests : IDisposable
     static readonly TimeSpan Limit = TimeSpan.FromSeconds(30);
 
     // One group CA for all tests: making an RSA-3072 key per test would only cost time.
-    static readonly X509Certificate2 GroupCa = CertificateProfile.CreateCa("Test group CA", TimeSpan.FromDays(1));
+    static readonly X509Certificate2 GroupCa = CertificateIssuer.CreateCa("Test group CA", TimeSpan.FromDays(1));
     readonly List<IDisposable> _owned = [];
 
     public void Dispose()
@@ -26,8 +27,8 @@ public sealed class EndToEndTests : IDisposable
     {
         ca ??= GroupCa;
         var now = DateTimeOffset.UtcNow;
-        var certificate = CertificateProfile.Issue(ca, "device " + id, CertificateUsage.Client, now.AddHours(-1), now.AddHours(1),
-            CertificateProfile.Extensions(CertKind.DeviceClient, "group-1", "Group", id));
+        var certificate = CertificateIssuer.Issue(ca, "device " + id, CertificateUsage.Client, now.AddHours(-1), now.AddHours(1),
+            CertificateIssuer.Extensions(CertKind.DeviceClient, "group-1", "Group", id));
         var identity = ClientIdentity.FromCertificate(certificate, X509CertificateLoader.LoadCertificate(ca.RawData), "test");
         _owned.Add(identity);
         return identity;
@@ -89,7 +90,7 @@ public sealed class EndToEndTests : IDisposable
     public async Task AWrongPeerFailsTheHandshake(string wrong)
     {
         var (a, b) = await PairAsync();
-        using var otherCa = wrong == "ca" ? CertificateProfile.CreateCa("Other CA", TimeSpan.FromDays(1)) : null;
+        using var otherCa = wrong == "ca" ? CertificateIssuer.CreateCa("Other CA", TimeSpan.FromDays(1)) : null;
         var viewerIdentity = Identity(ViewerId, otherCa);
         var host = EndToEnd.EstablishAsync(a, Identity(HostId), initiator: true, "session-1",
             wrong == "peer" ? "55556666" : ViewerId, CancellationToken.None);
