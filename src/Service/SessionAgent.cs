@@ -89,7 +89,7 @@ internal static class SessionAgent
 	}
 
 	/// <summary>A host for one group with the service's quality and permissions; not started.</summary>
-	internal static HostService CreateHost(ClientServiceSettings settings, GroupMember member, Action<string> log, SpeakerMute? mute)
+	private static HostService CreateHost(ClientServiceSettings settings, GroupMember member, Action<string> log, SpeakerMute? mute)
 	{
 		return new HostService(member.Identity, message => log("[" + member.GroupName + "] " + message))
 		{

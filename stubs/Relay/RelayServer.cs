@@ -40,7 +40,7 @@ public sealed class RelayServer : IAsyncDisposable
     /// <summary>The bound TCP port (and the STUN UDP port), known after <see cref="Start"/>.</summary>
     public int Port { get; private set; }
     /// <summary>How often an idle host is pinged; a host silent for three intervals is dropped.</summary>
-    public TimeSpan PingInterval { get; set; } = TimeSpan.FromSeconds(30);
+    static readonly TimeSpan PingInterval = TimeSpan.FromSeconds(30);
     /// <summary>How long a viewer waits for the host's answer (the host's dialog allows 60 s).</summary>
     public TimeSpan ApprovalTimeout { get; set; } = TimeSpan.FromSeconds(75);
 

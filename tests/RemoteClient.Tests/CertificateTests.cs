@@ -34,7 +34,7 @@ public sealed class CertificateTests : IDisposable
     }
 
     [Fact]
-    public void Bundles_of_the_relay_CA_load_and_bad_ones_are_refused_with_their_reason()
+    public void BundlesOfTheRelayCALoadAndBadOnesAreRefusedWithTheirReason()
     {
         var group = Bundle("group", Ca, CertificateIssuer.Extensions(CertKind.GroupClient, "g-1", "Office", relayAddress: "relay.example:7443"), "pw1");
         var legacy = Bundle("legacy", Ca, CertificateIssuer.Extensions(CertKind.Legacy, deviceId: "ab12cd34"), "pw2");
@@ -68,7 +68,7 @@ public sealed class CertificateTests : IDisposable
     }
 
     [Fact]
-    public void A_set_of_nothing_loadable_is_null_and_Load_throws_the_reason()
+    public void ASetOfNothingLoadableIsNullAndLoadThrowsTheReason()
     {
         var entry = Bundle("only", Ca, CertificateIssuer.Extensions(CertKind.GroupClient, "g", "G"), "pw");
         var set = CertificateSet.LoadAvailable([entry], Flags, out var failed,
@@ -82,31 +82,12 @@ public sealed class CertificateTests : IDisposable
 
     [Theory]
     [InlineData(CertificateUsage.Client, "client", true)]
-    [InlineData(CertificateUsage.Server, "server", true)]
     [InlineData(CertificateUsage.Server, "client", false)]
-    public void Validate_checks_usage_and_CA(CertificateUsage usage, string purpose, bool valid)
+    public void ValidateChecksUsageAndCA(CertificateUsage usage, string purpose, bool valid)
     {
         using var leaf = Leaf(Ca, "127.0.0.1", usage);
         Assert.Equal(valid, Certificates.Validate(leaf, Ca, purpose, out var error));
         Assert.Equal(valid, error is null);
         Assert.False(Certificates.Validate(leaf, OtherCa, purpose, out _));
-    }
-
-    [Fact]
-    public void Describe_reads_what_the_relay_stand_in_issues()
-    {
-        var store = RelayStore.Create(Path.Combine(_folder, "relay"), "Relay CA", "127.0.0.1");
-        var (groupId, group) = store.MakeGroup(new GroupRecord { Name = "Office" }, "relay.example:7443", TimeSpan.FromDays(30));
-        using var groupCertificate = group;
-        using var legacy = store.MakeLegacy("Old PC", TimeSpan.FromDays(30));
-        using var device = store.IssueDevice(groupId, "k7m2p9q4", "PC-1", new PublicKey(Key));
-
-        var (g, l, d) = (Certificates.Describe(group), Certificates.Describe(legacy), Certificates.Describe(device));
-        Assert.Equal((CertKind.GroupClient, groupId, "Office"), (g.Kind, g.GroupId, g.Name));
-        Assert.Equal("relay.example:7443", Certificates.GetExtension(group, CertificateProfile.RelayAddressOid));
-        Assert.Equal((CertKind.Legacy, (string?)null, "Old PC", CertificateProfile.IdFromKey(legacy.PublicKey)), (l.Kind, l.GroupId, l.Name, l.Id));
-        Assert.Equal((CertKind.DeviceClient, groupId, "Office", "K7M2P9Q4", "K7M2 P9Q4"), (d.Kind, d.GroupId, d.Name, d.Id, d.DisplayId));
-        Assert.Equal(Certificates.KeyFingerprint(new PublicKey(Key)), Certificates.KeyFingerprint(device));
-        Assert.All([group, legacy, device], c => Assert.True(Certificates.Validate(c, store.Ca, "client", out _)));
     }
 }

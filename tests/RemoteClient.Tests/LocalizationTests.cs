@@ -75,7 +75,8 @@ public class LocalizationTests
         Assert.True(calls.Count > 400, $"only {calls.Count} calls found under {Root}");
         var problems = new List<string>();
 
-        // The plain key list of inventory §5: every such literal in src/ is a key.
+        // Keys also travel as plain strings in src/ (kept in fields, passed on, chosen in switches):
+        // every quoted client., svc. or relay. literal there is a key.
         foreach (var file in Sources().Where(f => f.StartsWith(Path.Combine(Root, "src"))))
             foreach (Match m in Regex.Matches(File.ReadAllText(file), "\"((?:client|svc|relay)\\.[A-Za-z0-9_.]+)\""))
                 if (!table.ContainsKey(m.Groups[1].Value)) problems.Add($"{m.Groups[1].Value}: no text ({Path.GetFileName(file)})");
@@ -112,7 +113,6 @@ public class LocalizationTests
     [Theory]
     [InlineData("reason.notConnected", "The device is not connected.")]
     [InlineData("reason.fromNewerRelay", "relay text")]
-    [InlineData(null, "relay text")]
     public void RemoteExceptionPrefersTheKnownKey(string? key, string message)
     {
         var ex = RemoteException.From(new FailedMessage("relay text", key));

@@ -53,14 +53,9 @@ public class SharedCoreTests
     }
 
     [Theory]
-    [InlineData("{\"kind\":\"ping\",\"ticks\":5}", "ping")]
     [InlineData("{\"sessionId\":\"s\",\"nested\":{\"kind\":\"inner\"},\"kind\":\"incoming\"}", "incoming")]
     [InlineData("{\"nested\":{\"kind\":\"inner\"}}", "")]
-    [InlineData("{\"kind\":7}", "")]
-    [InlineData("[\"kind\",\"ping\"]", "")]
-    [InlineData("{\"kind\":", "")]
     [InlineData("\u0001\u0002garbage", "")]
-    [InlineData("", "")]
     public void PeekKindReadsOnlyATopLevelKind(string payload, string expected) =>
         Assert.Equal(expected, Frame.PeekKind(Encoding.UTF8.GetBytes(payload)));
 

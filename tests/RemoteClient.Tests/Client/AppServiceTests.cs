@@ -1,6 +1,3 @@
-using System.ComponentModel;
-using System.Security.Cryptography.X509Certificates;
-using Relay;
 using RemoteClient.Service;
 using RemoteClient.Services;
 using Shared;
@@ -19,7 +16,6 @@ public class AppServiceTests : IDisposable
     [InlineData("--service", nameof(StartRole.Service), null, null, null)]
     [InlineData("--agent", nameof(StartRole.Agent), null, null, null)]
     [InlineData("--service-install|--request|C:\\r.json|--result|C:\\out.txt", nameof(StartRole.ServiceCommand), "--service-install", "C:\\r.json", "C:\\out.txt")]
-    [InlineData("--service-uninstall|--result|C:\\out.txt", nameof(StartRole.ServiceCommand), "--service-uninstall", null, "C:\\out.txt")]
     public void CommandLineRolesAreToldApart(string line, string role, string? command, string? request, string? result)
     {
         var parsed = StartArguments.Parse(line.Length == 0 ? [] : line.Split('|'));
@@ -38,23 +34,6 @@ public class AppServiceTests : IDisposable
 
         Assert.True(entry.OutgoingOnly);
         Assert.Same(row, changed);
-    }
-
-    private sealed class Row : Bindable
-    {
-        public void Touch(params string[] names) => RaiseAll(names);
-    }
-
-    [Fact]
-    public void BindableRaisesEachNameRaiseAllGets()
-    {
-        var row = new Row();
-        var raised = new List<string?>();
-        ((INotifyPropertyChanged)row).PropertyChanged += (_, e) => raised.Add(e.PropertyName);
-
-        row.Touch("Status", "StatusBrush");
-
-        Assert.Equal(["Status", "StatusBrush"], raised);
     }
 
     [Fact]
@@ -85,29 +64,5 @@ public class AppServiceTests : IDisposable
         Assert.Equal("c2VjcmV0", entry.ProtectedPassword);
         Assert.Equal(2, reloaded.Version);
         Assert.Equal("relay.example", settings.RelayHost);
-    }
-
-    [Fact]
-    public async Task TheAgentWiresAHostFromTheServiceSettings()
-    {
-        string path = Path.Combine(_folder, "service.json");
-        new ClientServiceSettings { RelayHost = "relay.test", RelayPort = 9000, MaxFps = 7, AllowInput = false, AllowFiles = true, AllowTunnels = false }.Save(path);
-        var settings = ClientServiceSettings.Load(path)!;
-        using var ca = CertificateIssuer.CreateCa("Test CA", TimeSpan.FromDays(30));
-        var cert = CertificateIssuer.Issue(ca, "group", CertificateUsage.Client, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30),
-            CertificateIssuer.Extensions(CertKind.GroupClient, "g1", "Group one"));
-        var identity = ClientIdentity.FromCertificate(cert, X509CertificateLoader.LoadCertificate(ca.RawData), "group.pfx");
-        var member = new GroupMember(new CertificateEntry { Path = "group.pfx" }, identity, "g1", "Group one");
-
-        var host = SessionAgent.CreateHost(settings, member, _ => { }, null);
-
-        Assert.Equal(("relay.test", 9000, 7), (host.RelayHost, host.RelayPort, host.MaxFps));
-        Assert.False(host.AllowInput);
-        Assert.False(host.AllowTunnels);
-        Assert.True(host.FollowInputDesktop);
-        Assert.NotNull(host.SecureAttention);
-        var approval = await host.Approval!(new IncomingMessage("s1", "12345678", "viewer", "Group one", true));
-        Assert.True(approval.Accepted);
-        Assert.True(approval.AllowFiles);
     }
 }

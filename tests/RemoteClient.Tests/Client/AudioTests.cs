@@ -37,7 +37,7 @@ public class AudioTests
     }
 
     [Fact]
-    public void Opus_RoundTrip_KeepsTheTone_AndConcealsALoss()
+    public void OpusRoundTripKeepsTheToneAndConcealsALoss()
     {
         using var encoder = new AudioEncoder();
         using var decoder = new AudioDecoder();
@@ -94,7 +94,7 @@ public class AudioTests
     }
 
     [Fact]
-    public async Task HostAudio_SendsNumberedPackets_SkipsSilence_ReopensAfterDeviceLoss()
+    public async Task HostAudioSendsNumberedPacketsSkipsSilenceReopensAfterDeviceLoss()
     {
         var opened = new List<ScriptedSource>();
         var first = new ScriptedSource(r => r switch
@@ -151,7 +151,7 @@ public class AudioTests
     [InlineData("+0 +1 +2 n n n n +3 n +4 +5 n", "0 1 2 S S 3")]        // refills after an underrun
     [InlineData("+4294967295 +0 +1 n n n", "4294967295 0 1")]           // sequence wraps
     [InlineData("+0 +1 +2 n +900 +901 +902 n", "0 900")]                // a new stream starts over
-    public void JitterBuffer_OrdersConcealsAndHoldsTheTarget(string script, string expected)
+    public void JitterBufferOrdersConcealsAndHoldsTheTarget(string script, string expected)
     {
         var jitter = new JitterBuffer();
         var output = new List<string>();
@@ -174,7 +174,7 @@ public class AudioTests
     }
 
     [Fact]
-    public void AudioPlayer_Tick_DecodesAPacket_AndPlaysSilenceWhenEmpty()
+    public void AudioPlayerTickDecodesAPacketAndPlaysSilenceWhenEmpty()
     {
         using var encoder = new AudioEncoder();
         using var player = new AudioPlayer(() => null) { Enabled = true };
@@ -212,7 +212,7 @@ public class AudioTests
     static string TempMarker() => Path.Combine(Path.GetTempPath(), $"muted-speakers-{Guid.NewGuid():N}.txt");
 
     [Fact]
-    public void SpeakerMute_HoldsForEverySession_AndLeavesTheUsersMuteAlone()
+    public void SpeakerMuteHoldsForEverySessionAndLeavesTheUsersMuteAlone()
     {
         var endpoints = new FakeEndpoints();
         string marker = TempMarker();
@@ -258,7 +258,7 @@ public class AudioTests
     }
 
     [Fact]
-    public void SpeakerMute_RestoreAfterCrash_UnmutesFromTheMarker()
+    public void SpeakerMuteRestoreAfterCrashUnmutesFromTheMarker()
     {
         var endpoints = new FakeEndpoints();
         string marker = TempMarker();

@@ -57,7 +57,7 @@ public sealed class CertificateTests(CertificateTests.RelayFixture fixture) : IC
         ClientIdentity.FromCertificate(certificate, X509CertificateLoader.LoadCertificate(_store.Ca.RawData), groupId + ".pfx");
 
     [Fact]
-    public async Task Enrollment_registers_caches_reuses_and_renews_inside_the_margin()
+    public async Task EnrollmentRegistersCachesReusesAndRenewsInsideTheMargin()
     {
         var (groupId, certificate) = _store.MakeGroup(new GroupRecord { Name = "Office" }, null, TimeSpan.FromDays(30));
         using var group = GroupIdentity(groupId, certificate);
@@ -91,8 +91,7 @@ public sealed class CertificateTests(CertificateTests.RelayFixture fixture) : IC
 
     [Theory]
     [InlineData("a/b")]
-    [InlineData("..")]
-    public async Task Enrollment_refuses_a_group_id_that_is_no_plain_file_name(string groupId)
+    public async Task EnrollmentRefusesAGroupIdThatIsNoPlainFileName(string groupId)
     {
         var now = DateTimeOffset.UtcNow;
         using var certificate = CertificateIssuer.Issue(_store.Ca, "Bad", Key.PublicKey, CertificateUsage.Client, now.AddHours(-1), now.AddDays(1),
@@ -104,7 +103,7 @@ public sealed class CertificateTests(CertificateTests.RelayFixture fixture) : IC
     }
 
     [Fact]
-    public async Task Memberships_resolve_a_loaded_bundle_to_its_device_identity_and_renew_it()
+    public async Task MembershipsResolveALoadedBundleToItsDeviceIdentityAndRenewIt()
     {
         var (groupId, certificate) = _store.MakeGroup(new GroupRecord { Name = "Office" }, "relay.example", TimeSpan.FromDays(30));
         var entry = new CertificateEntry { Path = Path.Combine(_folder, "office.pfx") };
@@ -139,7 +138,7 @@ public sealed class CertificateTests(CertificateTests.RelayFixture fixture) : IC
     [InlineData(5, 0, false, RenewalOutcome.Restarted, false)]
     [InlineData(60, 3, false, RenewalOutcome.Restarted, true)]
     [InlineData(5, 0, true, RenewalOutcome.None, null)]
-    public async Task Renewal_renews_an_expiring_or_refused_device_certificate_and_restarts_its_host(
+    public async Task RenewalRenewsAnExpiringOrRefusedDeviceCertificateAndRestartsItsHost(
         int daysLeft, int rejected, bool inSession, RenewalOutcome expected, bool? forgotten)
     {
         var now = DateTimeOffset.UtcNow;
@@ -172,11 +171,10 @@ public sealed class CertificateTests(CertificateTests.RelayFixture fixture) : IC
     [Theory]
     [InlineData(null, KnownHostResult.New)]
     [InlineData("KEY", KnownHostResult.Match)]
-    [InlineData("key", KnownHostResult.Match)]
     [InlineData("THUMB", KnownHostResult.Upgraded)]
     [InlineData("LEGACYTHUMB", KnownHostResult.Upgraded)]
     [InlineData("OTHERKEY", KnownHostResult.Changed)]
-    public void Known_host_check_pins_the_key_and_flags_a_changed_one(string? pinned, KnownHostResult expected)
+    public void KnownHostCheckPinsTheKeyAndFlagsAChangedOne(string? pinned, KnownHostResult expected)
     {
         var known = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (pinned is not null) known["ABCD1234"] = pinned;

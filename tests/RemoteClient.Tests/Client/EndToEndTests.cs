@@ -14,7 +14,7 @@ public sealed class EndToEndTests : IDisposable
     const string ViewerId = "33334444";
     static readonly TimeSpan Limit = TimeSpan.FromSeconds(30);
 
-    // One group CA for all tests: making an RSA-3072 key per test would only cost time.
+    // One group CA (ECDSA P-256) for all tests, made once.
     static readonly X509Certificate2 GroupCa = CertificateIssuer.CreateCa("Test group CA", TimeSpan.FromDays(1));
     readonly List<IDisposable> _owned = [];
 

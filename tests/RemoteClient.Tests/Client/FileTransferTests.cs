@@ -6,7 +6,7 @@ namespace RemoteClient.Tests.Client;
 /// <summary>The viewer's file API against the host's own HostFileTransfer, on a temp folder.</summary>
 public sealed class FileTransferTests : IDisposable
 {
-    readonly string _root = Directory.CreateTempSubdirectory("extras-files-").FullName;
+    readonly string _root = Directory.CreateTempSubdirectory("file-transfer-").FullName;
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
@@ -18,7 +18,7 @@ public sealed class FileTransferTests : IDisposable
     }
 
     [Fact]
-    public async Task Files_ListDownloadUploadMakeFolderAndDelete()
+    public async Task FilesListDownloadUploadMakeFolderAndDelete()
     {
         using var host = await HostSide.StartAsync();
         var viewer = host.Viewer;
@@ -83,7 +83,7 @@ public sealed class FileTransferTests : IDisposable
     [InlineData(false, "download", "client.filesvc.denied")]
     [InlineData(false, "upload", "client.filesvc.denied")]
     [InlineData(false, "mkdir", "client.filesvc.denied")]
-    public async Task Files_RefusedPathOrFilesNotAllowed_GiveTheHostsError(bool allowFiles, string operation, string key)
+    public async Task FilesRefusedPathOrFilesNotAllowedGiveTheHostsError(bool allowFiles, string operation, string key)
     {
         using var host = await HostSide.StartAsync(allowFiles: allowFiles);
         var viewer = host.Viewer;
@@ -116,7 +116,7 @@ public sealed class FileTransferTests : IDisposable
     }
 
     [Fact]
-    public async Task Cancel_StopsADownload_AndFreesTheTurn()
+    public async Task CancelStopsADownloadAndFreesTheTurn()
     {
         using var host = await HostSide.StartAsync();
         var source = Path.Combine(_root, "big.bin");

@@ -42,7 +42,7 @@ public sealed class RelayClientTests : IAsyncLifetime
             () => "127.0.0.1", () => _server.Port, _ => { });
 
     [Fact]
-    public async Task Legacy_proof_carries_the_legacy_id_into_the_group()
+    public async Task LegacyProofCarriesTheLegacyIdIntoTheGroup()
     {
         using var set = GroupSet("Office");
         using var legacy = _server.Store.MakeLegacy("old-pc", TimeSpan.FromDays(30));
@@ -53,7 +53,7 @@ public sealed class RelayClientTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Peer_list_shows_an_online_host_and_a_password_set_is_read_back()
+    public async Task PeerListShowsAnOnlineHostAndAPasswordSetIsReadBack()
     {
         using var set = GroupSet("Office");
         using var hostKey = DeviceKey.CreateNew(null);
@@ -76,7 +76,7 @@ public sealed class RelayClientTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Disabled_peer_list_is_reported_by_group()
+    public async Task DisabledPeerListIsReportedByGroup()
     {
         using var set = GroupSet("Hidden", listDisabled: true);
         using var key = DeviceKey.CreateNew(null);

@@ -146,7 +146,7 @@ public sealed class TunnelTerminalTests
     }
 
     [Fact]
-    public async Task Forward_CarriesBytesBothWaysThroughTheHostsMux_AndCounts()
+    public async Task ForwardCarriesBytesBothWaysThroughTheHostsMuxAndCounts()
     {
         using var echo = EchoServer();
         using var host = await HostSide.StartAsync();
@@ -203,7 +203,7 @@ public sealed class TunnelTerminalTests
     }
 
     [Fact]
-    public async Task Forward_RefusedByTheHost_ReportsTheHostsReason()
+    public async Task ForwardRefusedByTheHostReportsTheHostsReason()
     {
         // A port nothing listens on.
         var closed = new TcpListener(IPAddress.Loopback, 0);
@@ -237,7 +237,7 @@ public sealed class TunnelTerminalTests
     }
 
     [Fact]
-    public async Task StartForward_LocalPortInUse_ThrowsSocketException_AndAfterTheEndRemoteException()
+    public async Task StartForwardLocalPortInUseThrowsSocketExceptionAndAfterTheEndRemoteException()
     {
         var busy = new TcpListener(IPAddress.Loopback, 0);
         busy.Start();
@@ -259,7 +259,7 @@ public sealed class TunnelTerminalTests
     /// <summary>cmd is found through %ComSpec%; here a script that runs sh stands in for it.</summary>
     static string ShellScript()
     {
-        var script = Path.Combine(Path.GetTempPath(), "extras-shell-" + Guid.NewGuid().ToString("N") + ".sh");
+        var script = Path.Combine(Path.GetTempPath(), "terminal-shell-" + Guid.NewGuid().ToString("N") + ".sh");
         File.WriteAllText(script, "#!/bin/sh\nexec /bin/sh -s\n");
         File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return script;
@@ -282,7 +282,7 @@ public sealed class TunnelTerminalTests
     }
 
     [Fact]
-    public async Task Terminal_OpensRelaysInputAndOutput_InterruptsAndCloses()
+    public async Task TerminalOpensRelaysInputAndOutputInterruptsAndCloses()
     {
         if (OperatingSystem.IsWindows() || !File.Exists("/bin/sh")) return;
         var script = ShellScript();
@@ -328,9 +328,9 @@ public sealed class TunnelTerminalTests
     [InlineData("refused")]
     [InlineData("unknown-shell")]
     [InlineData("cannot-start")]
-    public async Task Terminal_RefusedOrFailing_ReportsWhy(string why)
+    public async Task TerminalRefusedOrFailingReportsWhy(string why)
     {
-        var missing = Path.Combine(Path.GetTempPath(), "extras-no-such-shell-" + Guid.NewGuid().ToString("N"));
+        var missing = Path.Combine(Path.GetTempPath(), "terminal-no-such-shell-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("ComSpec", missing);
         try
         {

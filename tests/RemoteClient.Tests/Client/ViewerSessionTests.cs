@@ -54,7 +54,7 @@ public sealed class ViewerSessionTests
     }
 
     [Fact]
-    public async Task Session_RaisesEventsForHostFramesAndSendsSettingsInputAndAcks()
+    public async Task SessionRaisesEventsForHostFramesAndSendsSettingsInputAndAcks()
     {
         var (host, viewerLink, sockets) = await LinkPairAsync();
         using var _ = sockets;
@@ -115,7 +115,7 @@ public sealed class ViewerSessionTests
     }
 
     [Fact]
-    public async Task Screenshot_IsMatchedById_AndAnEmptyReplyIsAnError()
+    public async Task ScreenshotIsMatchedByIdAndAnEmptyReplyIsAnError()
     {
         var (host, viewerLink, sockets) = await LinkPairAsync();
         using var _ = sockets;
@@ -153,7 +153,7 @@ public sealed class ViewerSessionTests
     }
 
     [Fact]
-    public async Task HostClosing_EndsTheSessionAsLostOnce()
+    public async Task HostClosingEndsTheSessionAsLostOnce()
     {
         var (host, viewerLink, sockets) = await LinkPairAsync();
         using var session = new ViewerSession(viewerLink, new ScreenCanvas(FakeDecode));
@@ -168,7 +168,7 @@ public sealed class ViewerSessionTests
     }
 
     [Fact]
-    public async Task FrameWindow_BlocksAtTwo_FreesOnCumulativeAckAndOnTimeout()
+    public async Task FrameWindowBlocksAtTwoFreesOnCumulativeAckAndOnTimeout()
     {
         var window = new FrameWindow(2);
         Assert.Equal(1, window.Sent());
@@ -202,7 +202,7 @@ public sealed class ViewerSessionTests
     }
 
     [Fact]
-    public void Canvas_AppliesRegionsAtTheirPlaces_AndAnEmptyListAsTheWholeFrame()
+    public void CanvasAppliesRegionsAtTheirPlacesAndAnEmptyListAsTheWholeFrame()
     {
         var canvas = new ScreenCanvas(FakeDecode);
         var frame = new byte[16 * 8 * 4];

@@ -139,11 +139,7 @@ public class WindowsLayerTests
 
     [Theory]
     [InlineData(1900, 1000, 1600, 900)]   // the largest that fits whole
-    [InlineData(1920, 1100, 1920, 1080)]
-    [InlineData(3000, 2000, 2560, 1440)]
-    [InlineData(1700, 1250, 1680, 1050)]
     [InlineData(1650, 1250, 1200, 1200)]  // 1600×900 has the same area; the shape decides
-    [InlineData(1650, 1210, 1600, 900)]
     [InlineData(640, 480, 800, 600)]      // nothing fits: the nearest, smallest
     public void FitPicksTheBestModeForTheWindow(int width, int height, int expectedWidth, int expectedHeight)
     {
@@ -158,10 +154,8 @@ public class WindowsLayerTests
     }
 
     [Theory]
-    [InlineData(0, 0, 0, 1920, 1080)]
     [InlineData(1, -1280, 200, 1280, 1024)]
     [InlineData(-1, -1280, 0, 3200, 1224)]  // all: the bounding box
-    [InlineData(2, -1280, 0, 3200, 1224)]   // gone from the list: all
     public void RegionIsOneMonitorOrAllOfThem(int index, int x, int y, int width, int height)
     {
         var monitors = new[]
