@@ -74,9 +74,9 @@ internal static partial class ClientServiceManager
             installed = true;
             return true;
         }
-        catch (InvalidOperationException)
+        catch (InvalidOperationException ex) when (ex.InnerException is System.ComponentModel.Win32Exception { NativeErrorCode: 1060 })
         {
-            // This exception is treated as a definite absent answer, the same as 1060.
+            // ServiceController wraps the SCM error; only 1060 is a definite absent answer.
             return true;
         }
         catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1060)

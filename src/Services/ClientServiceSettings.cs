@@ -77,7 +77,8 @@ public sealed class ClientServiceSettings
         ProtectedPassword = "";
     }
 
-    public static ClientServiceSettings Load() => Load(FilePath);
+    /// <summary>A missing or unreadable file gives the default settings.</summary>
+    public static ClientServiceSettings Load() => Load(FilePath) ?? new ClientServiceSettings();
 
     internal static ClientServiceSettings? Load(string path)
     {

@@ -129,9 +129,8 @@ public sealed record GroupMember(CertificateEntry Entry, ClientIdentity Identity
           {
               if (member.Identity.Info.Kind != CertKind.DeviceClient) return null;
               var current = _members ?? new List<GroupMember>();
-              // The match is by group id, so the first member of that group is replaced, whichever
-              // entry it came from.
-              var index = current.FindIndex(m => string.Equals(m.GroupId, member.GroupId, StringComparison.Ordinal));
+              // The match is by entry, so a group with several entries keeps its other members.
+              var index = current.FindIndex(m => ReferenceEquals(m.Entry, member.Entry));
               if (index < 0) return null;
               // This throws InvalidOperationException if the member's entry is no longer in the
               // set.

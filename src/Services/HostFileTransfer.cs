@@ -432,6 +432,7 @@ public sealed class HostFileTransfer : IDisposable
         }
         catch (Exception ex)
         {
+            try { stream.Dispose(); } catch { }
             try { File.Delete(temp); } catch { }
             return LocalizedText.Raw(ex.Message);
         }

@@ -337,7 +337,7 @@ public sealed partial class HostService : IRenewableHost
                 initiator: true, request.SessionId, request.ViewerId, sessionCts.Token);
         }
         catch (Exception ex) when (ex is EndToEndException or IOException or InvalidDataException
-            or OperationCanceledException or System.Text.Json.JsonException)
+            or OperationCanceledException or ObjectDisposedException or System.Text.Json.JsonException)
         {
             // The relay link held up, but the peers could not reach each other
             // through it — say that, instead of showing a connected screen

@@ -86,7 +86,7 @@ public static class TileCodec
 
             // Rejects negative or overrunning image lengths and rectangles that are empty or
             // extend past the frame, so every decoded tile lies within width by height.
-            if (jpegSize < 0 || offset + jpegSize > payload.Length ||
+            if (jpegSize < 0 || jpegSize > payload.Length - offset ||
                 rect.Width < 1 || rect.Height < 1 || rect.X + rect.Width > width || rect.Y + rect.Height > height)
                 throw new InvalidDataException(Shared.L.T("client.frame.imageTile"));
 

@@ -129,7 +129,7 @@ public sealed class AudioConverter
 
     void AppendSource(float left, float right)
     {
-        if (!_started) { _started = true; _source[0] = left; _source[1] = right; _sourceCount = 1; }
+        if (!_started) { _started = true; _source[0] = left; _source[1] = right; _sourceCount = 1; return; }
         if (_source.Length < (_sourceCount + 1) * 2)
             Array.Resize(ref _source, _source.Length * 2);
         _source[_sourceCount * 2] = left;

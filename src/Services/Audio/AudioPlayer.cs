@@ -161,5 +161,7 @@ public sealed class AudioPlayer : IDisposable
             _renderer = null;
         }
         r?.Dispose();
+        // The playback thread has stopped, so the decoder it used is released here.
+        _decoder?.Dispose();
     }
 }

@@ -14,6 +14,8 @@ public sealed class VideoStream : IDisposable
     (int Width, int Height, int Fps, int Quality) _settings;
     byte[] _previous = [];
     byte[] _current = [];
+    /// <summary>A reset frame gave no output, so the next frame sent still covers the whole picture.</summary>
+    bool _resetUnsent;
 
     /// <summary>Heurystyka H.264: wyższa jakość podnosi bitrate, ale pozostaje w bezpiecznym paśmie.</summary>
     public static int Bitrate(int width, int height, int fps, int quality)
@@ -64,8 +66,16 @@ public sealed class VideoStream : IDisposable
         // Duration is in 100 ns ticks, so 30 fps gives 333,333; Max keeps an fps of zero from
         // dividing by zero.
         var nal = _encoder!.Encode(_previous, timestamp, 10_000_000 / Math.Max(1, fps), out var isKey);
-        if (nal.Length == 0) return null;
-        IReadOnlyList<TileRect> regions = reset ? new List<TileRect>() : TileDiff.Merge(tiles, width, height, 64);
+        if (nal.Length == 0)
+        {
+            // Nothing was sent, so the next delta is found against the last frame that was; after
+            // an unsent reset frame the next frame sent covers the whole picture.
+            if (reset) _resetUnsent = true;
+            else (_previous, _current) = (_current, _previous);
+            return null;
+        }
+        IReadOnlyList<TileRect> regions = reset || _resetUnsent ? new List<TileRect>() : TileDiff.Merge(tiles, width, height, 64);
+        _resetUnsent = false;
         return new EncodedScreen(FrameType.VideoDelta, VideoFrameCodec.Encode(
             new VideoFrame(width, height, DateTime.UtcNow.Ticks, isKey, nal, regions)));
     }

@@ -64,5 +64,9 @@ public class AppServiceTests : IDisposable
         Assert.Equal("c2VjcmV0", entry.ProtectedPassword);
         Assert.Equal(2, reloaded.Version);
         Assert.Equal("relay.example", settings.RelayHost);
+
+        // No service.json on this machine: the service's roles start from the defaults.
+        Assert.False(File.Exists(ClientServiceSettings.FilePath));
+        Assert.Empty(ClientServiceSettings.Load().Certificates);
     }
 }

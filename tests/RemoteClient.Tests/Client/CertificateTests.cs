@@ -106,23 +106,30 @@ public sealed class CertificateTests(CertificateTests.RelayFixture fixture) : IC
     public async Task MembershipsResolveALoadedBundleToItsDeviceIdentityAndRenewIt()
     {
         var (groupId, certificate) = _store.MakeGroup(new GroupRecord { Name = "Office" }, "relay.example", TimeSpan.FromDays(30));
+        // The group's bundle is configured twice, so the group holds two entries.
         var entry = new CertificateEntry { Path = Path.Combine(_folder, "office.pfx") };
+        var copy = new CertificateEntry { Path = Path.Combine(_folder, "office-copy.pfx") };
         using (certificate) File.WriteAllBytes(entry.Path, Certificates.ExportPfx(certificate, _store.Ca, "secret"));
-        using var set = CertificateSet.LoadAvailable([entry], Flags, out var failed,
-            new Dictionary<CertificateEntry, string>(ReferenceEqualityComparer.Instance) { [entry] = "secret" });
+        File.Copy(entry.Path, copy.Path);
+        using var set = CertificateSet.LoadAvailable([entry, copy], Flags, out var failed,
+            new Dictionary<CertificateEntry, string>(ReferenceEqualityComparer.Instance) { [entry] = "secret", [copy] = "secret" });
         Assert.Empty(failed);
         var groups = new GroupMemberships(set!, Enrollment(), () => "127.0.0.1", () => _relay.Port, _log.Add);
 
-        var member = Assert.Single(await groups.ResolveAsync(CancellationToken.None));
+        var members = await groups.ResolveAsync(CancellationToken.None);
+        Assert.Equal([entry, copy], members.Select(m => m.Entry));
+        var member = members[1];
         Assert.Equal((CertKind.DeviceClient, groupId), (member.Identity.Info.Kind, member.GroupId));
         Assert.Equal(member.Identity.Info.Id, groups.DeviceId);
         Assert.Empty(groups.Failures);
 
-        // A refused certificate is forgotten and registered anew with the group certificate.
+        // A refused certificate is forgotten and registered anew with the group certificate; only
+        // the renewed entry's member changes.
         var renewed = await groups.RenewAsync(member, forgetCached: true, CancellationToken.None);
         Assert.NotNull(renewed);
         Assert.NotEqual(member.Identity.Info.Thumbprint, renewed.Identity.Info.Thumbprint);
         Assert.Equal(renewed.Identity.Info.Id, groups.DeviceId);
+        Assert.Equal([(entry, members[0].Identity), (copy, renewed.Identity)], groups.OrderedFor(null).Select(m => (m.Entry, m.Identity)));
         member.Identity.Dispose();
         await groups.DisposeAsync();
     }
