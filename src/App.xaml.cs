@@ -18,10 +18,10 @@ public partial class App : Application
         switch (start.Role)
         {
             case StartRole.Service:
-                L.Use(ClientServiceSettings.Load()?.Language);
+                L.Use(ClientServiceSettings.Load().Language);
                 return ClientWindowsServiceHost.Run();
             case StartRole.Agent:
-                L.Use(ClientServiceSettings.Load()?.Language);
+                L.Use(ClientServiceSettings.Load().Language);
                 return SessionAgent.Run();
             case StartRole.ServiceCommand:
                 // Elevated and hidden: the result goes back to the window through the result file.
