@@ -1,16 +1,5 @@
 using Shared;
-using System.Buffers.Binary;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using System.Windows.Threading;
 
 namespace RemoteClient;
 
@@ -102,7 +91,7 @@ public sealed class HostRow(Services.GroupMember member) : Bindable
             // bound write-back could replace the password with dots.
             if (ReadOnly || value == _password) return;
             _password = value; Dirty = true;
-            RaiseAll("Password", "CanShow");
+            RaiseAll(nameof(Password), nameof(CanShow));
         }
     }
 
@@ -121,7 +110,7 @@ public sealed class HostRow(Services.GroupMember member) : Bindable
     public string Note
     {
         get => _note;
-        set { _note = value; RaiseAll("Note", "HasNote"); }
+        set { _note = value; RaiseAll(nameof(Note), nameof(HasNote)); }
     }
 
     public Brush NoteBrush
@@ -162,7 +151,7 @@ public sealed class HostRow(Services.GroupMember member) : Bindable
         _mode = passwordMode is ModeOwn or ModeAuto or ModeNone ? passwordMode : requiresPassword ? ModeOwn : ModeNone;
         _requirePassword = requiresPassword;
         // a host that requires a password without returning one: its password is unreadable
-        _unreadable = Mode == ModeOwn & requiresPassword && password is null;
+        _unreadable = Mode == ModeOwn && requiresPassword && password is null;
         // A none-mode row never keeps a password, even if one was returned.
         if (Mode == ModeNone) _password = "";
         else _password = password ?? "";
@@ -175,62 +164,4 @@ public sealed class HostRow(Services.GroupMember member) : Bindable
     /// </summary>
     void RaiseModeChanged() => RaiseAll(nameof(Mode), nameof(ModeText), nameof(CanEdit), nameof(CanGenerate), nameof(CanShow),
         nameof(ReadOnly), nameof(ShowText), nameof(PasswordText), nameof(Password), nameof(RequirePassword));
-}
-
-/// <summary>A dropdown entry. Equality and hashing include both fields.</summary>
-public sealed record GroupChoice(string GroupId, string Name)
-{
-    public override string ToString() => Name;
-}
-
-public sealed record PeerRow(string DisplayId, string Name, string AccessText, string StateText, string GroupName,
-    string GroupId, bool RequiresPassword);
-
-/// <summary>Asks whether to accept an incoming remote session; rejects automatically after the countdown.</summary>
-public partial class IncomingRequestWindow : Window
-{
-    readonly System.Windows.Threading.DispatcherTimer _timer;
-
-    /// <summary>
-    /// This is read by the caller after the dialog returns.
-    /// </summary>
-    public bool AllowFiles => AllowFilesCheck.IsChecked == true;
-    /// <summary>
-    /// Each one-second tick subtracts one before checking, so the request is rejected on the 60th
-    /// tick.
-    /// </summary>
-    int _secondsLeft = 60;
-
-    public IncomingRequestWindow(Shared.IncomingMessage request)
-    {
-        InitializeComponent();
-        WindowTheme.ApplyDarkTitleBar(this);
-        ViewerText.Text = request.ViewerName + "\nID: " + Format.PeerId(request.ViewerId);
-        if (!string.IsNullOrWhiteSpace(request.GroupName))
-        {
-            GroupText.Text = L.T("client.incoming.group", ("group", request.GroupName));
-            GroupText.Visibility = Visibility.Visible;
-        }
-        WarningText.Text = request.AllowInput ? L.T("client.incoming.withControl") : L.T("client.incoming.viewOnly");
-        _timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        _timer.Tick += (_, _) =>
-        {
-            _secondsLeft--;
-            UpdateCountdown();
-            // Setting DialogResult closes the dialog, so the timer is stopped first and no further
-            // tick runs.
-            if (_secondsLeft <= 0) { _timer.Stop(); DialogResult = false; }
-        };
-        UpdateCountdown();
-        _timer.Start();
-        // Brings the request to the front, since it can arrive while another window has focus.
-        Loaded += (_, _) => Activate();
-        // Closing another way, such as the title bar, must also stop the timer so no tick sets
-        // DialogResult on a closed window.
-        Closed += (_, _) => _timer.Stop();
-    }
-
-    void UpdateCountdown() => CountdownText.Text = _secondsLeft > 0 ? L.T("client.incoming.autoReject", ("seconds", _secondsLeft)) : L.T("client.incoming.expired");
-    void Accept_Click(object sender, RoutedEventArgs e) { _timer.Stop(); DialogResult = true; }
-    void Reject_Click(object sender, RoutedEventArgs e) { _timer.Stop(); DialogResult = false; }
 }
