@@ -41,7 +41,7 @@ public partial class ViewerWindow : Window
             }
         }
 
-        // Eski hareketleri at.
+        // Drop older movements.
         Volatile.Write(ref _pendingCursor, update);
         // Only one ApplyPendingCursor is queued at a time. Later updates overwrite _pendingCursor,
         // so the UI thread applies only the newest position and stale moves are dropped.
@@ -716,7 +716,7 @@ public partial class ViewerWindow : Window
 
     void ShowEnded(string reason)
     {
-        // bağlantı koptu
+        // The connection has ended.
         _player.Dispose();
 
         // A non-null _reconnectCts means a reconnect is running or the final ended state is
@@ -730,7 +730,7 @@ public partial class ViewerWindow : Window
         _toastTimer?.Stop();
         MonitorToast.Visibility = Visibility.Collapsed;
 
-        // Geçici kopmalarda (IP değişimi, internet kesilmesi vb.) bir süre otomatik olarak yeniden bağlanmayı dener.
+        // On temporary drops (IP change, internet outage and so on) it tries to reconnect automatically for a while.
         if (Reconnect is { } && _session.ConnectionLost && _desktop is not null && !_closing)
         {
             _ = ReconnectAsync(reason);
@@ -1384,7 +1384,7 @@ public partial class ViewerWindow : Window
             var key = preset.Key;
             if (preset.Video)
             {
-                // H264 yoksa seçilemez; neden olmadığı menü ipucunda yazar.
+                // Without H.264 it cannot be chosen; the menu tooltip says why.
                 var available = ViewerSession.CanReceiveVideo;
                 quality.Items.Add(Item(preset.Name, () => SetQuality(key), _settings.ViewerQuality == key, available,
                     null, available ? L.T("client.viewer.videoTip") : L.T("client.viewer.noH264")));

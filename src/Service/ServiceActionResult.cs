@@ -8,7 +8,7 @@ namespace RemoteClient.Service
     /// Result of a single service action.
     /// </summary>
     /// <param name="NotCopied">
-    /// <see cref="IReadOnlyList{T}"/> of paths that were not copied.
+    /// <see cref="IReadOnlyList{T}"/> of the certificates that were not copied, each named by its group or else its file name.
     /// </param>
     internal sealed record ServiceActionResult(
         bool Success,

@@ -30,18 +30,18 @@ public sealed partial class HostService : IRenewableHost
     public bool AllowInput { get; set; } = true;
     public bool AllowClipboard { get; set; } = true;
     public bool AllowAudio { get; set; } = true;
-    /// <summary>Schaltet den lokalen Ton stumm, solange der Betrachter es
-    /// wünscht; wird am Ende der Sitzung wieder freigegeben.</summary>
+    /// <summary>Mutes the local sound while the viewer asks for it; released
+    /// again when the session ends.</summary>
     public Audio.SpeakerMute? SpeakerMute { get; set; }
     public Func<Audio.IAudioSource?> AudioSource { get; set; } = Audio.LoopbackCapture.Open;
     public bool AllowTerminal { get; set; } = true;
     public bool AllowTunnels { get; set; } = true;
     public bool AllowDirect { get; set; } = true;
-    /// <summary>Wechselt vor Erfassung und Eingabe auf den Desktop, der gerade
-    /// die Eingabe erhält.</summary>
+    /// <summary>Switches to the desktop that currently receives input before
+    /// capturing and injecting input.</summary>
     public bool FollowInputDesktop { get; set; }
-    /// <summary>Löst die Strg+Alt+Entf-Abfolge aus. Gibt an, ob das gelungen
-    /// ist.</summary>
+    /// <summary>Triggers the Ctrl+Alt+Del sequence. Returns whether that
+    /// succeeded.</summary>
     public Func<bool>? SecureAttention { get; set; }
     public string? VerificationCode { get; private set; }
     public string? ConnectionPath { get; private set; }
@@ -63,8 +63,8 @@ public sealed partial class HostService : IRenewableHost
     }
 
     /// <summary>
-    /// Die zuletzt vom Relay empfangene Richtlinie. <c>null</c>, solange
-    /// keine anliegt. Wird bei jedem Verbindungsaufbau gelöscht.
+    /// The policy last received from the relay. <c>null</c> while there is
+    /// none. Cleared on every new connection.
     /// </summary>
     public HostPolicyMessage? Policy
     {
@@ -72,11 +72,11 @@ public sealed partial class HostService : IRenewableHost
         private set => Volatile.Write(ref _policy, value);
     }
 
-    /// <summary>Abgelehnte Verbindungsversuche in Folge (Authentifizierungsfehler).</summary>
+    /// <summary>Rejected connection attempts in a row (authentication failures).</summary>
     public int RejectedConnects => Volatile.Read(ref _rejectedConnects);
 
-    /// <summary>Gateway-Suche, zwischengespeichert: ein Fehlschlag wird nach
-    /// einer Minute wiederholt, ein Erfolg nach zehn.</summary>
+    /// <summary>Gateway discovery, cached: a failure is retried after one
+    /// minute, a success after ten.</summary>
     private Task<UpnpGateway?> GetUpnpAsync(CancellationToken ct)
     {
         // The lock makes concurrent callers share one discovery task and one timestamp.
@@ -123,14 +123,14 @@ public sealed partial class HostService : IRenewableHost
     public bool InSession => Volatile.Read(ref _sessionCts) != null;
 
     /// <summary>
-    /// Die angezeigte ID dieses Geräts.
+    /// The displayed id of this device.
     /// </summary>
     public string PeerId => _identity.Info.DisplayId;
 
     /// <summary>
-    /// Die Richtlinie aus dem letzten <see cref="HostPolicyMessage"/>. Mit
-    /// <c>Volatile</c> gelesen und geschrieben, weil die Verbindung sie auf
-    /// ihrem eigenen Faden schreibt, die Anzeige sie aber auf dem ihren liest.
+    /// The policy from the last <see cref="HostPolicyMessage"/>. Read and
+    /// written with <c>Volatile</c>, because the connection writes it on its
+    /// own thread while the display reads it on its own.
     /// </summary>
     private HostPolicyMessage? _policy;
 
@@ -143,13 +143,13 @@ public sealed partial class HostService : IRenewableHost
             var token = _cts.Token;
             _worker = Task.Run(() => RunAsync(token));
 
-            // Gateway-Suche beim Start anstoßen, damit sie bereitliegt.
+            // Start the gateway discovery now, so it is ready when needed.
             if (AllowDirect) _ = GetUpnpAsync(CancellationToken.None);
         }
     }
 
-    /// <summary>Stoppt den Host, wartet aber höchstens 5 s: hängt sich ein
-    /// Schreibvorgang auf, muss das Programm dennoch schließen können.</summary>
+    /// <summary>Stops the host, but waits at most 5 s: if a write hangs,
+    /// the program must still be able to close.</summary>
     public async Task StopAsync()
     {
         CancellationTokenSource? cts;
@@ -165,9 +165,9 @@ public sealed partial class HostService : IRenewableHost
         // here.
         if (cts == null) return;
         try { cts.Cancel(); } catch { }
-        // Die aktive Sitzung abbauen.
+        // Tear down the active session.
         DropSession();
-        // Auch die Relay-Verbindung schließen, damit das Beenden nicht hängenbleibt.
+        // Close the relay connection too, so that stopping does not hang.
         try { _activeTcp?.Close(); } catch { }
         if (worker != null)
         {
@@ -180,12 +180,12 @@ public sealed partial class HostService : IRenewableHost
         if (worker?.IsCompleted == true) cts.Dispose();
     }
 
-    /// <summary>Bricht die aktuelle Sitzung ab (der Host bleibt online).</summary>
+    /// <summary>Ends the current session (the host stays online).</summary>
     public void DropSession()
     {
         // Null outside a session, so this then only closes the relay socket.
         try { Volatile.Read(ref _sessionCts)?.Cancel(); } catch { }
-        // Die Verbindung schließen, falls der Abbruch sie noch nicht erreicht.
+        // Close the connection in case the cancellation has not reached it yet.
         try { _activeTcp?.Close(); } catch { }
     }
 
@@ -224,8 +224,8 @@ public sealed partial class HostService : IRenewableHost
                 }
                 catch (Exception ex)
                 {
-                    // Ein Authentifizierungsfehler vor dem Verbindungsaufbau
-                    // ist kein Netzausfall und wird gezählt.
+                    // An authentication failure before the connection is up
+                    // is not a network outage and is counted.
                     if (!connected && ex is AuthenticationException)
                         Interlocked.Increment(ref _rejectedConnects);
                     _log(Shared.L.T("client.hostsvc.log.host", ("error", ex.Message)));
@@ -397,8 +397,8 @@ public sealed partial class HostService : IRenewableHost
         var directMessages = Channel.CreateUnbounded<byte[]>();
         var capture = CaptureLoopAsync(link, state, sessionCts.Token);
         var cursor = CursorLoopAsync(link, state, sessionCts.Token);
-        // Audio läuft nur, wenn der Host es erlaubt; gesendet wird, solange der
-        // Betrachter es kann und will.
+        // Audio runs only when the host allows it; it is sent while the
+        // viewer can take it and wants it.
         Task audioSend = Task.CompletedTask;
         Task audio = Task.CompletedTask;
         if (AllowAudio)
@@ -424,9 +424,9 @@ public sealed partial class HostService : IRenewableHost
         finally
         {
             try { sessionCts.Cancel(); } catch { }
-            // Ohne das Schließen bleibt eine Schleife, die noch auf einer Leitung
-            // steckt, an ihr hängen, auch wenn der Abbruch sie bereits erreicht hat,
-            // und die Fertigstellung unten fehlt dann für immer.
+            // Without the close, a loop still stuck on a read or write stays
+            // stuck there even after the cancellation has reached it, and the
+            // completion below never comes.
             try { connection.Tcp.Close(); } catch { }
             try { await Task.WhenAll(capture, cursor, audio, audioSend, input, upgrade); } catch { }
             // The mute is keyed by this session's state.
@@ -504,8 +504,8 @@ public sealed partial class HostService : IRenewableHost
         // on its own.
         var restore = new Thread(() =>
         {
-            // Die Wiederherstellung zielt auf einen Desktop: wird er abgebaut,
-            // muss der Faden zuvor in den eingehängten wechseln.
+            // The restore targets a desktop: if that one is torn down, the
+            // thread must first switch to the one that is attached.
             if (FollowInputDesktop) DesktopAccess.EnsureInputDesktop();
             foreach (var device in state.ChangedDisplays)
                 _log(DisplaySettings.Restore(device)
@@ -636,8 +636,8 @@ public sealed partial class HostService : IRenewableHost
                         }
                         break;
                     case FrameType.FrameAck:
-                        // Bestätigt ein angezeigtes Bild und gibt seinen Platz im
-                        // Sendefenster frei.
+                        // Acknowledges a displayed picture and frees its place in
+                        // the send window.
                         if (payload.Length >= 4) state.Frames.Acknowledge(BinaryPrimitives.ReadInt32LittleEndian(payload));
                         break;
                     case FrameType.FileChunk:
@@ -707,9 +707,9 @@ public sealed partial class HostService : IRenewableHost
                             var options = Json.Deserialize<ViewerOptionsMessage>(payload);
                             state.LockOnEnd = options.LockOnEnd;
                             state.AudioWanted = options.Audio;
-                            // Stummschalten nur, wenn der Host Audio überhaupt liefert.
+                            // Mute only when the host delivers audio at all.
                             if (AllowAudio) SpeakerMute?.Set(state, options.MuteHost);
-                            // Die Zwischenablage nur, wenn der Host sie erlaubt.
+                            // The clipboard only when the host allows it.
                             var clipboard = state.Clipboard;
                             // Enabled needs both the host grant and the viewer's wish, and the
                             // clipboard handler below checks it as well.
@@ -998,7 +998,6 @@ public sealed partial class HostService : IRenewableHost
 
         // The new mode takes a moment to settle before the monitor list is re-read.
         await Task.Delay(700, ct);
-        // Waiting 700 ms gives the new mode time to settle before the layout is read again.
         RefreshMonitors(state);
     }
 

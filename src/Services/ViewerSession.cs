@@ -12,7 +12,7 @@ namespace RemoteClient.Services;
 /// <summary>
 /// The viewer's side of a session: connects through the relay to a host, runs the end-to-end
 /// handshake, then reads everything the host sends (pictures, cursor, audio, screen-info, notices,
-/// clipboard, screenshots, and the tunnel, terminal and file traffic of the partial parts) and
+/// clipboard, screenshots, and the tunnel, terminal and file traffic of its other partial files) and
 /// sends the viewer's input and requests. Events are raised on background threads.
 /// </summary>
 public sealed partial class ViewerSession : IDisposable

@@ -3,7 +3,7 @@ using System.IO;
 
 namespace RemoteClient.Services.Audio;
 
-/// <summary>Enkoduje i dekoduje format zgodny z obecnym senderem: sekwencja UInt32 + czas Int64 + Opus.</summary>
+/// <summary>Encodes and decodes the format the current sender uses: UInt32 sequence + Int64 time + Opus.</summary>
 public static class AudioCodec
 {
     /// <summary>

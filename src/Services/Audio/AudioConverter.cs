@@ -1,7 +1,7 @@
 namespace RemoteClient.Services.Audio;
 
 /// <summary>
-/// Konwertuje dekodowany PCM do formatu wyjścia bez kasowania starych próbek przy każdym zapisie.
+/// Converts decoded PCM to the output format without discarding old samples on every write.
 /// </summary>
 public sealed class AudioConverter
 {
@@ -31,7 +31,7 @@ public sealed class AudioConverter
 
     public int Available => _queueLength / 2; // wewnętrzna kolejka jest stereo
 
-    /// <summary>Bez sztucznych ramek: dla odrębnych wejść — lewy/prawy odpowiednio, mono — do obu wyjść.</summary>
+    /// <summary>No made-up frames: for separate inputs, left and right go to their own side; mono goes to both outputs.</summary>
     public void Write(ReadOnlySpan<float> interleaved)
     {
         // A trailing partial frame is dropped.
@@ -96,7 +96,7 @@ public sealed class AudioConverter
     float OutputValue(int channel, float left, float right) => _outputChannels == 1 ? (left + right) * 0.5f
         : channel == 0 ? left : channel == 1 ? right : 0f;
 
-    /// <summary>Nowe próbki są liczone interpolacją liniową. Zużytą historię usuwa Array.Copy.</summary>
+    /// <summary>New samples are computed by linear interpolation. Array.Copy removes the used history.</summary>
     void Resample()
     {
         // This is an upper estimate of new output frames, reserved up front so the loop can write

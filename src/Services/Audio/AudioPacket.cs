@@ -1,6 +1,6 @@
 namespace RemoteClient.Services.Audio;
 
 /// <summary>
-/// Pakiet audio: numer sekwencji, czas przechwycenia i dane Opus.
+/// An audio packet: sequence number, capture time and Opus data.
 /// </summary>
 public sealed record AudioPacket(uint Sequence, long CaptureTicks, byte[] Opus);

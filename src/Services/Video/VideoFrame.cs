@@ -1,6 +1,6 @@
 namespace RemoteClient.Services.Video;
 
-/// <summary>Klatka H.264 z obszarami, które zmieniły się od poprzedniej klatki.</summary>
+/// <summary>An H.264 frame with the regions that changed since the previous frame.</summary>
 public sealed record VideoFrame(
     int Width,
     int Height,
@@ -9,5 +9,5 @@ public sealed record VideoFrame(
     byte[] Packet,
     IReadOnlyList<TileRect> Regions);
 
-/// <summary>Zakodowana odmiana ekranu wybrana przez sender.</summary>
+/// <summary>The encoded form of the screen chosen by the sender.</summary>
 public sealed record EncodedScreen(Shared.FrameType Type, byte[] Payload);

@@ -5,8 +5,8 @@ using Shared;
 namespace RemoteClient.Services.Video;
 
 /// <summary>
-/// Binarny format klatki wideo: nagłówek liczb, lista obszarów i pakiet H.264.
-/// Obraz pozostaje <c>byte[]</c>.
+/// Binary format of a video frame: a header of numbers, a list of regions and the H.264 packet.
+/// The picture stays <c>byte[]</c>.
 /// </summary>
 public static class VideoFrameCodec
 {

@@ -7,7 +7,7 @@ public sealed class VideoReceiver : IDisposable
     H264Decoder? _decoder;
     byte[] _bgra = [];
 
-    /// <summary>Dekoduje i rysuje obszary wskazane przez sender. Brak klatki: false, nie częściowy stan.</summary>
+    /// <summary>Decodes and draws the regions named by the sender. No frame: false, not a partial state.</summary>
     public bool Apply(VideoFrame frame, ScreenCanvas canvas)
     {
         // A keyframe or the first frame starts a fresh decoder, dropping any state from the

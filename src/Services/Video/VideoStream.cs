@@ -5,7 +5,7 @@ using Shared;
 
 namespace RemoteClient.Services.Video;
 
-/// <summary>Enkoder sesji. Po zmianie rozmiaru, liczby klatek, jakości lub przy żądaniu klatki kluczowej zaczyna od nowego enkodera.</summary>
+/// <summary>The session's encoder. After a change of size, frame rate or quality, or when a keyframe is requested, it starts over with a new encoder.</summary>
 public sealed class VideoStream : IDisposable
 {
     readonly long _start = Stopwatch.GetTimestamp();
@@ -17,7 +17,7 @@ public sealed class VideoStream : IDisposable
     /// <summary>A reset frame gave no output, so the next frame sent still covers the whole picture.</summary>
     bool _resetUnsent;
 
-    /// <summary>Heurystyka H.264: wyższa jakość podnosi bitrate, ale pozostaje w bezpiecznym paśmie.</summary>
+    /// <summary>H.264 heuristic: higher quality raises the bitrate, but it stays within a safe band.</summary>
     public static int Bitrate(int width, int height, int fps, int quality)
     {
         // Quality is clamped to 20..95 and maps linearly to a factor of 0.03..0.15. For example,
