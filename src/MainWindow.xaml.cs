@@ -1,16 +1,9 @@
 using System;
-using System.Buffers;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Security;
-using System.Runtime.CompilerServices;
-using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
 using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
@@ -153,7 +146,7 @@ public partial class MainWindow : Window
         ViewerOneToOneCheck.IsChecked = _settings.EffectiveViewerScale == "original";
         DirectCheck.IsChecked = _settings.AllowDirect;
 
-        LanguageCombo.ItemsSource = LanguageChoice.Options.Select(o => new LanguageOption(o.Item1, o.Item2)).ToList();
+        LanguageCombo.ItemsSource = LanguageChoice.Options.Select(o => new LanguageOption(o.Code, o.Name)).ToList();
         // A language that does not normalize selects the empty code.
         LanguageCombo.SelectedValue = L.Normalize(_settings.Language) ?? "";
 
@@ -449,17 +442,17 @@ public partial class MainWindow : Window
             ShareCheck.IsEnabled = false;
             if (status == ServiceControllerStatus.Running)
             {
-                StartupModeStatusText.Foreground = (Brush)FindResource("Good");
+                StartupModeStatusText.Foreground = Res("Good");
                 StartupModeStatusText.Text = L.T("client.mode.serviceRunning");
-                HostStatusText.Foreground = (Brush)FindResource("Good");
+                HostStatusText.Foreground = Res("Good");
                 HostStatusText.Text = L.T("client.host.byService");
                 _tray.SetStatus(L.T("client.tray.serviceRunning"));
             }
             else
             {
-                StartupModeStatusText.Foreground = (Brush)FindResource("Warn");
+                StartupModeStatusText.Foreground = Res("Warn");
                 StartupModeStatusText.Text = L.T("client.mode.serviceNotRunning", ("status", status));
-                HostStatusText.Foreground = (Brush)FindResource("Warn");
+                HostStatusText.Foreground = Res("Warn");
                 HostStatusText.Text = L.T("client.host.serviceStopped");
                 _tray.SetStatus(L.T("client.tray.serviceStopped", ("status", status)));
             }
@@ -470,17 +463,17 @@ public partial class MainWindow : Window
 
         // Autostart with any certificate lacking a saved password means that certificate will be
         // skipped at the next login. This is shown as a warning.
-        bool onLoginScreen = _mode == StartupMode.Autostart && _settings.Certificates.Any(e => string.IsNullOrEmpty(e.ProtectedPassword));
-        StartupModeStatusText.Foreground = (Brush)FindResource(onLoginScreen ? "Warn" : "Muted");
+        bool missingSavedPassword = _mode == StartupMode.Autostart && _settings.Certificates.Any(e => string.IsNullOrEmpty(e.ProtectedPassword));
+        StartupModeStatusText.Foreground = Res(missingSavedPassword ? "Warn" : "Muted");
         StartupModeStatusText.Text = _mode == StartupMode.Autostart
-            ? (onLoginScreen ? L.T("client.mode.autostartNoPassword") : L.T("client.mode.autostartOn"))
+            ? (missingSavedPassword ? L.T("client.mode.autostartNoPassword") : L.T("client.mode.autostartOn"))
             : L.T("client.mode.manualInfo");
 
         // With hosts running, UpdateOverallHostStatus owns the text. It is reset here only when
         // nothing is shared.
         if (_hosts.Count == 0)
         {
-            HostStatusText.Foreground = (Brush)FindResource("Text");
+            HostStatusText.Foreground = Res("Text");
             HostStatusText.Text = L.T("client.main.notSharing");
             _tray.SetStatus(L.T("client.tray.notSharing"));
         }
@@ -575,7 +568,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            StartupModeStatusText.Foreground = (Brush)FindResource("Bad");
+            StartupModeStatusText.Foreground = Res("Bad");
             StartupModeStatusText.Text = L.T("client.mode.autostartFailed", ("error", ex.Message));
             AppendLog(L.T("client.log.autostartError", ("error", ex.Message)));
             return false;
@@ -596,7 +589,7 @@ public partial class MainWindow : Window
         }
         if (text is not null)
         {
-            StartupModeStatusText.Foreground = (Brush)FindResource("Muted");
+            StartupModeStatusText.Foreground = Res("Muted");
             StartupModeStatusText.Text = text;
         }
     }
@@ -618,7 +611,7 @@ public partial class MainWindow : Window
         {
             // The forced refresh runs first, so the reason written after it stays visible.
             RefreshServiceUi(true);
-            StartupModeStatusText.Foreground = (Brush)FindResource("Warn");
+            StartupModeStatusText.Foreground = Res("Warn");
             StartupModeStatusText.Text = failure;
             AppendLog(L.T("client.log.serviceCantEnable", ("reason", failure)));
             return false;
@@ -677,7 +670,7 @@ public partial class MainWindow : Window
             RefreshServiceUi(true);
             if (failure is not null)
             {
-                StartupModeStatusText.Foreground = (Brush)FindResource("Bad");
+                StartupModeStatusText.Foreground = Res("Bad");
                 StartupModeStatusText.Text = failure;
             }
         }
@@ -710,7 +703,7 @@ public partial class MainWindow : Window
             RefreshServiceUi(true);
             if (failure is not null)
             {
-                StartupModeStatusText.Foreground = (Brush)FindResource("Bad");
+                StartupModeStatusText.Foreground = Res("Bad");
                 StartupModeStatusText.Text = failure;
             }
         }
@@ -1111,7 +1104,7 @@ public partial class MainWindow : Window
                 // A certificate may carry the relay's address as an X.509 extension
                 // (OID 1.3.6.1.4.1.57264.99.3). The first one found is used, but only
                 // while the address box is still empty.
-                string? certifiedServer = set.Items.Select(i => Certificates.GetExtension(i.Identity.Certificate, "1.3.6.1.4.1.57264.99.3"))
+                string? certifiedServer = set.Items.Select(i => Certificates.GetExtension(i.Identity.Certificate, CertificateProfile.RelayAddressOid))
                     .FirstOrDefault(v => !string.IsNullOrWhiteSpace(v));
                 // A relay address typed by the user is never overwritten by the certificate's.
                 if (certifiedServer is not null && string.IsNullOrWhiteSpace(RelayHostBox.Text))
@@ -1317,7 +1310,7 @@ public partial class MainWindow : Window
             var item = _set?.Items.FirstOrDefault(i => ReferenceEquals(i.Entry, entry));
             var identity = item?.Identity;
             string server = identity is null ? ""
-                : Certificates.GetExtension(identity.Certificate, "1.3.6.1.4.1.57264.99.3")?.Trim() ?? "";
+                : Certificates.GetExtension(identity.Certificate, CertificateProfile.RelayAddressOid)?.Trim() ?? "";
             _certRows.Add(new CertRow(entry)
             {
                 GroupName = string.IsNullOrWhiteSpace(entry.GroupName) ? Path.GetFileNameWithoutExtension(entry.Path) : entry.GroupName,
@@ -1500,7 +1493,7 @@ public partial class MainWindow : Window
 
                 entry.GroupId = identity.Info.GroupId ?? "legacy";
                 entry.GroupName = identity.Info.Kind == CertKind.Legacy ? LegacyGroupName : identity.Info.Name;
-                certifiedServer = Certificates.GetExtension(identity.Certificate, "1.3.6.1.4.1.57264.99.3");
+                certifiedServer = Certificates.GetExtension(identity.Certificate, CertificateProfile.RelayAddressOid);
             }
 
             // A legacy certificate matches the same legacy certificate; any other one
@@ -2213,13 +2206,13 @@ public partial class MainWindow : Window
 
         try
         {
-            var mode = await groups.GetPasswordAsync(row.Member, CancellationToken.None);
+            var response = await groups.GetPasswordAsync(row.Member, CancellationToken.None);
             if (row.Dirty)
             {
                 return;             // typed while the question was in flight
             }
 
-            row.Apply(mode.PasswordMode, mode.RequiresPassword, mode.Password);
+            row.Apply(response.PasswordMode, response.RequiresPassword, response.Password);
             row.Note = "";
         }
         catch (Exception ex)
@@ -2238,8 +2231,8 @@ public partial class MainWindow : Window
         }
 
         // A policy mode of "none" means no password is required. Any other mode does require one.
-        row.Apply(policy.PasswordMode, policy.PasswordMode != "none", policy.Password);
-        if (policy.PasswordMode != "none" && policy.Password is null)
+        row.Apply(policy.PasswordMode, policy.PasswordMode != HostRow.ModeNone, policy.Password);
+        if (policy.PasswordMode != HostRow.ModeNone && policy.Password is null)
         {
             // The policy carries no password: ask for it.
             _ = RefreshPasswordAsync(row);
@@ -2291,7 +2284,7 @@ public partial class MainWindow : Window
             await _groups.SetPasswordAsync(row.Member, require ? password : null, CancellationToken.None);
             // The mode is set to "own" only for non-legacy groups, and legacy rows get no mode.
             // The row then shows what was just sent without asking the relay again.
-            row.Apply(row.IsLegacy ? null : "own", require, require ? password : null);
+            row.Apply(row.IsLegacy ? null : HostRow.ModeOwn, require, require ? password : null);
             row.Note = require ? L.T("client.pw.savedRequired", ("group", row.GroupName)) : L.T("client.pw.savedNotRequired", ("group", row.GroupName));
             row.NoteBrush = Res("Good");
             AppendLog(require ? L.T("client.log.pwChanged", ("group", row.GroupName)) : L.T("client.log.pwDisabled", ("group", row.GroupName)));
@@ -2371,7 +2364,7 @@ public partial class MainWindow : Window
         string target = Shared.Format.NormalizePeerId(TargetBox.Text);
         // A valid id has exactly 8 characters after normalization. Anything else is refused before
         // any network call.
-        if (target.Length != 8)
+        if (target.Length != Shared.Format.PeerIdLength)
         {
             ConnectStatusText.Foreground = Res("Bad");
             ConnectStatusText.Text = L.T("client.connect.badId");
@@ -2503,10 +2496,10 @@ public partial class MainWindow : Window
             // Rows are replaced as a whole. Each row keeps the group that listed it, so a double
             // click preselects that group.
             _peerRows.Clear();
-            foreach (var (member, view) in merged)
+            foreach (var (member, peer) in merged)
             {
-                _peerRows.Add(new PeerRow(view.DisplayId, view.Name, view.AccessText,
-                    view.StateText, member.GroupName, member.GroupId, view.RequiresPassword));
+                _peerRows.Add(new PeerRow(peer.DisplayId, peer.Name, peer.AccessText,
+                    peer.StateText, member.GroupName, member.GroupId, peer.RequiresPassword));
             }
 
             PeerListStatusText.Text = merged.Count == 0 ? L.T("client.peers.none")

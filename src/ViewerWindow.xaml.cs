@@ -301,8 +301,7 @@ public partial class ViewerWindow : Window
         _clipboard = new ClipboardSync(text => _session.SendClipboard(text));
 
         var displayedId = Format.PeerId(session.PeerId);
-        var name = session.PeerName + "  [" + displayedId + "]";
-        TitleText.Text = name;
+        TitleText.Text = session.PeerName + "  [" + displayedId + "]";
         E2eText.Text = "🔒 E2E " + session.VerificationCode;
         UpdatePath();
         Title = $"ARA — {session.PeerName} [{displayedId}]";
@@ -884,13 +883,13 @@ public partial class ViewerWindow : Window
         SaveSettings();
         ApplyScaleLayout();
 
-        var ad = mode switch
+        var modeName = mode switch
         {
             "original" => L.T("client.viewer.scale.original"),
             "custom" => L.T("client.viewer.scale.custom", ("percent", percent)),
             _ => L.T("client.viewer.scale.fit")
         };
-        ShowToast(ad);
+        ShowToast(modeName);
     }
 
 
@@ -1516,8 +1515,7 @@ public partial class ViewerWindow : Window
         var typable = _hostControl && !_ended;
         foreach (var (name, keys) in KeyCombinations)
         {
-            var combination = keys;
-            menu.Items.Add(Item(name, () => SendKeyCombination(combination), enabled: typable, tooltip: _hostControl ? null : ControlRequired));
+            menu.Items.Add(Item(name, () => SendKeyCombination(keys), enabled: typable, tooltip: _hostControl ? null : ControlRequired));
         }
 
         menu.Items.Add(new Separator());
@@ -1658,7 +1656,7 @@ public partial class ViewerWindow : Window
         ShowToast(_settings.ViewerLockOnEnd ? L.T("client.viewer.toast.lockOn") : L.T("client.viewer.toast.lockOff"));
     }
 
-    string RemoteName => string.IsNullOrWhiteSpace(_machineName) ? _session.PeerName : _machineName!;
+    string RemoteName => string.IsNullOrWhiteSpace(_machineName) ? _session.PeerName : _machineName;
 
     void ConfirmRestart()
     {

@@ -23,7 +23,7 @@ internal static partial class ClientServiceManager
     public static string DisplayName => L.T("client.svc.displayName");
     public static string Description => L.T("client.svc.description");
     private static string ServiceBinaryFolder => Path.Combine(ClientServiceSettings.Folder, "bin");
-    private static string ServiceExePath => Path.Combine(ServiceBinaryFolder, "ARA-Client.exe");
+    private static string ServiceExePath => Path.Combine(ServiceBinaryFolder, $"{Name}.exe");
 
     private const int MaxIdentityFileLength = 64 * 1024;
     private const string FirewallRuleName = "ARA Client (direct)";
@@ -102,7 +102,7 @@ internal static partial class ClientServiceManager
 
         // ExportCertificates writes each PFX together with its private key, so every loaded
         // certificate must have one.
-        if (certificates.Items.Any(i => !i.Item2.Certificate.HasPrivateKey))
+        if (certificates.Items.Any(i => !i.Identity.Certificate.HasPrivateKey))
         {
             return Fail(L.T("client.svc.needPrivateKey"));
         }
@@ -177,7 +177,7 @@ internal static partial class ClientServiceManager
     {
         // Reference equality: an entry counts as copied only if that very object was loaded; an
         // equal-looking separate instance is still reported as not copied.
-        var loaded = certificates.Items.Select(i => i.Item1).ToHashSet(ReferenceEqualityComparer.Instance);
+        var loaded = certificates.Items.Select(i => i.Entry).ToHashSet(ReferenceEqualityComparer.Instance);
         var notCopied = new List<string>();
         // A bundle is named by its group when that is not blank, otherwise by its file name.
         notCopied.AddRange(configured.Where(e => !loaded.Contains(e))
@@ -190,8 +190,8 @@ internal static partial class ClientServiceManager
         var result = new List<InstallCertificate>();
         foreach (var item in certificates.Items)
         {
-            var entry = item.Item1;
-            var identity = item.Item2;
+            var entry = item.Entry;
+            var identity = item.Identity;
             // Each PFX gets its own random password. 24 random bytes make a 32-character Base64
             // string, and it travels only in the form returned by Dpapi.ProtectMachine.
             var password = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24));
@@ -918,7 +918,7 @@ internal static partial class ClientServiceManager
 
     internal static void WriteDeviceIdentity(string folder, DeviceKey key, IReadOnlyList<SecurityIdentifier> trusted)
     {
-        var legacyCer = Path.Combine(folder, "device-legacy.cer");
+        var legacyCer = Path.Combine(folder, DeviceKey.LegacyFileName);
         var adopted = key.AdoptedLegacy;
         if (adopted != null)
         {
@@ -931,7 +931,7 @@ internal static partial class ClientServiceManager
             File.Delete(legacyCer);
         }
 
-        ServiceFolderSecurity.WriteSharedFile(Path.Combine(folder, "device-key.bin"),
+        ServiceFolderSecurity.WriteSharedFile(Path.Combine(folder, DeviceKey.KeyFileName),
             key.ProtectedKey(), trusted);
     }
 

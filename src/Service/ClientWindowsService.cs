@@ -46,7 +46,7 @@ internal sealed class ClientWindowsService : ServiceBase
 
 	public ClientWindowsService()
 	{
-		ServiceName = "ARA-Client";
+		ServiceName = ClientServiceManager.Name;
 		CanStop = true;
 		CanShutdown = true;
 		AutoLog = true;

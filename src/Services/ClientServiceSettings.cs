@@ -89,7 +89,7 @@ public sealed class ClientServiceSettings
             if (settings == null) return null;
             // Migrates when the file is older than version 2, or when it has no certificate list
             // but still names a legacy path.
-            if (settings.Version < 2 || (settings.Certificates.Count == 0 && !string.IsNullOrWhiteSpace(settings.CertPath)))
+            if (settings.Version < CurrentVersion || (settings.Certificates.Count == 0 && !string.IsNullOrWhiteSpace(settings.CertPath)))
             {
                 if (settings.Certificates.Count == 0)
                 {

@@ -107,10 +107,10 @@ public sealed class DeviceKey : IDisposable
 
 	internal static DeviceKey CreateNew(X509Certificate2? legacyCandidate)
 	{
-		(RSA? Rsa, X509Certificate2? Adopted) adopted = legacyCandidate is null
+		(RSA? Rsa, X509Certificate2? Adopted) adoption = legacyCandidate is null
 			? default : TryAdopt(legacyCandidate);
 		// Nothing is written to disk here; the caller persists the key through ProtectedKey.
-		return new DeviceKey(adopted.Rsa ?? RSA.Create(2048), adopted.Adopted);
+		return new DeviceKey(adoption.Rsa ?? RSA.Create(2048), adoption.Adopted);
 	}
 
 	/// <summary>
@@ -123,12 +123,12 @@ public sealed class DeviceKey : IDisposable
 		if (!legacy.HasPrivateKey) return (null, null);
 		try
 		{
-			using var own = legacy.GetRSAPrivateKey();
-			if (own is null) return (null, null);
+			using var legacyKey = legacy.GetRSAPrivateKey();
+			if (legacyKey is null) return (null, null);
 			var rsa = RSA.Create();
 			// Export and re-import detach the device key from the certificate's key handle. A key
 			// that cannot be exported throws and is not adopted.
-			try { rsa.ImportPkcs8PrivateKey(own.ExportPkcs8PrivateKey(), out _); }
+			try { rsa.ImportPkcs8PrivateKey(legacyKey.ExportPkcs8PrivateKey(), out _); }
 			catch { rsa.Dispose(); throw; }
 			if (rsa.KeySize < 2048)
 			{

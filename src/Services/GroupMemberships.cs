@@ -1,15 +1,4 @@
-using System.Windows;
 using Shared;
-using System.Windows.Interop;
-using System.Text.Json;
-using System.IO.Compression;
-using System.Collections.Generic;
-using System.Net.Http;
-using System.Windows.Forms;
-using System.Windows.Threading;
-using System.Windows.Controls;
-using System.Net.Sockets;
-
 
 namespace RemoteClient.Services;
 
@@ -98,7 +87,7 @@ public sealed record GroupMember(CertificateEntry Entry, ClientIdentity Identity
                   }
                   catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
                   {
-                      var name = entry.GroupName ?? (identity.Info.Name);
+                      var name = entry.GroupName ?? identity.Info.Name;
                       _log(L.T("client.certs.log.registerFailed", ("group", name), ("error", ex.Message)));
                       lock (_failures)
                       {
@@ -267,10 +256,10 @@ public sealed record GroupMember(CertificateEntry Entry, ClientIdentity Identity
       {
           // Identities from the set are left to the set, and only those created by the enrollment
           // are disposed here.
-          var distinct = _set.Items.Select(i => i.Identity).ToHashSet();
+          var setIdentities = _set.Items.Select(i => i.Identity).ToHashSet();
           foreach (var member in Members)
           {
-              if (!distinct.Contains(member.Identity)) member.Identity.Dispose();
+              if (!setIdentities.Contains(member.Identity)) member.Identity.Dispose();
           }
           _members = null;
           _gate.Dispose();

@@ -1115,7 +1115,7 @@ public sealed partial class HostService : IRenewableHost
         /// Not volatile: it is only set through Interlocked.
         /// </summary>
         public int Refresh;
-        public readonly FrameWindow Frames = new(2);
+        public readonly FrameWindow Frames = new(MaxFramesInFlight);
         public readonly TileEncoder TileEncoder = new();
         /// <summary>Displays this session has changed and has not put back
         /// itself, so they are restored when the session ends.</summary>

@@ -130,7 +130,7 @@ public sealed partial class ViewerSession
         switch (kind)
         {
             case "tunnel-opened":
-                TunnelOpened(Json.Deserialize<TunnelOpenedMessage>(payload));
+                HandleTunnelOpened(Json.Deserialize<TunnelOpenedMessage>(payload));
                 break;
             case "tunnel-ack":
                 var ack = Json.Deserialize<TunnelAckMessage>(payload);
@@ -147,7 +147,7 @@ public sealed partial class ViewerSession
     /// Runs on the read loop, so the pipe is in <see cref="_tunnels"/> before the host's first data
     /// frame (which follows "opened") is dispatched.
     /// </summary>
-    void TunnelOpened(TunnelOpenedMessage message)
+    void HandleTunnelOpened(TunnelOpenedMessage message)
     {
         if (!_tunnelOpens.TryRemove(message.Id, out var open))
         {

@@ -29,7 +29,7 @@ public sealed class AudioConverter
         _step = inputRate / (double)outputRate;
     }
 
-    public int Available => _queueLength / 2; // wewnętrzna kolejka jest stereo
+    public int Available => _queueLength / 2; // the internal queue is stereo
 
     /// <summary>No made-up frames: for separate inputs, left and right go to their own side; mono goes to both outputs.</summary>
     public void Write(ReadOnlySpan<float> interleaved)

@@ -127,8 +127,7 @@ public sealed class AudioRenderer : IDisposable
                     if (!output.Started) output.Start(fill);
                     // The 200 ms timeout makes Pump run even when the event does not fire, so the
                     // default-device check still happens.
-                    int which = WaitHandle.WaitAny(new WaitHandle[] { _ready, _stop }, 200);
-                    if (which == 1) return;
+                    if (WaitHandle.WaitAny(new WaitHandle[] { _ready, _stop }, 200) == 1) return;
                     output.Pump(fill);
                 }
                 catch (Exception)
@@ -224,7 +223,7 @@ public sealed class AudioRenderer : IDisposable
                 int hr = enumerator.GetDefaultAudioEndpoint(Wasapi.EDataFlow.Render, Wasapi.ERole.Console, out device);
                 // A missing default device gets its own message instead of an HRESULT text. This
                 // includes a success code that leaves device null.
-                if (hr == Wasapi.ERROR_NOT_FOUND || (hr >= 0 && device is null))
+                if (hr == Wasapi.E_NOTFOUND || (hr >= 0 && device is null))
                     throw new InvalidOperationException(L.T("client.viewer.audioNoDevice"));
                 Check(hr, "GetDefaultAudioEndpoint");
 
@@ -247,7 +246,7 @@ public sealed class AudioRenderer : IDisposable
                         ("device", string.IsNullOrWhiteSpace(name) ? deviceId : name), ("format", Wasapi.Describe(formatPtr))));
                 }
 
-                Check(client.Initialize(Wasapi.ShareModeShared, Wasapi.EventCallbackOnly,
+                Check(client.Initialize(Wasapi.ShareModeShared, Wasapi.StreamFlagsEventCallback,
                     BufferDuration, 0, formatPtr, IntPtr.Zero), "IAudioClient.Initialize");
                 Check(client.SetEventHandle(ready.SafeWaitHandle.DangerousGetHandle()), "IAudioClient.SetEventHandle");
                 Check(client.GetBufferSize(out int bufferFrames), "IAudioClient.GetBufferSize");

@@ -16,8 +16,8 @@ public sealed class EndpointVolumes : IVolumeEndpoints
         {
             enumerator = Wasapi.CreateEnumerator();
             int hr = enumerator.GetDefaultAudioEndpoint(Wasapi.EDataFlow.Render, Wasapi.ERole.Console, out device);
-            // Any result that leaves device null returns null, not only ERROR_NOT_FOUND.
-            if (hr == Wasapi.ERROR_NOT_FOUND || device is null) return null;
+            // Any result that leaves device null returns null, not only E_NOTFOUND.
+            if (hr == Wasapi.E_NOTFOUND || device is null) return null;
             Marshal.ThrowExceptionForHR(hr);
             Marshal.ThrowExceptionForHR(device.GetId(out string id));
             return id;

@@ -46,7 +46,7 @@ public sealed class HostAudio(Func<IAudioSource> openSource, Action<string> log)
         AudioConverter? converter = null;
         AudioEncoder? encoder = null;
         var buffer = new float[4096];
-        var frame = new short[960 * 2];
+        var frame = new short[AudioCodec.FrameSamples * AudioCodec.OutputChannels];
         uint sequence = 0;
         long nextAttempt = 0;
         bool errorLogged = false;
@@ -165,10 +165,10 @@ public sealed class HostAudio(Func<IAudioSource> openSource, Action<string> log)
             sound = true;
             // Multiplying before dividing keeps precision. For example, Available 960 plus 960 at
             // 48 kHz gives 40 ms.
-            long framesAgo = (converter.Available + AudioCodec.FrameSamples) * TimeSpan.TicksPerSecond
+            long ticksAgo = (converter.Available + AudioCodec.FrameSamples) * TimeSpan.TicksPerSecond
                 / AudioCodec.SampleRate; // time since start of this frame
             byte[] opus = encoder.Encode(frame);
-            queue.Enqueue(AudioCodec.Encode(new AudioPacket(sequence++, captureTicks - framesAgo, opus)));
+            queue.Enqueue(AudioCodec.Encode(new AudioPacket(sequence++, captureTicks - ticksAgo, opus)));
         }
 
         return sound;

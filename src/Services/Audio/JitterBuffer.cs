@@ -32,7 +32,7 @@ public sealed class JitterBuffer
     // Sequences are unwrapped to 64 bits so ordering survives the 32-bit wrap.
     readonly SortedDictionary<long, AudioPacket> _packets = new();
     long _lastSeen;
-    bool _any;
+    bool _hasLastSeen;
     /// <summary>The sequence due next; valid once something has played.</summary>
     long _expected;
     bool _played;
@@ -114,8 +114,8 @@ public sealed class JitterBuffer
     long Unwrap(uint sequence)
     {
         // The nearest 64-bit value with these low 32 bits, seen from the last sequence.
-        _lastSeen = _any ? _lastSeen + (int)(sequence - (uint)_lastSeen) : sequence;
-        _any = true;
+        _lastSeen = _hasLastSeen ? _lastSeen + (int)(sequence - (uint)_lastSeen) : sequence;
+        _hasLastSeen = true;
         return _lastSeen;
     }
 

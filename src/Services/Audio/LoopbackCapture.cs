@@ -70,7 +70,7 @@ public sealed class LoopbackCapture : IAudioSource
 
             int hr = enumerator.GetDefaultAudioEndpoint(Wasapi.EDataFlow.Render, Wasapi.ERole.Console, out device);
             // No speakers means nothing to capture; the same text as "not found".
-            if (hr >= 0 && device is null) hr = Wasapi.ERROR_NOT_FOUND;
+            if (hr >= 0 && device is null) hr = Wasapi.E_NOTFOUND;
             Check(hr, "GetDefaultAudioEndpoint");
 
             Check(device!.GetId(out string deviceId), "IMMDevice.GetId");

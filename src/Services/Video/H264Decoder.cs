@@ -28,8 +28,8 @@ public sealed class H264Decoder : IDisposable
             // Until the first picture the decoder may not offer NV12 yet; the stream change then
             // chooses it.
             SelectOutput();
-            Marshal.ThrowExceptionForHR(_transform.ProcessMessage(MESSAGE_NOTIFY_BEGIN_STREAMING, IntPtr.Zero));
-            Marshal.ThrowExceptionForHR(_transform.ProcessMessage(MESSAGE_NOTIFY_START_OF_STREAM, IntPtr.Zero));
+            Marshal.ThrowExceptionForHR(_transform.ProcessMessage(MFT_MESSAGE_NOTIFY_BEGIN_STREAMING, IntPtr.Zero));
+            Marshal.ThrowExceptionForHR(_transform.ProcessMessage(MFT_MESSAGE_NOTIFY_START_OF_STREAM, IntPtr.Zero));
         }
         catch
         {
@@ -58,7 +58,7 @@ public sealed class H264Decoder : IDisposable
                 Marshal.ThrowExceptionForHR(sample.SetSampleTime(ticks));
 
                 var hr = _transform.ProcessInput(0, sample, 0);
-                if (hr == E_NOTACCEPTING)
+                if (hr == MF_E_NOTACCEPTING)
                 {
                     decoded |= Drain(width, height, bgra);
                     hr = _transform.ProcessInput(0, sample, 0);
@@ -85,8 +85,8 @@ public sealed class H264Decoder : IDisposable
         while (true)
         {
             var hr = ProcessOutput(_transform, _providesSamples, _outputSize, out var sample);
-            if (hr == E_TRANSFORM_NEED_MORE_INPUT) return any;
-            if (hr == E_TRANSFORM_STREAM_CHANGE)
+            if (hr == MF_E_TRANSFORM_NEED_MORE_INPUT) return any;
+            if (hr == MF_E_TRANSFORM_STREAM_CHANGE)
             {
                 if (!SelectOutput()) return any;
                 continue;
@@ -110,14 +110,14 @@ public sealed class H264Decoder : IDisposable
             if (hr < 0 || type is null) return false;
             try
             {
-                if (type.GetGUID(MT_SUBTYPE, out var subtype) < 0 || subtype != FormatNV12) continue;
+                if (type.GetGUID(MF_MT_SUBTYPE, out var subtype) < 0 || subtype != FormatNV12) continue;
                 Marshal.ThrowExceptionForHR(_transform.SetOutputType(0, type, 0));
-                if (type.GetUINT64(MT_FRAME_SIZE, out var size) >= 0)
+                if (type.GetUINT64(MF_MT_FRAME_SIZE, out var size) >= 0)
                     (_frameWidth, _frameHeight) = Unpack(size);
-                _stride = type.GetUINT32(MT_DEFAULT_STRIDE, out var stride) >= 0 && (int)stride > 0
+                _stride = type.GetUINT32(MF_MT_DEFAULT_STRIDE, out var stride) >= 0 && (int)stride > 0
                     ? (int)stride : _frameWidth;
                 Marshal.ThrowExceptionForHR(_transform.GetOutputStreamInfo(0, out var info));
-                _providesSamples = (info.Flags & (OUTPUT_STREAM_PROVIDES_SAMPLES | OUTPUT_STREAM_CAN_PROVIDE_SAMPLES)) != 0;
+                _providesSamples = (info.Flags & (MFT_OUTPUT_STREAM_PROVIDES_SAMPLES | MFT_OUTPUT_STREAM_CAN_PROVIDE_SAMPLES)) != 0;
                 _outputSize = info.Size > 0 ? (int)info.Size : Math.Max(1, _stride * _frameHeight * 3 / 2);
                 return true;
             }
@@ -165,7 +165,7 @@ public sealed class H264Decoder : IDisposable
     {
         if (_disposed) return;
         _disposed = true;
-        try { _transform.ProcessMessage(MESSAGE_COMMAND_FLUSH, IntPtr.Zero); } catch (COMException) { }
+        try { _transform.ProcessMessage(MFT_MESSAGE_COMMAND_FLUSH, IntPtr.Zero); } catch (COMException) { }
         Release(_transform);
     }
 }

@@ -39,8 +39,8 @@ public sealed class H264Encoder : IDisposable
             var output = VideoType(FormatH264, _codedWidth, _codedHeight, Math.Max(1, fps));
             try
             {
-                Marshal.ThrowExceptionForHR(output.SetUINT32(MT_AVG_BITRATE, (uint)Math.Max(1, bitrate)));
-                Marshal.ThrowExceptionForHR(output.SetUINT32(MT_MPEG2_PROFILE, ProfileBaseline));
+                Marshal.ThrowExceptionForHR(output.SetUINT32(MF_MT_AVG_BITRATE, (uint)Math.Max(1, bitrate)));
+                Marshal.ThrowExceptionForHR(output.SetUINT32(MF_MT_MPEG2_PROFILE, ProfileBaseline));
                 Marshal.ThrowExceptionForHR(_transform.SetOutputType(0, output, 0));
             }
             finally { Release(output); }
@@ -50,8 +50,8 @@ public sealed class H264Encoder : IDisposable
             finally { Release(input); }
 
             ReadOutputInfo();
-            Marshal.ThrowExceptionForHR(_transform.ProcessMessage(MESSAGE_NOTIFY_BEGIN_STREAMING, IntPtr.Zero));
-            Marshal.ThrowExceptionForHR(_transform.ProcessMessage(MESSAGE_NOTIFY_START_OF_STREAM, IntPtr.Zero));
+            Marshal.ThrowExceptionForHR(_transform.ProcessMessage(MFT_MESSAGE_NOTIFY_BEGIN_STREAMING, IntPtr.Zero));
+            Marshal.ThrowExceptionForHR(_transform.ProcessMessage(MFT_MESSAGE_NOTIFY_START_OF_STREAM, IntPtr.Zero));
         }
         catch
         {
@@ -83,7 +83,7 @@ public sealed class H264Encoder : IDisposable
             Marshal.ThrowExceptionForHR(sample.SetSampleDuration(duration));
 
             var hr = _transform.ProcessInput(0, sample, 0);
-            if (hr == E_NOTACCEPTING)
+            if (hr == MF_E_NOTACCEPTING)
             {
                 // Output still waiting must be taken before the transform accepts more.
                 keyframe |= Drain(output);
@@ -113,8 +113,8 @@ public sealed class H264Encoder : IDisposable
         while (true)
         {
             var hr = ProcessOutput(_transform, _providesSamples, _outputSize, out var sample);
-            if (hr == E_TRANSFORM_NEED_MORE_INPUT) return keyframe;
-            if (hr == E_TRANSFORM_STREAM_CHANGE)
+            if (hr == MF_E_TRANSFORM_NEED_MORE_INPUT) return keyframe;
+            if (hr == MF_E_TRANSFORM_STREAM_CHANGE)
             {
                 // The transform chose new output details: take its first offer and go on.
                 Marshal.ThrowExceptionForHR(_transform.GetOutputAvailableType(0, 0, out var type));
@@ -137,16 +137,16 @@ public sealed class H264Encoder : IDisposable
     private void ReadOutputInfo()
     {
         Marshal.ThrowExceptionForHR(_transform.GetOutputStreamInfo(0, out var info));
-        _providesSamples = (info.Flags & (OUTPUT_STREAM_PROVIDES_SAMPLES | OUTPUT_STREAM_CAN_PROVIDE_SAMPLES)) != 0;
+        _providesSamples = (info.Flags & (MFT_OUTPUT_STREAM_PROVIDES_SAMPLES | MFT_OUTPUT_STREAM_CAN_PROVIDE_SAMPLES)) != 0;
         // A compressed picture is never larger than the raw one; the transform may not say.
         _outputSize = info.Size > 0 ? (int)info.Size : _frameBytes;
 
         if (_transform.GetOutputCurrentType(0, out var current) < 0 || current is null) return;
         try
         {
-            if (current.GetBlobSize(MT_MPEG_SEQUENCE_HEADER, out var size) < 0 || size == 0) return;
+            if (current.GetBlobSize(MF_MT_MPEG_SEQUENCE_HEADER, out var size) < 0 || size == 0) return;
             var header = new byte[size];
-            if (current.GetBlob(MT_MPEG_SEQUENCE_HEADER, header, size, out var written) >= 0)
+            if (current.GetBlob(MF_MT_MPEG_SEQUENCE_HEADER, header, size, out var written) >= 0)
                 _sequenceHeader = header[..(int)written];
         }
         finally { Release(current); }
@@ -204,7 +204,7 @@ public sealed class H264Encoder : IDisposable
     {
         if (_disposed) return;
         _disposed = true;
-        try { _transform.ProcessMessage(MESSAGE_COMMAND_FLUSH, IntPtr.Zero); } catch (COMException) { }
+        try { _transform.ProcessMessage(MFT_MESSAGE_COMMAND_FLUSH, IntPtr.Zero); } catch (COMException) { }
         Release(_transform);
     }
 }

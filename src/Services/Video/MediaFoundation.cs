@@ -12,17 +12,17 @@ internal static class MediaFoundation
     public static readonly Guid ClsidH264Encoder = new("6ca50344-051a-4ded-9779-a43305165e35");
     public static readonly Guid ClsidH264Decoder = new("62ce7e72-4c71-4d20-b15d-452831a87d9d");
 
-    public static readonly Guid MT_MAJOR_TYPE = new("48eba18e-f8c9-4687-bf11-0a74c9f96a8f");
-    public static readonly Guid MT_SUBTYPE = new("f7e34c9a-42e8-4714-b74b-cb29d72c35e5");
-    public static readonly Guid MT_FRAME_SIZE = new("1652c33d-d6b2-4012-b834-72030849a37d");
-    public static readonly Guid MT_FRAME_RATE = new("c459a2e8-3d2c-4e44-b132-fee5156c7bb0");
-    public static readonly Guid MT_PIXEL_ASPECT_RATIO = new("c6376a1e-8d0a-4027-be45-6d9a0ad39bb6");
-    public static readonly Guid MT_INTERLACE_MODE = new("e2724bb8-e676-4806-b4b2-a8d6efb44ccd");
-    public static readonly Guid MT_AVG_BITRATE = new("20332624-fb0d-4d9e-bd0d-cbf6786c102e");
-    public static readonly Guid MT_DEFAULT_STRIDE = new("644b4e48-1e02-4516-b0eb-c01ca9d49ac6");
-    public static readonly Guid MT_MPEG2_PROFILE = new("ad76a80b-2d5c-4e0b-b375-64e520137036");
-    public static readonly Guid MT_MPEG_SEQUENCE_HEADER = new("3c036de7-3ad0-4c9e-9216-ee6d6ac21cb3");
-    public static readonly Guid LOW_LATENCY = new("9c27891a-ed7a-40e1-88e8-b22727a024ee");
+    public static readonly Guid MF_MT_MAJOR_TYPE = new("48eba18e-f8c9-4687-bf11-0a74c9f96a8f");
+    public static readonly Guid MF_MT_SUBTYPE = new("f7e34c9a-42e8-4714-b74b-cb29d72c35e5");
+    public static readonly Guid MF_MT_FRAME_SIZE = new("1652c33d-d6b2-4012-b834-72030849a37d");
+    public static readonly Guid MF_MT_FRAME_RATE = new("c459a2e8-3d2c-4e44-b132-fee5156c7bb0");
+    public static readonly Guid MF_MT_PIXEL_ASPECT_RATIO = new("c6376a1e-8d0a-4027-be45-6d9a0ad39bb6");
+    public static readonly Guid MF_MT_INTERLACE_MODE = new("e2724bb8-e676-4806-b4b2-a8d6efb44ccd");
+    public static readonly Guid MF_MT_AVG_BITRATE = new("20332624-fb0d-4d9e-bd0d-cbf6786c102e");
+    public static readonly Guid MF_MT_DEFAULT_STRIDE = new("644b4e48-1e02-4516-b0eb-c01ca9d49ac6");
+    public static readonly Guid MF_MT_MPEG2_PROFILE = new("ad76a80b-2d5c-4e0b-b375-64e520137036");
+    public static readonly Guid MF_MT_MPEG_SEQUENCE_HEADER = new("3c036de7-3ad0-4c9e-9216-ee6d6ac21cb3");
+    public static readonly Guid MF_LOW_LATENCY = new("9c27891a-ed7a-40e1-88e8-b22727a024ee");
     public static readonly Guid SampleCleanPoint = new("9cdf01d8-a0f0-43ba-b077-eaa06cbd728a");
     public static readonly Guid MediaTypeVideo = new("73646976-0000-0010-8000-00aa00389b71");
     public static readonly Guid FormatH264 = new("34363248-0000-0010-8000-00aa00389b71");
@@ -32,15 +32,15 @@ internal static class MediaFoundation
     /// <summary>eAVEncH264VProfile_Base: no B-frames, so every input gives its output at once.</summary>
     public const uint ProfileBaseline = 66;
 
-    public const uint MESSAGE_COMMAND_FLUSH = 0;
-    public const uint MESSAGE_NOTIFY_BEGIN_STREAMING = 0x10000000;
-    public const uint MESSAGE_NOTIFY_START_OF_STREAM = 0x10000003;
-    public const uint OUTPUT_STREAM_PROVIDES_SAMPLES = 0x100;
-    public const uint OUTPUT_STREAM_CAN_PROVIDE_SAMPLES = 0x200;
+    public const uint MFT_MESSAGE_COMMAND_FLUSH = 0;
+    public const uint MFT_MESSAGE_NOTIFY_BEGIN_STREAMING = 0x10000000;
+    public const uint MFT_MESSAGE_NOTIFY_START_OF_STREAM = 0x10000003;
+    public const uint MFT_OUTPUT_STREAM_PROVIDES_SAMPLES = 0x100;
+    public const uint MFT_OUTPUT_STREAM_CAN_PROVIDE_SAMPLES = 0x200;
 
-    public const int E_TRANSFORM_NEED_MORE_INPUT = unchecked((int)0xC00D6D72);
-    public const int E_TRANSFORM_STREAM_CHANGE = unchecked((int)0xC00D6D61);
-    public const int E_NOTACCEPTING = unchecked((int)0xC00D36B5);
+    public const int MF_E_TRANSFORM_NEED_MORE_INPUT = unchecked((int)0xC00D6D72);
+    public const int MF_E_TRANSFORM_STREAM_CHANGE = unchecked((int)0xC00D6D61);
+    public const int MF_E_NOTACCEPTING = unchecked((int)0xC00D36B5);
 
     private const uint Version = 0x00020070; // MF_VERSION
     private static readonly Lazy<int> Started = new(() => MFStartup(Version, 0));
@@ -72,14 +72,14 @@ internal static class MediaFoundation
     public static IMFMediaType VideoType(Guid subtype, int width, int height, int fps)
     {
         Marshal.ThrowExceptionForHR(MFCreateMediaType(out var type));
-        Marshal.ThrowExceptionForHR(type.SetGUID(MT_MAJOR_TYPE, MediaTypeVideo));
-        Marshal.ThrowExceptionForHR(type.SetGUID(MT_SUBTYPE, subtype));
+        Marshal.ThrowExceptionForHR(type.SetGUID(MF_MT_MAJOR_TYPE, MediaTypeVideo));
+        Marshal.ThrowExceptionForHR(type.SetGUID(MF_MT_SUBTYPE, subtype));
         // The decoder learns the size from the stream, so it passes 0 here.
         if (width > 0 && height > 0)
-            Marshal.ThrowExceptionForHR(type.SetUINT64(MT_FRAME_SIZE, Pack((uint)width, (uint)height)));
-        if (fps > 0) Marshal.ThrowExceptionForHR(type.SetUINT64(MT_FRAME_RATE, Pack((uint)fps, 1)));
-        Marshal.ThrowExceptionForHR(type.SetUINT64(MT_PIXEL_ASPECT_RATIO, Pack(1, 1)));
-        Marshal.ThrowExceptionForHR(type.SetUINT32(MT_INTERLACE_MODE, InterlaceProgressive));
+            Marshal.ThrowExceptionForHR(type.SetUINT64(MF_MT_FRAME_SIZE, Pack((uint)width, (uint)height)));
+        if (fps > 0) Marshal.ThrowExceptionForHR(type.SetUINT64(MF_MT_FRAME_RATE, Pack((uint)fps, 1)));
+        Marshal.ThrowExceptionForHR(type.SetUINT64(MF_MT_PIXEL_ASPECT_RATIO, Pack(1, 1)));
+        Marshal.ThrowExceptionForHR(type.SetUINT32(MF_MT_INTERLACE_MODE, InterlaceProgressive));
         return type;
     }
 
@@ -96,7 +96,7 @@ internal static class MediaFoundation
     public static void SetLowLatency(IMFTransform transform)
     {
         if (transform.GetAttributes(out var attributes) < 0 || attributes is null) return;
-        try { attributes.SetUINT32(LOW_LATENCY, 1); }
+        try { attributes.SetUINT32(MF_LOW_LATENCY, 1); }
         finally { Release(attributes); }
     }
 
@@ -236,10 +236,12 @@ internal interface IMFMediaType
 internal interface IMFSample
 {
     // The 30 IMFAttributes slots come first; attributes are read through a cast to IMFAttributes.
-    void _A00(); void _A01(); void _A02(); void _A03(); void _A04(); void _A05(); void _A06(); void _A07();
-    void _A08(); void _A09(); void _A10(); void _A11(); void _A12(); void _A13(); void _A14(); void _A15();
-    void _A16(); void _A17(); void _A18(); void _A19(); void _A20(); void _A21(); void _A22(); void _A23();
-    void _A24(); void _A25(); void _A26(); void _A27(); void _A28(); void _A29();
+    void _GetItem(); void _GetItemType(); void _CompareItem(); void _Compare(); void _GetUINT32(); void _GetUINT64();
+    void _GetDouble(); void _GetGUID(); void _GetStringLength(); void _GetString(); void _GetAllocatedString();
+    void _GetBlobSize(); void _GetBlob(); void _GetAllocatedBlob(); void _GetUnknown(); void _SetItem(); void _DeleteItem();
+    void _DeleteAllItems(); void _SetUINT32(); void _SetUINT64(); void _SetDouble(); void _SetGUID(); void _SetString();
+    void _SetBlob(); void _SetUnknown(); void _LockStore(); void _UnlockStore(); void _GetCount(); void _GetItemByIndex();
+    void _CopyAllItems();
     void _GetSampleFlags(); void _SetSampleFlags(); void _GetSampleTime();
     [PreserveSig] int SetSampleTime(long time);
     void _GetSampleDuration();

@@ -44,7 +44,7 @@ public sealed class VideoStream : IDisposable
             tiles = TileEncoder.AllTiles(width, height);
             _refiner.Reset(tiles.Length);
         }
-        else tiles = TileDiff.FindDirty(_previous, _current, width, height, 64);
+        else tiles = TileDiff.FindDirty(_previous, _current, width, height, TileEncoder.TileSize);
         // With no changed tile the encoder is skipped, and only refined still tiles are sent if
         // the refiner has any due; otherwise nothing is sent.
         if (System.Array.IndexOf(tiles, true) < 0)
@@ -74,7 +74,7 @@ public sealed class VideoStream : IDisposable
             else (_previous, _current) = (_current, _previous);
             return null;
         }
-        IReadOnlyList<TileRect> regions = reset || _resetUnsent ? new List<TileRect>() : TileDiff.Merge(tiles, width, height, 64);
+        IReadOnlyList<TileRect> regions = reset || _resetUnsent ? new List<TileRect>() : TileDiff.Merge(tiles, width, height, TileEncoder.TileSize);
         _resetUnsent = false;
         return new EncodedScreen(FrameType.VideoDelta, VideoFrameCodec.Encode(
             new VideoFrame(width, height, DateTime.UtcNow.Ticks, isKey, nal, regions)));
