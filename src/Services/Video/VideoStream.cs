@@ -38,11 +38,13 @@ public sealed class VideoStream : IDisposable
         // A change in size, rate or quality, or a requested keyframe, restarts both the diffing
         // and the encoder.
         var reset = _encoder is null || keyframe || settings != _settings || _previous.Length != length;
+        // After a reset frame the encoder gave nothing for, the next frame still covers the whole picture.
+        var whole = reset || _resetUnsent;
         bool[] tiles;
-        if (reset)
+        if (whole)
         {
             tiles = TileEncoder.AllTiles(width, height);
-            _refiner.Reset(tiles.Length);
+            if (reset) _refiner.Reset(tiles.Length);
         }
         else tiles = TileDiff.FindDirty(_previous, _current, width, height, TileEncoder.TileSize);
         // With no changed tile the encoder is skipped, and only refined still tiles are sent if
@@ -68,13 +70,12 @@ public sealed class VideoStream : IDisposable
         var nal = _encoder!.Encode(_previous, timestamp, 10_000_000 / Math.Max(1, fps), out var isKey);
         if (nal.Length == 0)
         {
-            // Nothing was sent, so the next delta is found against the last frame that was; after
-            // an unsent reset frame the next frame sent covers the whole picture.
+            // Nothing was sent, so the next delta is found against the last frame that was.
             if (reset) _resetUnsent = true;
             else (_previous, _current) = (_current, _previous);
             return null;
         }
-        IReadOnlyList<TileRect> regions = reset || _resetUnsent ? new List<TileRect>() : TileDiff.Merge(tiles, width, height, TileEncoder.TileSize);
+        IReadOnlyList<TileRect> regions = whole ? new List<TileRect>() : TileDiff.Merge(tiles, width, height, TileEncoder.TileSize);
         _resetUnsent = false;
         return new EncodedScreen(FrameType.VideoDelta, VideoFrameCodec.Encode(
             new VideoFrame(width, height, DateTime.UtcNow.Ticks, isKey, nal, regions)));
